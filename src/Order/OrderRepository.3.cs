@@ -1,0 +1,207 @@
+using ObroVo_Database.Models.Auth;
+using ObroVo_Database.Models.Order;
+using ObroVo_Database.Models.Plan;
+using ObroVo_Database.Models.WhatsApps;
+using ObroVo_DTO.Mail;
+using ObroVo_DTO.Notification;
+using ObroVo_DTO.Order;
+using PelmeLio.Additional;
+using PelmeLio.Authentication;
+using PelmeLio.Mail;
+using PelmeLio.Notification;
+using ObroVo_SharedKernal.Enum;
+using ObroVo_SharedKernal.Exceptions;
+using ObroVo_SharedKernal.Helper;
+using ObroVo_SharedKernal.Pagination;
+using EvviRix_Objects.Pagination;
+using PelmeLio.PlanProducts;
+using PelmeLio.WhatsApp;
+using ObroVo_DTO.Whatapp;
+using ObroVo_DTO.SMS;
+using PelmeLio.SMS;
+using ObroVo_DTO.WhatsApp;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Localization;
+using Microsoft.Extensions.Options;
+
+namespace PelmeLio.Order;
+
+public partial class OrderRepository(
+    MyDBContext context,
+    IAuthenticationRepository authenticationRepository,
+    IStringLocalizer<OrderRepository> orderLocalizer,
+    IMailService mailService,
+    INotificationRepository notificationRepo,
+	IWebHostEnvironment hostingEnvironment,
+	IPlanProductRepository planProductRepo,
+	IWhatsAppRepository _whatAppRepo,
+	ISMSNotificationRepository _sms
+	) : IOrderRepository
+{
+	#region Make Order Depricated
+
+	public async Task<Guid> MakeOrderAsync(List<AddOrderFormDto> dto)
+    {
+        // Any line with zero or negative quantity rejects the whole request before a transaction
+        // is opened.
+        if (dto.Any(d => d.Quantity <= 0))
+        {
+            throw new ArgumentOutOfRangeException(nameof(dto));
+        }
+        try
+        {
+            await context.Database.BeginTransactionAsync();
+            context.Database.SetCommandTimeout(500);
+            var user = await authenticationRepository.GetCurrentUser();
+
+            // Sorting by ProductId fixes the order of the lookups and of the e-mail rows; it does
+            // not merge lines that share a ProductId.
+            dto = dto.OrderBy(x => x.ProductId).ToList();
+            List<Guid> productIds = dto.Select(d => d.ProductId).ToList();
+
+            var currentDate = DateTime.UtcNow.Date;
+
+            var productsWithPlanAndExpiry = await context.Product.AsNoTracking()
+                .Where(p => productIds.Contains(p.Id))
+                .Include(p => p.ProductPlans)
+                .ThenInclude(p => p.Plan)
+                .ThenInclude(p => p.Users)
+                .Include(p => p.ProductExpires.Where(pe => pe.ExpireDate.Date <= currentDate && pe.IsValid))
+                .AsSingleQuery()
+                .ToDictionaryAsync(p => p.Id);
+			double price = 0;
+			List<OrderProductModel> orderProducts = [];
+			foreach (var productModel in productsWithPlanAndExpiry)
+            {
+                // Only the first plan that lists the current user prices the product; a product
+                // with no such plan stops the whole order before any balance is read or changed.
+                var userPlanProduct = productModel.Value.ProductPlans.FirstOrDefault(planProduct =>
+                    planProduct.Plan.Users.Any(planUser => planUser.UserId == user.Id));
+                if(userPlanProduct == null)
+                {
+                    throw new ValidException(orderLocalizer[ErrorMessages.ThisPlanIsNoLongerExsist]);
+                }
+				// With duplicate ProductIds only the first matching line's quantity is used, e.g.
+				// two lines of 2 and 3 for one product price as 2. A productId with no row in the
+				// database adds nothing and gets no order line.
+				price += userPlanProduct.PriceAfterDiscount * dto.Where(d => d.ProductId == productModel.Value.Id).Select(x => x.Quantity).FirstOrDefault();
+
+				orderProducts.Add(
+                    new OrderProductModel()
+                    {
+                        ProductId = productModel.Key,
+                        Price = userPlanProduct.PriceAfterDiscount,
+                        Discount = userPlanProduct.Discount,
+                        Quantity = dto.Where(d => d.ProductId == productModel.Key)
+                            .Select(d => d.Quantity)
+                            .FirstOrDefault()
+                    });
+            }
+
+            // The check compares the summed line totals; for example, 2 × 15.5 plus 1 × 9 gives
+            // 40, so a balance of 39.99 is refused.
+            if(user.Balance < price)
+            {
+                throw new ValidException(orderLocalizer[ErrorMessages.NoEnoughMoney]);
+            }
+            // The running number is the highest among valid orders plus one, or 1 when none exist;
+            // invalid orders are ignored, so their numbers can be issued again. For example, a max
+            // of 41 gives IncrementNumber 42 and Code "O0042".
+            int maxIncrementNumber = 0;
+            if (await context.Order.Where(p => p.IsValid).AnyAsync())
+            {
+                maxIncrementNumber = await context.Order.Where(p => p.IsValid).MaxAsync(p => p.IncrementNumber);
+            }
+            string password = StringHelper.GenerateRandomString(10);
+            OrderModel? orderModel = new OrderModel()
+            {
+                UserId = user.Id,
+                TotalPrice = price,
+                Code = "O00" + (maxIncrementNumber + 1),
+                IncrementNumber = maxIncrementNumber + 1,
+                Status = OrderStatus.WaitingPay,
+                OrderProducts = orderProducts,
+                Password = password
+            };
+
+            var result = await context.Order.AddAsync(orderModel);
+
+            // The balance is reduced on the tracked user and saved in the same SaveChanges as the
+            // order, so both land or neither does.
+            user.Balance -= price;
+            await context.SaveChangesAsync();
+            await context.Database.CommitTransactionAsync();
+
+            #region msg and mail
+            // Everything below runs after the commit. A failure while building or sending the
+            // receipt is swallowed and the placed order stands.
+            try
+            {
+                using var streamReader = new StreamReader(
+                        this.hostingEnvironment.WebRootPath
+                        + Constants.MakeOrderTemplatePath);
+                string mail = await streamReader.ReadToEndAsync();
+                streamReader.Close();
+                string rows = string.Empty;
+                // The row index gives each table row a number starting at 1.
+                productsWithPlanAndExpiry.Select((value, index) => new { index, value })
+                    .ToList()
+                    .ForEach(productModel =>
+                    {
+                        int productQuantity = dto.Where(d => d.ProductId == productModel.value.Key).Select(e => e.Quantity).FirstOrDefault();
+                        double productPrice = orderProducts.Where(x => x.ProductId == productModel.value.Key).Select(x => x.Price).FirstOrDefault();
+                        rows += @$"<tr>
+  <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{productModel.index + 1}</td>
+  <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{productModel.value.Value.Code}</td>
+  <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{productModel.value.Value.Name}</td>
+  <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{productQuantity}</td>
+  <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{productPrice}</td>
+  <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{productPrice * productQuantity} </td>
+</tr>";
+                    });
+                DateTime timeNow = DateTime.UtcNow;
+                var localTime = timeNow.AddMinutes(TimeZone);
+                // The template must take six placeholders in this order: order code, name,
+                // customer code, local time, rows, total.
+                mail = string.Format(
+                    mail,
+                    result.Entity.Code,
+                    user.FullName,
+                    user.Code,
+                    localTime.ToString("yyyy-MM-dd hh:mm tt").Replace("م", "PM").Replace("ص", "AM"),
+                    rows,
+                    price);
+                mailService.SendEmailAsync(new MailRequest()
+                {
+                    Body = mail,
+                    Subject = "Make order",
+                    ToEmails = { user.Email },
+                });
+            }
+            catch (Exception ex)
+            {
+
+            }
+            #endregion
+
+            // A failure here is caught by the outer handler, which tries a rollback even though
+            // the order is already committed, and the error is then rethrown.
+            await notificationRepo.SendAsync(new SendNotificationDto()
+            {
+                SenderId = user.Id,
+                ObjectId = result.Entity.Id,
+                ObjectCode = result.Entity.Code,
+                NotificationType = NotificationType.MakeAnOrder,
+            });
+
+            return result.Entity.Id;
+        }
+        catch (Exception e)
+        {
+            await context.Database.RollbackTransactionAsync();
+            throw;
+        }
+	}
+    #endregion
+}

@@ -1,0 +1,87 @@
+using ObroVo_SharedKernal.Enum;
+using Microsoft.AspNetCore.Http;
+
+namespace PelmeLio.Util.FileUtil;
+
+public class FileManagement
+{
+    public static async Task<List<string>> SaveFiles(List<IFormFile> files, FileKind fileEntityName)
+    {
+        var fileUrls = new List<string>();
+
+        foreach (var file in files)
+        {
+            var folder = $"{fileEntityName}/" + Guid.NewGuid() +
+                                    "_" +
+                                    Path.GetFileName(file.FileName);
+
+            var path = Path.Combine("wwwroot/", folder);
+
+            // Ensure directory exists
+            if (!Directory.Exists(Path.GetDirectoryName(path)))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            }
+
+            using var stream = new FileStream(path, FileMode.Create);
+            await file.CopyToAsync(stream);
+
+            fileUrls.Add(folder);
+        }
+
+        return fileUrls;
+    }
+
+    public static async Task<string> SaveFile(IFormFile file, FileKind FileName)
+    {
+        var folder = $"{FileName}/" + Guid.NewGuid() +
+                                    "_" +
+                                    Path.GetFileName(file.FileName);
+
+        var path = Path.Combine("wwwroot/", folder);
+
+        // Ensure directory exists
+        if (!Directory.Exists(Path.GetDirectoryName(path)))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        }
+
+        var stream = new FileStream(path, FileMode.Create);
+        await file.CopyToAsync(stream);
+
+        await stream.DisposeAsync();
+        return folder;
+    }
+
+    public static void DeleteFile(string url)
+    {
+        try
+        {
+            var fullPath = Path.Combine("wwwroot/", url);
+
+            if (File.Exists(fullPath))
+            {
+                Task.Run(() => File.Delete(fullPath));
+            }
+        }
+        catch (Exception ex)
+        {
+
+        }
+    }
+
+    public static void DeleteFiles(List<string> urls)
+    {
+        try
+        {
+            urls.ForEach((e) =>
+            {
+                File.Delete("wwwroot/" + e);
+            });
+        }
+        catch (Exception ex)
+        {
+
+        }
+    }
+}
