@@ -6,9 +6,10 @@ using ObroVo_Database.Models.Order;
 using ObroVo_Database.Models.Product;
 using ObroVo_DTO.Order;
 using PelmeLio.Product;
-using PelmeLio.User;
+using PelmeLio.Users;
 using ObroVo_Services;
-using ObroVo_SharedKernal;
+using ObroVo_SharedKernal.Exceptions;
+using ObroVo_SharedKernal.Pagination;
 using ObroVo_SharedKernal.Enum;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
@@ -21,22 +22,22 @@ namespace PelmeLio.Order
     {
         public async Task<Guid> AddOrder(List<AddOrderFormDto> dto)
         {
-            var transaction = await _dbContext.Database.BeginTransactionAsync();
+            var transaction = await context.Database.BeginTransactionAsync();
             try
             {
                 var orderModel = new OrderModel()
                 {
-                    OrderStatus = (int)OrderStatus.Pending,
+                    Status = OrderStatus.WaitingPay,
                     TotalPrice = 0,
                     Qty = 0,
                     UserId = _jwtVerification.UserId
                 };
 
                 var productCodes = dto.Select(o => o.ProductCode).ToList();
-                var user = await _dbContext.Users.FirstOrDefaultAsync(_ => _.Id == _jwtVerification.UserId);
+                var user = await context.Users.FirstOrDefaultAsync(_ => _.Id == _jwtVerification.UserId);
 
                 // Fetch all matching products in one query
-                var products = await _dbContext.Products
+                var products = await context.Product
                     .Where(p => productCodes.Contains(p.Code))
                     .ToDictionaryAsync(p => p.Code);
 
@@ -51,17 +52,17 @@ namespace PelmeLio.Order
                         return Guid.Empty; // Invalid product code — reject the entire request
                     }
 
-                    if (o.Qty <= 0)
+                    if (o.Quantity <= 0)
                     {
                         return Guid.Empty; // Invalid quantity — reject the entire request
                     }
 
-                    totalMmk += product.PriceMMK * o.Qty;
-                    orderModel.Qty += o.Qty; // Accumulate absolute quantities
+                    totalMmk += product.PriceMMK * o.Quantity;
+                    orderModel.Qty += o.Quantity; // Accumulate absolute quantities
                     orderProducts.Add(new OrderProductModel
                     {
                         Price = product.PriceMMK,
-                        Qty = o.Qty,
+                        Quantity = o.Quantity,
                         ProductId = product.Id,
                         OrderId = orderModel.Id
                     });
@@ -73,12 +74,12 @@ namespace PelmeLio.Order
                     .ToList();
                 if (soldProductCodes.Any())
                 {
-                    var soldProducts = await _dbContext.Products
+                    var soldProducts = await context.Product
                         .Where(p => soldProductCodes.Contains(p.Code))
                         .ToListAsync();
                     foreach (var p in soldProducts)
                     {
-                        p.Status = (int)OrderStatus.Complete;
+                        p.Status = (int)OrderStatus.CONFIRM;
                     }
                 }
 
@@ -86,16 +87,16 @@ namespace PelmeLio.Order
                 {
                     if (failedProductModel.ProductStatusForPublic == (int)AdminProductType.YourFailed)
                     {
-                        failedProductModel.Status = (int)OrderStatus.Complete;
-                        _dbContext.Products.Update(failedProductModel);
+                        failedProductModel.Status = (int)OrderStatus.CONFIRM;
+                        context.Product.Update(failedProductModel);
                     }
                 }
                 
                 
                 orderModel.TotalPrice = totalMmk;
 
-                var totalPrice = await _dbContext.Products
-                    .Where(p => p.Status == (int)OrderStatus.Pending && p.ApprovedUserId == _jwtVerification.UserId)
+                var totalPrice = await context.Product
+                    .Where(p => p.Status == (int)OrderStatus.WaitingPay && p.ApprovedUserId == _jwtVerification.UserId)
                     .SumAsync(p => p.PriceMMK);
 
 
@@ -110,10 +111,10 @@ namespace PelmeLio.Order
                     UserId = _jwtVerification.UserId,
                     OrderId = orderModel.Id
                 };
-                var entity = await _dbContext.Orders.AddAsync(orderModel);
-                await _dbContext.TransactionModels.AddAsync(transactionModel);
-                _dbContext.OrderProducts.AddRange(orderProducts);
-                await _dbContext.SaveChangesAsync();
+                var entity = await context.Order.AddAsync(orderModel);
+                await context.TransactionModels.AddAsync(transactionModel);
+                context.OrderProduct.AddRange(orderProducts);
+                await context.SaveChangesAsync();
 
                 if (user.FCMToken != null)
                 {
@@ -151,21 +152,21 @@ namespace PelmeLio.Order
                 buyProducts = dto.BuyProducts;
             }
 
-            var transaction = await _dbContext.Database.BeginTransactionAsync();
+            var transaction = await context.Database.BeginTransactionAsync();
             try
             {
                 var orderModel = new OrderModel()
                 {
-                    OrderStatus = (int)OrderStatus.Pending,
+                    Status = OrderStatus.WaitingPay,
                     TotalPrice = 0,
                     Qty = 0,
                     UserId = _jwtVerification.UserId
                 };
 
                 var productCodes = buyProducts.Select(o => o.ProductCode).ToList();
-                var user = await _dbContext.Users.FirstOrDefaultAsync(_ => _.Id == _jwtVerification.UserId);
+                var user = await context.Users.FirstOrDefaultAsync(_ => _.Id == _jwtVerification.UserId);
 
-                var products = await _dbContext.Products
+                var products = await context.Product
                     .Where(p => productCodes.Contains(p.Code) && p.ApprovedUserId == dto.UserId)
                     .ToDictionaryAsync(p => p.Code);
 
@@ -191,7 +192,7 @@ namespace PelmeLio.Order
                     orderProducts.Add(new OrderProductModel
                     {
                         Price = product.PriceMMK,
-                        Qty = o.Qty,
+                        Quantity = o.Qty,
                         ProductId = product.Id,
                         OrderId = orderModel.Id
                     });
@@ -202,12 +203,12 @@ namespace PelmeLio.Order
                     .ToList();
                 if (soldProductCodes.Any())
                 {
-                    var soldProducts = await _dbContext.Products
+                    var soldProducts = await context.Product
                         .Where(p => soldProductCodes.Contains(p.Code))
                         .ToListAsync();
                     foreach (var p in soldProducts)
                     {
-                        p.Status = (int)OrderStatus.Complete;
+                        p.Status = (int)OrderStatus.CONFIRM;
                     }
                 }
 
@@ -215,8 +216,8 @@ namespace PelmeLio.Order
                 {
                     if (failedProductModel.ProductStatusForPublic == (int)AdminProductType.YourFailed)
                     {
-                        failedProductModel.Status = (int)OrderStatus.Complete;
-                        _dbContext.Products.Update(failedProductModel);
+                        failedProductModel.Status = (int)OrderStatus.CONFIRM;
+                        context.Product.Update(failedProductModel);
                     }
                 }
 
@@ -232,10 +233,10 @@ namespace PelmeLio.Order
                     UserId = _jwtVerification.UserId,
                     OrderId = orderModel.Id
                 };
-                var entity = await _dbContext.Orders.AddAsync(orderModel);
-                await _dbContext.TransactionModels.AddAsync(transactionModel);
-                _dbContext.OrderProducts.AddRange(orderProducts);
-                await _dbContext.SaveChangesAsync();
+                var entity = await context.Order.AddAsync(orderModel);
+                await context.TransactionModels.AddAsync(transactionModel);
+                context.OrderProduct.AddRange(orderProducts);
+                await context.SaveChangesAsync();
 
                 if (user.FCMToken != null)
                 {
@@ -266,21 +267,21 @@ namespace PelmeLio.Order
 
         public async Task<string> ConfirmOrder(Guid id)
         {
-            var orderModel = await _dbContext.Orders.FirstOrDefaultAsync(o => o.Id == id);
-            var userModel = await _dbContext.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
-            if (orderModel.OrderStatus != (int)OrderStatus.Pending)
+            var orderModel = await context.Order.FirstOrDefaultAsync(o => o.Id == id);
+            var userModel = await context.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
+            if (orderModel.Status != OrderStatus.WaitingPay)
                 return "Already updated";
 
 
-            var reciverUserModel = await _dbContext.Users.FirstOrDefaultAsync(o => o.Id == _jwtVerification.UserId);
+            var reciverUserModel = await context.Users.FirstOrDefaultAsync(o => o.Id == _jwtVerification.UserId);
 
-            var transaction = await _dbContext.Database.BeginTransactionAsync();
+            var transaction = await context.Database.BeginTransactionAsync();
 
             var amount = Math.Round(orderModel.TotalPrice - 200.0 / 41.5 * 100.0, 2);
 
             try
             {
-                orderModel.OrderStatus = (int)OrderStatus.Complete;
+                orderModel.Status = OrderStatus.CONFIRM;
                 var transactionModel = new TransactionModel
                 {
                     SourceAmount = orderModel.TotalPrice,
@@ -292,9 +293,9 @@ namespace PelmeLio.Order
                     ReceiverAdminName = $"{reciverUserModel.FirstName} {reciverUserModel.LastName}"
                 };
 
-                await _dbContext.TransactionModels.AddAsync(transactionModel);
-                var entity = _dbContext.Orders.Update(orderModel);
-                await _dbContext.SaveChangesAsync();
+                await context.TransactionModels.AddAsync(transactionModel);
+                var entity = context.Order.Update(orderModel);
+                await context.SaveChangesAsync();
 
                 if (userModel.FCMToken != null)
                 {
@@ -315,17 +316,17 @@ namespace PelmeLio.Order
         
         public async Task CancelOrder(Guid id)
         {
-            var orderModel = await _dbContext.Orders.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id);
-            var userModel = await _dbContext.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
-            if (orderModel.OrderStatus != (int)OrderStatus.Pending)
+            var orderModel = await context.Order.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id);
+            var userModel = await context.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
+            if (orderModel.Status != OrderStatus.WaitingPay)
                 throw new Exception("Order already updated.");
 
-            var transaction = await _dbContext.Database.BeginTransactionAsync();
+            var transaction = await context.Database.BeginTransactionAsync();
             try
             {
-                orderModel.OrderStatus = (int) OrderStatus.Cancel;
+                orderModel.Status = OrderStatus.Cancel;
                 await UpdateQtyAndPriceAfterEdit(orderModel, 0, [], "Refund Balance");
-                var entity = _dbContext.Orders.Update(orderModel);
+                var entity = context.Order.Update(orderModel);
 
                 if (userModel.FCMToken != null)
                 {
@@ -333,7 +334,7 @@ namespace PelmeLio.Order
                         $"{(userModel.Language == "en" ? "Sorry, that your order has been cancelled. This refunded amount will counted back to your card value soon except Bank fees upon order conversion process" : "ဆုမဲမရခဲ့တဲ့ အတွက်စာရင်းခ်ဳပ်သွားပြီးပြီဖြစ်ကြောင်းသိရှိသလောက်တောင်းပန်ပါတယ် ။ ဒီစာရင်းပြန်ထုတ်ငွေ ကို ဘဏ် ကုန်ကျစရိတ် ကုန်မှပဲ ရရှိပါမယ်")}");
                 }
 
-                await _dbContext.SaveChangesAsync();
+                await context.SaveChangesAsync();
                 await transaction.CommitAsync();
             }
             catch (Exception ex)
@@ -346,15 +347,15 @@ namespace PelmeLio.Order
         
         public async Task DeleteOrder(Guid id)
         {
-            var orderModel = await _dbContext.Orders.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id);
-            var userModel = await _dbContext.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
+            var orderModel = await context.Order.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id);
+            var userModel = await context.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
 
-            var transaction = await _dbContext.Database.BeginTransactionAsync();
+            var transaction = await context.Database.BeginTransactionAsync();
             try
             {
-                orderModel.OrderStatus = (int) OrderStatus.Delete;
+                orderModel.Status = OrderStatus.Delete;
                 await UpdateQtyAndPriceAfterEdit(orderModel, 0, [], "Refund Balance");
-                var entity = _dbContext.Orders.Update(orderModel);
+                var entity = context.Order.Update(orderModel);
 
                 if (userModel.FCMToken != null)
                 {
@@ -362,7 +363,7 @@ namespace PelmeLio.Order
                         $"{(userModel.Language == "en" ? "Sorry, that your order has been cancelled. This refunded amount will counted back to your card value soon except Bank fees upon order conversion process" : "ဆုမဲမရခဲ့တဲ့ အတွက်စာရင်းခ်ဳပ်သွားပြီးပြီဖြစ်ကြောင်းသိရှိသလောက်တောင်းပန်ပါတယ် ။ ဒီစာရင်းပြန်ထုတ်ငွေ ကို ဘဏ် ကုန်ကျစရိတ် ကုန်မှပဲ ရရှိပါမယ်")}");
                 }
 
-                await _dbContext.SaveChangesAsync();
+                await context.SaveChangesAsync();
                 await transaction.CommitAsync();
             }
             catch (Exception ex)
@@ -375,19 +376,19 @@ namespace PelmeLio.Order
         
         public async Task<string> CancelUserOrder(Guid id)
         {
-            var orderModel = await _dbContext.Orders.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id);
-            var userModel = await _dbContext.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
-            if (orderModel.OrderStatus != (int)OrderStatus.Pending)
+            var orderModel = await context.Order.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id);
+            var userModel = await context.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
+            if (orderModel.Status != OrderStatus.WaitingPay)
                 throw new Exception("Order already updated.");
 
-            var reciverUserModel = await _dbContext.Users.FirstOrDefaultAsync(o => o.Id == _jwtVerification.UserId);
-            var transaction = await _dbContext.Database.BeginTransactionAsync();
+            var reciverUserModel = await context.Users.FirstOrDefaultAsync(o => o.Id == _jwtVerification.UserId);
+            var transaction = await context.Database.BeginTransactionAsync();
             try
             {
-                orderModel.OrderStatus = (int)OrderStatus.Cancel;
+                orderModel.Status = OrderStatus.Cancel;
                 await UpdateQtyAndPriceAfterEdit(orderModel, 0, [], "");
-                var entity = _dbContext.Orders.Update(orderModel);
-                await _dbContext.SaveChangesAsync();
+                var entity = context.Order.Update(orderModel);
+                await context.SaveChangesAsync();
                 await transaction.CommitAsync();
                 return entity.Entity.Id.ToString();
             }
@@ -410,7 +411,7 @@ namespace PelmeLio.Order
             int page,
             int count)
         {
-            var orderModel = _dbContext.Orders.Include(o => o.User)
+            var orderModel = context.Order.Include(o => o.User)
                 .Include(o => o.OrderProducts)
                 .ThenInclude(o => o.Product).AsQueryable();
 
@@ -418,11 +419,11 @@ namespace PelmeLio.Order
                 orderModel = orderModel.Where(model => model.UserId == userId);
 
             if (orderStatus != null)
-                orderModel = orderModel.Where(model => model.OrderStatus == (int)orderStatus);
+                orderModel = orderModel.Where(model => model.Status == orderStatus);
 
             if (!string.IsNullOrEmpty(search))
                 orderModel = orderModel.Where(model =>
-                    model.User.Phone.Contains(search) || model.User.FirstName.Contains(search) ||
+                    model.User.PhoneNumber.Contains(search) || model.User.FirstName.Contains(search) ||
                     model.User.LastName.Contains(search));
 
             if (fromTotalPrice.HasValue && toTotalPrice.HasValue && toTotalPrice != 0)
@@ -441,18 +442,18 @@ namespace PelmeLio.Order
 
             if (from != null && to != null)
             {
-                orderModel = orderModel.Where(model => model.CreatedDate >= from && model.CreatedDate <= to);
+                orderModel = orderModel.Where(model => model.CreateDate >= from && model.CreateDate <= to);
             }
             else if (from != null)
             {
-                orderModel = orderModel.Where(model => model.CreatedDate >= from);
+                orderModel = orderModel.Where(model => model.CreateDate >= from);
             }
             else if (to != null)
             {
-                orderModel = orderModel.Where(model => model.CreatedDate <= to);
+                orderModel = orderModel.Where(model => model.CreateDate <= to);
             }
 
-            orderModel = orderModel.OrderByDescending(o => o.CreatedDate);
+            orderModel = orderModel.OrderByDescending(o => o.CreateDate);
 
             var query = orderModel
                 .Skip((page - 1) * count)
@@ -465,29 +466,29 @@ namespace PelmeLio.Order
                     User = new UserWithoutTokenDto
                     {
                         Id = m.User.Id,
-                        IsActive = m.User.IsActive == (int)UserActiveStatus.Active,
-                        CreatedDate = m.CreatedDate,
+                        IsActive = m.User.AccountStatus == AccountStatus.Active,
+                        CreateDate = m.CreateDate,
                         FirstName = m.User.FirstName,
                         LastName = m.User.LastName,
                         Password = m.User.PasswordHash,
                         PhotoUrl = m.User.PhotoUrl,
                         RegionCode = m.User.RegionCode,
-                        Role = m.User.Role,
-                        Phone = m.User.Phone,
-                        RoleStr = ((UserRole)m.User.Role).ToString(),
-                        IsActiveStr = ((UserActiveStatus)m.User.IsActive).ToString()
+                        Role = (int)m.User.UserType,
+                        Phone = m.User.PhoneNumber,
+                        RoleStr = m.User.UserType.ToString(),
+                        IsActiveStr = m.User.AccountStatus.ToString()
                     },
                     Qty = m.Qty,
                     TotalPrice = m.TotalPrice,
                     OrderId = m.Id,
-                    OrderStatus = (OrderStatus)m.OrderStatus,
-                    OrderStatusStr = ((OrderStatus)m.OrderStatus).ToString(),
+                    OrderStatus = m.Status,
+                    OrderStatusStr = m.Status.ToString(),
                     PostedDate = m.PostedDate,
                     Products = m.OrderProducts.Select(m => m.Product).ToList().Select(
                         p=>new PublicProductListDto()
                         {
                             Code = p.Code,
-                            CreatedAt = p.CreatedAt,
+                            CreatedAt = p.CreateDate,
                             OriginalCardValue = p.OriginalPrice,
                             MkValue = p.OriginalPrice * 5500,
                             Cents = p.Cents,
@@ -519,18 +520,18 @@ namespace PelmeLio.Order
 
         public async Task Update(Guid orderId, double TotalMmk, List<UpdateOrderProduct> products)
         {
-            var orderModel = await _dbContext.Orders.Include(o => o.User).Include(o => o.OrderProducts).ThenInclude(o => o.Product)
+            var orderModel = await context.Order.Include(o => o.User).Include(o => o.OrderProducts).ThenInclude(o => o.Product)
                 .FirstOrDefaultAsync(o => o.Id == orderId);
             if (orderModel is null)
                 throw new EntityNullException();
-            if (orderModel.OrderStatus != (int)OrderStatus.Pending)
+            if (orderModel.Status != OrderStatus.WaitingPay)
                 throw new Exception("Order already updated.");
 
-            var transaction = await _dbContext.Database.BeginTransactionAsync();
+            var transaction = await context.Database.BeginTransactionAsync();
             try
             {
                 await UpdateQtyAndPriceAfterEdit(orderModel, TotalMmk, products, "");
-                await _dbContext.SaveChangesAsync();
+                await context.SaveChangesAsync();
                 await transaction.CommitAsync();
             }
             catch (Exception ex)

@@ -1,25 +1,19 @@
 using ObroVo_Database.Models.Auth;
 using ObroVo_Database.Models.Order;
 using ObroVo_Database.Models.Plan;
-using ObroVo_Database.Models.WhatsApps;
 using ObroVo_DTO.Mail;
 using ObroVo_DTO.Notification;
 using ObroVo_DTO.Order;
-using PelmeLio.Additional;
 using PelmeLio.Authentication;
-using PelmeLio.Mail;
 using PelmeLio.Notification;
 using ObroVo_SharedKernal.Enum;
 using ObroVo_SharedKernal.Exceptions;
 using ObroVo_SharedKernal.Helper;
+using ObroVo_SharedKernal.Resource;
+using ObroVo_Database.SQLConnection;
+using ObroVo_Services;
+using ObroVo_Services.MailService;
 using ObroVo_SharedKernal.Pagination;
-using EvviRix_Objects.Pagination;
-using PelmeLio.PlanProducts;
-using PelmeLio.WhatsApp;
-using ObroVo_DTO.Whatapp;
-using ObroVo_DTO.SMS;
-using PelmeLio.SMS;
-using ObroVo_DTO.WhatsApp;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
@@ -28,20 +22,19 @@ using Microsoft.Extensions.Options;
 namespace PelmeLio.Order;
 
 public partial class OrderRepository(
-    MyDBContext context,
+    LCDbContext context,
     IAuthenticationRepository authenticationRepository,
     IStringLocalizer<OrderRepository> orderLocalizer,
     IMailService mailService,
-    INotificationRepository notificationRepo,
+    INotificationRepo notificationRepo,
 	IWebHostEnvironment hostingEnvironment,
-	IPlanProductRepository planProductRepo,
-	IWhatsAppRepository _whatAppRepo,
-	ISMSNotificationRepository _sms
+	IFCMService fCMservice,
+	JwtVerification _jwtVerification
 	) : IOrderRepository
 {
 	#region Make Order Depricated
 
-	public async Task<Guid> MakeOrderAsync(List<AddOrderFormDto> dto)
+	public async Task<Guid> AddAsync(List<AddOrderFormDto> dto)
     {
         // Any line with zero or negative quantity rejects the whole request before a transaction
         // is opened.
@@ -85,13 +78,13 @@ public partial class OrderRepository(
 				// With duplicate ProductIds only the first matching line's quantity is used, e.g.
 				// two lines of 2 and 3 for one product price as 2. A productId with no row in the
 				// database adds nothing and gets no order line.
-				price += userPlanProduct.PriceAfterDiscount * dto.Where(d => d.ProductId == productModel.Value.Id).Select(x => x.Quantity).FirstOrDefault();
+				price += userPlanProduct.Price * dto.Where(d => d.ProductId == productModel.Value.Id).Select(x => x.Quantity).FirstOrDefault();
 
 				orderProducts.Add(
                     new OrderProductModel()
                     {
                         ProductId = productModel.Key,
-                        Price = userPlanProduct.PriceAfterDiscount,
+                        Price = userPlanProduct.Price,
                         Discount = userPlanProduct.Discount,
                         Quantity = dto.Where(d => d.ProductId == productModel.Key)
                             .Select(d => d.Quantity)
@@ -139,7 +132,7 @@ public partial class OrderRepository(
             try
             {
                 using var streamReader = new StreamReader(
-                        this.hostingEnvironment.WebRootPath
+                        hostingEnvironment.WebRootPath
                         + Constants.MakeOrderTemplatePath);
                 string mail = await streamReader.ReadToEndAsync();
                 streamReader.Close();

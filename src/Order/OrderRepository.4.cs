@@ -1,16 +1,10 @@
-using LankeyCard_App.Request;
-using LankeyCard_Database.ApplicationDbContext;
-using LankeyCard_Database.Localization.Resx;
-using LankeyCard_Database.Models.Order;
-using LankeyCard_Database.Models.Seller;
-using LankeyCard_DTO.Cart;
-using LankeyCard_DTO.CommonDto;
-using LankeyCard_DTO.Currency;
-using LankeyCard_DTO.Notification;
-using LankeyCard_DTO.Order;
-using LankeyCard_DTO.Product;
-using LankeyCard_SharedKernal.CommonDto;
-using LankeyCard_SharedKernal.ENums;
+using ObroVo_Database.SQLConnection;
+using ObroVo_Database.Models.Order;
+using ObroVo_DTO.CommonDto;
+using ObroVo_DTO.Notification;
+using ObroVo_DTO.Order;
+using ObroVo_DTO.Product;
+using ObroVo_SharedKernal.Enum;
 using Microsoft.EntityFrameworkCore;
 using NPOI.SS.Formula.Functions;
 using System;
@@ -28,7 +22,8 @@ namespace PelmeLio.Order
         /// the code filter, and a null categoryId includes every category. If nothing matches, the
         /// result has no categories and all totals are zero.
         /// </summary>
-        public async Task<CommonResponseDto<OrderLogDto>> GetOrderLog(int year, string search, Guid? categoryId)
+        public async Task<CommonResponseDto<OrderLogDto>> GetLogByYearAsync2(int year, string? search, int pageSize, int pageNum,
+            Guid? categoryId, OrderLogSort orderLogSort, bool isAsc)
         {
             // 🔹 Apply filters in SQL using proper navigation properties
             var rows = await context.OrderProduct
@@ -36,7 +31,7 @@ namespace PelmeLio.Order
                     op.Order.CreateDate.Year == year &&
                     op.IsValid &&
                     op.Order.IsValid &&
-                    op.Order.Status == Status.Active &&
+                    op.Order.Status == OrderStatus.CONFIRM &&
                     (string.IsNullOrEmpty(search) || op.Product.Code.Contains(search)) &&
                     (!categoryId.HasValue || op.Product.CategoryId == categoryId))
                 .AsNoTracking()

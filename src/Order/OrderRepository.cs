@@ -1,24 +1,22 @@
-using LankeyCard_Database.Models.Order;
-using LankeyCard_Database.SQLConnection;
-using LankeyCard_DTO.CommonDto;
-using LankeyCard_DTO.Order;
-using LankeyCard_DTO.Stock;
-using LankeyCard_SharedKernal.CommonConstants;
-using LankeyCard_SharedKernal.Enum;
+using ObroVo_Database.Models.Order;
+using ObroVo_Database.SQLConnection;
+using ObroVo_DTO.CommonDto;
+using ObroVo_DTO.Order;
+using ObroVo_SharedKernal.Enum;
 using System.Security.Claims;
 using Microsoft.EntityFrameworkCore;
-using LankeyCard_Database.Models.Product;
-using LankeyCard_Database.Models.Category;
-using LankeyCard_SharedKernal.Exceptions;
-using LankeyCard_DTO.Users;
-using LankeyCard_DTO.Product;
-using LankeyCard_DTO.Category;
+using ObroVo_Database.Models.Product;
+using ObroVo_Database.Models.Category;
+using ObroVo_SharedKernal.Exceptions;
+using ObroVo_DTO.Users;
+using ObroVo_DTO.Product;
+using ObroVo_DTO.Category;
 
 namespace PelmeLio.Order
 {
 	public partial class OrderRepository : IOrderRepository
 	{
-		private readonly LCDbContext context;
+		private readonly LCDbContext context = context;
 
 
         public async Task<CommonResponseDto<OrderLogDto>> GetLogByYearAsync(int year, string search,

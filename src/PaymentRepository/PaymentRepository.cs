@@ -1,24 +1,24 @@
-using LankeyCard_DTO.CommonDto;
-using LankeyCard_DTO.ExportExcel;
-using LankeyCard_DTO.Mail;
-using LankeyCard_DTO.Notification;
-using LankeyCard_DTO.Payment;
-using LankeyCard_Database.Models.Wallet;
+using ObroVo_DTO.CommonDto;
+using ObroVo_DTO.ExportExcel;
+using ObroVo_DTO.Mail;
+using ObroVo_DTO.Notification;
+using ObroVo_DTO.Payment;
+using ObroVo_Database.Models.Wallet;
 using PelmeLio.Authentication;
 using PelmeLio.Notification;
 using PelmeLio.Wallet;
 using PelmeLio.Util.FileUtil;
 using PelmeLio.Util.KeyCodeUtil;
-using LankeyCard_Services.MailService;
-using LankeyCard_SharedKernal.Enum;
-using LankeyCard_SharedKernal.Exceptions;
-using LankeyCard_SharedKernal.Helper;
+using ObroVo_Services.MailService;
+using ObroVo_SharedKernal.Enum;
+using ObroVo_SharedKernal.Exceptions;
+using ObroVo_SharedKernal.Helper;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
-using LankeyCard_Database.SQLConnection;
+using ObroVo_Database.SQLConnection;
 using System.Linq.Expressions;
 using System.Security.Claims;
 
@@ -319,10 +319,10 @@ namespace PelmeLio.PaymentRepository
                     }
                 }
 
-                // For Deleted rows, only the date, number and amount change. The old amount is
+                // For Directed rows, only the date, number and amount change. The old amount is
                 // taken off the balance and the new one added: balance 100, old 30, new 50 gives
                 // 120. The requested status and reason are not used here.
-                if (transaction.BankTransactionStatus == BankTransactionStatus.Deleted)
+                if (transaction.BankTransactionStatus == BankTransactionStatus.Directed)
                 {
                     transaction.PaymentDate = paymentDay;
                     transaction.TransactionNumber = transactionNumber;
@@ -442,6 +442,8 @@ namespace PelmeLio.PaymentRepository
         }
 
 
+        public Task RemoveAsync(Guid id, string message) => throw new NotImplementedException();
+
         //to export wallet
         public async Task<(IFormFile, MemoryStream)> ExportWalletToExcelAsync(Guid? userId, List<BankTransactionStatus> bankTransactionStatus, string? search, double? value, DateTime? from, DateTime? to)
         {
@@ -532,7 +534,7 @@ namespace PelmeLio.PaymentRepository
                     // SwitchExpressionException.
                     dataRow.CreateCell(cellIndex).SetCellValue(item.BankTransactionStatus switch
                     {
-                        BankTransactionStatus.Deleted => BankTransactionStatus.Deleted.ToString(),
+                        BankTransactionStatus.Directed => BankTransactionStatus.Directed.ToString(),
                         BankTransactionStatus.Pending => BankTransactionStatus.Pending.ToString(),
                         BankTransactionStatus.Accepted => BankTransactionStatus.Accepted.ToString(),
                         BankTransactionStatus.Rejected => BankTransactionStatus.Rejected.ToString(),

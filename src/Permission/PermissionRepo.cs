@@ -82,6 +82,8 @@ public class PermissionRepo : IPermissionRepo
         await context.SaveChangesAsync();
     }
 
+    public Task UpdateAsync(RoleFormDto roleFormDto, Guid id) => throw new NotImplementedException();
+
     public async Task RemoveAsync(Guid id)
     {
         // The link rows are deleted before the role so that nothing still points at it.

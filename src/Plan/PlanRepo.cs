@@ -1,27 +1,27 @@
 using ExcelDataReader;
-using GartazaCard_Database.Models.Product;
-using GartazaCard_Database.SQLConnection;
-using GartazaCard_Database.Models.Plan;
+using ObroVo_Database.Models.Product;
+using ObroVo_Database.SQLConnection;
+using ObroVo_Database.Models.Plan;
 using Microsoft.EntityFrameworkCore;
 using NPOI.XSSF.UserModel;
 using System.Data;
 using System.Linq.Expressions;
 using System.Text;
-using GartazaCard_DTO.CommonDto;
-using GartazaCard_DTO.Plan;
-using GartazaCard_SharedKernal.Enum;
-using GartazaCard_SharedKernal.Resource;
-using GartazaCard_Database.Models.Category;
+using ObroVo_DTO.CommonDto;
+using ObroVo_DTO.Plan;
+using ObroVo_SharedKernal.Enum;
+using ObroVo_SharedKernal.Resource;
+using ObroVo_Database.Models.Category;
 using Microsoft.Extensions.Localization;
-using GartazaCard_SharedKernal.Exceptions;
-using GartazaCard_DTO.Users;
-using GartazaCard_DTO.Product;
-using GartazaCard_SharedKernal.Helper;
-using GartazaCard_DTO.ExportExcel;
+using ObroVo_SharedKernal.Exceptions;
+using ObroVo_DTO.Users;
+using ObroVo_DTO.Product;
+using ObroVo_SharedKernal.Helper;
+using ObroVo_DTO.ExportExcel;
 using Microsoft.AspNetCore.Http;
 using NPOI.SS.UserModel;
 using System.ComponentModel;
-using GartazaCard_DTO.Category;
+using ObroVo_DTO.Category;
 
 namespace PelmeLio.Plan
 {
@@ -405,7 +405,7 @@ namespace PelmeLio.Plan
         /// code), newest first. The returned stream is positioned at 0 and must be disposed by the
         /// caller.
         /// </summary>
-        public async Task<(IFormFile File, MemoryStream Stream)> ExportToExcelAsync(string? search)
+        public async Task<(IFormFile file, MemoryStream stream)> ExportToExcelAsync(string? search)
         {
             try
             {

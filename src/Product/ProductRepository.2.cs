@@ -2,6 +2,7 @@ using ObroVo_DTO.CommonDto;
 using ObroVo_DTO.Product;
 using ObroVo_SharedKernal.Exceptions;
 using ObroVo_SharedKernal.Enum;
+using ObroVo_SharedKernal.Resource;
 using Microsoft.Extensions.Localization;
 using ObroVo_Database;
 using Microsoft.EntityFrameworkCore;
@@ -13,31 +14,14 @@ using Microsoft.Extensions.Options;
 using ObroVo_DTO.Order;
 using ObroVo_Database.Models.Order;
 using FirebaseAdmin.Messaging;
-using ObroVo_Database.Models.Company;
 using ObroVo_SharedKernal;
-using ObroVo_Database.Models.General;
-using ObroVo_DTO.Company;
-using ObroVo_DTO.General;
-using ObroVo_SharedKernal.Attributes;
 using ObroVo_SharedKernal.Extensions;
-using ObroVo_SharedKernal.Logic;
-using ObroVo_DTO.User;
-using ObroVo_Database.Models.User;
-using ObroVo_Database.Models.Image;
-using ObroVo_Services.Image;
-using ObroVo_Services.Invitation;
-using ObroVo_Services.User;
-using ObroVo_Database.Models.Identity;
 using Microsoft.AspNetCore.Identity;
 using NPOI.HSSF.UserModel;
 using NPOI.XSSF.UserModel;
 using ExcelDataReader;
 using Microsoft.AspNetCore.Http;
-using ObroVo_SharedKernal.Enum.General;
-using ObroVo_Database.Models.Invitation;
-using ObroVo_SharedKernal.Enum.Oder;
 using Microsoft.EntityFrameworkCore.Storage;
-using ObroVo_SharedKernal.Enum.Notification;
 
 namespace PelmeLio.Product
 {
@@ -50,7 +34,7 @@ namespace PelmeLio.Product
         /// <summary>
         /// Get product.
         /// </summary>
-        public async Task<CommonResponseDto<ProductDetailsDto>> GetProduct(Guid id)
+        public async Task<CommonResponseDto<ProductDetailsDto>> GetAsync(Guid id)
         {
             // Builds the whole projection into one database query, so only the listed columns are
             // read and no entities are tracked. Stock counts valid unsold items (no OrderId) under
@@ -94,7 +78,7 @@ namespace PelmeLio.Product
         /// <summary>
         /// Update product expire date.
         /// </summary>
-        public async Task UpdateProductExpireDate(Guid productExpireDateId, DateTime newExpireDate)
+        public async Task UpdateProductExpireDateAsync(Guid productExpireDateId, DateTime newExpireDate)
         {
             // Runs as one set-based update in the database without loading the row, so tracked
             // entities in this context keep their old values. An unknown id updates zero rows and
@@ -104,7 +88,7 @@ namespace PelmeLio.Product
             await context.ProductExpire.Where(e => e.Id == productExpireDateId).UpdateFromQueryAsync(s => new() 
             { 
                 ExpireDate = newExpireDate,
-                ModifierId = CurrentUser.Id,
+                ModifierId = jwtVerification.UserId,
                 DateUpdated = DateTime.UtcNow
             });
         }

@@ -1,21 +1,15 @@
-using GartazaCard_Database;
-using GartazaCard_Database.Models.Base;
-using GartazaCard_Database.Models.Card;
-using GartazaCard_Database.Models.Category;
-using GartazaCard_Database.Models.File;
-using GartazaCard_Database.Models.Order;
-using GartazaCard_Database.Models.Order.Card;
-using GartazaCard_Database.Models.Plan;
-using GartazaCard_Database.Models.Product;
-using GartazaCard_DTO.Card;
-using GartazaCard_DTO.CommonDto;
-using GartazaCard_DTO.Order;
-using GartazaCard_DTO.Product;
-using PelmeLio.Auth;
-using PelmeLio.Common;
-using PelmeLio.CommonDto;
+using ObroVo_Database;
+using ObroVo_Database.Models.Base;
+using ObroVo_Database.Models.Category;
+using ObroVo_Database.Models.Order;
+using ObroVo_Database.Models.Plan;
+using ObroVo_Database.Models.Product;
+using ObroVo_DTO.CommonDto;
+using ObroVo_DTO.Order;
+using ObroVo_DTO.Product;
+using PelmeLio.Authentication;
 using PelmeLio.Notification;
-using GartazaCard_SharedKernal.Enum;
+using ObroVo_SharedKernal.Enum;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -29,8 +23,9 @@ namespace PelmeLio.Product
 {
     public partial class ProductRepository : IProductRepository
     {
-        public async Task<CommonResponseDto<List<ProductDto>>> GetProducts(int pageSize, int pageNum, string search, 
-            List<Guid> categoryIds, bool? getAllFavorite, bool? previouslyPurchase, double? fromPrice, double? toPrice, ProductSort? productSort, bool? isAsc)
+        public async Task<CommonResponseDto<List<ProductDto>>> GetAllForWebsiteAsync(string? search, IEnumerable<Guid> categoryIds,
+            int pageSize, int pageNum, bool? getAllFavorite, bool? previouslyPurchase, ProductSort? productSort, bool? isAsc,
+            double? fromPrice, double? toPrice, DateTime? from, DateTime? to)
         {
             var currentUser = await authenticationRepository.GetCurrentUser();
 

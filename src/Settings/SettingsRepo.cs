@@ -1,7 +1,8 @@
-using LankeyCard_Database.SQLConnection;
-using LankeyCard_DTO.CommonDto;
-using LankeyCard_DTO.Settings;
+using ObroVo_Database.SQLConnection;
+using ObroVo_DTO.CommonDto;
+using ObroVo_DTO.Settings;
 using PelmeLio.Order;
+using ObroVo_SharedKernal.Enum;
 using Microsoft.EntityFrameworkCore;
 
 namespace PelmeLio.Settings;
@@ -26,23 +27,23 @@ public class SettingsRepo : ISettingsRepo
     /// </summary>
     public async Task<CommonResponseDto<StatisticsDto>> GetStatisticsAsync()
     {
-        // Accounts are split on Requested: the approved counts exclude it and the waiting counts
+        // Accounts are split on Inactive: the approved counts exclude it and the waiting counts
         // take only it, so each pair sums to all valid accounts. The purchase year is taken in
         // UTC, so near New Year it can differ from local time.
         var statistics = new StatisticsDto
         {
             OrdersCount = await context.Order.CountAsync(u => u.IsValid),
-            AcceptedBankTransactionsCount = await context.BankTransaction.CountAsync(x => x.IsValid && x.BankTransactionStatus == LankeyCard_Database.Models.Wallet.BankTransactionModel.BankTransactionStatusEnum.Accepted),
-            PendingBankTransactionsCount = await context.BankTransaction.CountAsync(x => x.IsValid && x.BankTransactionStatus == LankeyCard_Database.Models.Wallet.BankTransactionModel.BankTransactionStatusEnum.Pending),
-            RejectedBankTransactionsCount = await context.BankTransaction.CountAsync(x => x.IsValid && x.BankTransactionStatus == LankeyCard_Database.Models.Wallet.BankTransactionModel.BankTransactionStatusEnum.Reject),
-            DirectedBankTransactionsCount = await context.BankTransaction.CountAsync(x => x.IsValid && x.BankTransactionStatus == LankeyCard_Database.Models.Wallet.BankTransactionModel.BankTransactionStatusEnum.Directed),
+            AcceptedBankTransactionsCount = await context.BankTransaction.CountAsync(x => x.IsValid && x.BankTransactionStatus == BankTransactionStatus.Accepted),
+            PendingBankTransactionsCount = await context.BankTransaction.CountAsync(x => x.IsValid && x.BankTransactionStatus == BankTransactionStatus.Pending),
+            RejectedBankTransactionsCount = await context.BankTransaction.CountAsync(x => x.IsValid && x.BankTransactionStatus == BankTransactionStatus.Rejected),
+            DirectedBankTransactionsCount = await context.BankTransaction.CountAsync(x => x.IsValid && x.BankTransactionStatus == BankTransactionStatus.Directed),
             CategoriesCount = await context.Category.CountAsync(u => u.IsValid),
-            CompaniesCount = await context.Company.CountAsync(u => u.IsValid && u.AccountStatus != LankeyCard_Database.Models.Auth.CompanyModel.CompanyEnum.Requested),
-            NormalUsersCount = await context.NormalUser.CountAsync(u => u.IsValid && u.AccountStatus != LankeyCard_Database.Models.Auth.NormalUserModel.NormalUserEnum.Requested),
+            CompaniesCount = await context.Company.CountAsync(u => u.IsValid && u.AccountStatus != AccountStatus.Inactive),
+            NormalUsersCount = await context.NormalUser.CountAsync(u => u.IsValid && u.AccountStatus != AccountStatus.Inactive),
             PlansCount = await context.Plan.CountAsync(p => p.IsValid),
             ProductsCount = await context.Product.CountAsync(p => p.IsValid),
-            CompaniesWaitingBoardCount = await context.Company.CountAsync(u => u.IsValid && u.AccountStatus == LankeyCard_Database.Models.Auth.CompanyModel.CompanyEnum.Requested),
-            NormalWaitingBoardCount = await context.NormalUser.CountAsync(u => u.IsValid && u.AccountStatus == LankeyCard_Database.Models.Auth.NormalUserModel.NormalUserEnum.Requested),
+            CompaniesWaitingBoardCount = await context.Company.CountAsync(u => u.IsValid && u.AccountStatus == AccountStatus.Inactive),
+            NormalWaitingBoardCount = await context.NormalUser.CountAsync(u => u.IsValid && u.AccountStatus == AccountStatus.Inactive),
             EmployeesCount = await context.Employee.CountAsync(e => e.IsValid),
             TotalYearPurchased = await orderRepository.GetAllPurchasedAsync(DateTime.UtcNow.Year),
         };

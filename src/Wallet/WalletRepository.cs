@@ -9,7 +9,6 @@ using PelmeLio.Authentication;
 using PelmeLio.Users;
 using PelmeLio.Util.KeyCodeUtil;
 using ObroVo_Services.MailService;
-using ObroVo_SharedKernal.Constants;
 using ObroVo_SharedKernal.Enum;
 using ObroVo_SharedKernal.Exceptions;
 using ObroVo_SharedKernal.Helper;
@@ -76,7 +75,7 @@ namespace PelmeLio.Wallet
                         ResponseDate = DateTime.UtcNow,
                         PaymentDate = paymentDate.Value,
                         TransactionNumber = transactionNumber,
-                        BankTransactionStatus = BankTransactionStatus.Successful
+                        BankTransactionStatus = BankTransactionStatus.Directed
                     });
 
                     await context.SaveChangesAsync();

@@ -1,7 +1,5 @@
 using ObroVo_Database.Models.Base;
-using ObroVo_Database.Models.Settlement;
 using ObroVo_Database.SQLConnection;
-using ObroVo_DTO.KeyCodeUtil;
 using ObroVo_SharedKernal.Enum;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;

@@ -1,0 +1,28 @@
+using Microsoft.AspNetCore.Identity;
+using ObroVo_Database.Models.Auth;
+using ObroVo_DTO.Auth;
+using ObroVo_DTO.Users;
+
+namespace PelmeLio.Authentication;
+
+public class AuthenticationRepository : IAuthenticationRepository
+{
+    public Task<IdentityResult> SignUpSuperAdmin(SuperAdminFormDto formDto) => throw new NotImplementedException();
+    public Task<IdentityResult> SignUpNormalUser(NormalUserFormDto formDto) => throw new NotImplementedException();
+    public Task ReSubmitNormalUserAsync(NormalUserFormDto formDto) => throw new NotImplementedException();
+    public Task<IdentityResult> SignUpCompany(CompanyFormDto formDto) => throw new NotImplementedException();
+    public Task ReSubmitCompanyAsync(CompanyFormDto formDto) => throw new NotImplementedException();
+    public Task<LogInDto> LogInUser(LogInFormDto formDto) => throw new NotImplementedException();
+    public Task ResetAllSessionAsync(string email, string password) => throw new NotImplementedException();
+    public Task<TokenModel> LogInSuperAdmin(LogInFormDto formDto) => throw new NotImplementedException();
+    public Task ChangePasswordAsync(ResetPasswordDto passwordDto) => throw new NotImplementedException();
+    public Task<TokenModel> RefreshToken(string OldToken) => throw new NotImplementedException();
+    public Task<UserModel> GetCurrentUser() => throw new NotImplementedException();
+    public Task ResetPasswordAsync(string email, string token, string newPassword) => throw new NotImplementedException();
+    public Task ConfirmEmailAsync(string email, string token) => throw new NotImplementedException();
+    public Task RequestConfirmEmailAsync(string email) => throw new NotImplementedException();
+    public Task RequestResetPasswordAsync(string email) => throw new NotImplementedException();
+    public Task<bool> CheckIfUserActiveAsync(Guid userId) => throw new NotImplementedException();
+    public Task<bool> CheckIfUserSignInAsync(Guid userId) => throw new NotImplementedException();
+    public Task LogOutAsync() => throw new NotImplementedException();
+}

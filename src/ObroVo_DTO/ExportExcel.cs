@@ -1,0 +1,3 @@
+namespace ObroVo_DTO.ExportExcel;
+
+public class ProductItemExcel;
