@@ -1,12 +1,37 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using ObroVo_Database.Models.Auth;
 using ObroVo_DTO.Auth;
 using ObroVo_DTO.Users;
+using ObroVo_SharedKernal.Exceptions;
 
 namespace PelmeLio.Authentication;
 
 public class AuthenticationRepository : IAuthenticationRepository
 {
+    private readonly UserManager<UserModel> userManager;
+    private readonly IHttpContextAccessor httpContextAccessor;
+
+    public AuthenticationRepository(UserManager<UserModel> userManager, IHttpContextAccessor httpContextAccessor)
+    {
+        this.userManager = userManager;
+        this.httpContextAccessor = httpContextAccessor;
+    }
+
+    /// <summary>
+    /// The caller named by the request's NameIdentifier claim, tracked by the request's LCDbContext
+    /// so that callers can change it and save.
+    /// </summary>
+    public async Task<UserModel> GetCurrentUser()
+    {
+        var principal = httpContextAccessor.HttpContext?.User;
+        if (principal?.Identity?.IsAuthenticated != true)
+        {
+            throw new UnauthorizedException("User is not Authenticated");
+        }
+        return await userManager.GetUserAsync(principal) ?? throw new NotFoundException("User Not Found");
+    }
+
     public Task<IdentityResult> SignUpSuperAdmin(SuperAdminFormDto formDto) => throw new NotImplementedException();
     public Task<IdentityResult> SignUpNormalUser(NormalUserFormDto formDto) => throw new NotImplementedException();
     public Task ReSubmitNormalUserAsync(NormalUserFormDto formDto) => throw new NotImplementedException();
@@ -17,7 +42,6 @@ public class AuthenticationRepository : IAuthenticationRepository
     public Task<TokenModel> LogInSuperAdmin(LogInFormDto formDto) => throw new NotImplementedException();
     public Task ChangePasswordAsync(ResetPasswordDto passwordDto) => throw new NotImplementedException();
     public Task<TokenModel> RefreshToken(string OldToken) => throw new NotImplementedException();
-    public Task<UserModel> GetCurrentUser() => throw new NotImplementedException();
     public Task ResetPasswordAsync(string email, string token, string newPassword) => throw new NotImplementedException();
     public Task ConfirmEmailAsync(string email, string token) => throw new NotImplementedException();
     public Task RequestConfirmEmailAsync(string email) => throw new NotImplementedException();

@@ -1,8 +1,12 @@
 using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using ObroVo_Database.Models.Auth;
+using ObroVo_Database.Models.Employee;
 using ObroVo_Database.SQLConnection;
+using ObroVo_SharedKernal.Enum;
 using PelmeLio;
 
 namespace PelmeLio.Tests;
@@ -45,6 +49,32 @@ public sealed class TestHost : IDisposable
             User = new ClaimsPrincipal(new ClaimsIdentity(
                 [new Claim(ClaimTypes.NameIdentifier, id.ToString()), new Claim(ClaimTypes.Role, role)], "Bearer"))
         };
+    }
+
+    /// <summary>An individual customer made through UserManager, with password "Passw0rd!".</summary>
+    public async Task<NormalUserModel> AddCustomerAsync(string email, double balance = 0,
+        AccountStatus accountStatus = AccountStatus.Active)
+    {
+        var user = new NormalUserModel
+        {
+            UserName = email, Email = email, FirstName = email.Split('@')[0], LastName = "Customer",
+            Code = "U00" + email.Length, Balance = balance, AccountStatus = accountStatus, UserType = UserType.NormalUser
+        };
+        var result = await Get<UserManager<UserModel>>().CreateAsync(user, "Passw0rd!");
+        Assert.True(result.Succeeded, string.Join(", ", result.Errors.Select(e => e.Description)));
+        return user;
+    }
+
+    public async Task<EmployeeModel> AddEmployeeAsync(string email, string? fcmToken = null)
+    {
+        var employee = new EmployeeModel
+        {
+            Email = email, FirstName = "Staff", LastName = "Member", Code = "E00" + email.Length, IsActive = true,
+            HashPassword = new PasswordHasher<object>().HashPassword(null!, "Passw0rd!"), FCMToken = fcmToken
+        };
+        Get<LCDbContext>().Employee.Add(employee);
+        await Get<LCDbContext>().SaveChangesAsync();
+        return employee;
     }
 
     public static IFormFile File(string name, byte[] content) =>

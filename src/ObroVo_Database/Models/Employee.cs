@@ -16,5 +16,7 @@ public class EmployeeModel : BaseModel
     public string? PhoneNumber { get; set; }
     public bool IsActive { get; set; }
     public bool IsAdmin { get; set; }
+    public string? FCMToken { get; set; }
+    public string? Language { get; set; }
     public List<EmployeeRoleModel> EmployeeRoles { get; set; } = [];
 }

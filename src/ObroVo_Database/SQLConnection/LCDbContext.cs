@@ -6,6 +6,7 @@ using ObroVo_Database.Models.Base;
 using ObroVo_Database.Models.Category;
 using ObroVo_Database.Models.Coin;
 using ObroVo_Database.Models.Employee;
+using ObroVo_Database.Models.Notification;
 using ObroVo_Database.Models.Order;
 using ObroVo_Database.Models.Permission;
 using ObroVo_Database.Models.Plan;
@@ -38,6 +39,7 @@ public class LCDbContext(DbContextOptions<LCDbContext> options)
     public DbSet<RoleModel> Role { get; set; }
     public DbSet<EmployeeRoleModel> EmployeeRole { get; set; }
     public DbSet<KeyCodeModel> KeyCode { get; set; }
+    public DbSet<NotificationModel> Notification { get; set; }
 
     protected override void OnModelCreating(ModelBuilder builder)
     {
