@@ -3,7 +3,11 @@ using ObroVo_SharedKernal.Enum;
 
 namespace ObroVo_DTO.Users;
 
-public class ResetPasswordDto;
+public class ResetPasswordDto
+{
+    public string OldPassword { get; set; }
+    public string NewPassword { get; set; }
+}
 
 public class UserDto
 {

@@ -86,7 +86,11 @@ public class PartnerAttachmentModel : FileModel
     public Guid PartnerId { get; set; }
 }
 
+// One row per session (login or refresh); the session ends with IsValid = false.
 public class TokenModel : BaseModel
 {
     public Guid UserId { get; set; }
+    public string Token { get; set; }
+    public DateTime ExpireDate { get; set; }
+    public string RefreshToken { get; set; }
 }

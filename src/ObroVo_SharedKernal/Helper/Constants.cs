@@ -10,6 +10,8 @@ public static class Constants
     public const string MakeOrderTemplatePath = "/Templates/MakeOrder.html";
     public const string ActiveAccountTemplatePath = "/Templates/ActiveAccount.html";
     public const string RejectAccountTemplatePath = "/Templates/RejectAccount.html";
+    public const string ConfirmEmailTemplatePath = "/Templates/ConfirmEmail.html";
+    public const string ResetPasswordTemplatePath = "/Templates/ResetPassword.html";
     public const string AddBalanceDirectlyTemplatePath = "/Templates/AddBalanceDirectly.html";
     public const string ApproveBankTransactionTemplatePath = "/Templates/ApproveBankTransaction.html";
     public const string RejectBankTransactionTemplatePath = "/Templates/RejectBankTransaction.html";

@@ -26,6 +26,10 @@ public static class ErrorMessages
     public const string RoleRequired = "At least one role is required";
     public const string VerifyRecaptchFailed = "reCAPTCHA verification failed";
     public const string WrongEmailOrPassword = "Wrong email or password";
+    public const string UserNotFound = "User not found";
+    public const string AccountNotActive = "The account is not active";
+    public const string OnlyRejectedCanResubmit = "Only a rejected account can be submitted again";
+    public const string SessionEnded = "The session has ended";
     public const string ThisPlanIsNoLongerExsist = "This plan no longer exists";
     public const string NoEnoughMoney = "Not enough balance";
 }
