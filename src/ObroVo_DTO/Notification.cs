@@ -11,4 +11,13 @@ public class SendNotificationDto
     public NotificationType NotificationType { get; set; }
 }
 
-public class NotificationDto;
+public class NotificationDto
+{
+    public Guid Id { get; set; }
+    public NotificationType NotificationType { get; set; }
+    public Guid ObjectId { get; set; }
+    public string? ObjectCode { get; set; }
+    public Guid? SenderId { get; set; }
+    public bool IsRead { get; set; }
+    public DateTime CreateDate { get; set; }
+}
