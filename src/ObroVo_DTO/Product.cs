@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using ObroVo_DTO.Category;
 
 namespace ObroVo_DTO.Product;
@@ -56,6 +57,16 @@ public class SimpleProductDto
     public int RemainingCount { get; set; }
 }
 
-public class AddProductDto;
+public class AddProductDto
+{
+    public string Name { get; set; }
+    public double Price { get; set; }
+    public int Order { get; set; }
+    public Guid CategoryId { get; set; }
+    public IFormFile? PhotoFile { get; set; }
+}
 
-public class UpdateProductDto;
+public class UpdateProductDto : AddProductDto
+{
+    public Guid Id { get; set; }
+}

@@ -41,6 +41,8 @@ namespace PelmeLio.Product
                 categoryIds.Contains(p.CategoryId)
             ) &&
             p.ProductExpires.Any(pe => DateTime.UtcNow.Date < pe.ExpireDate.Date) &&
+            (!from.HasValue || p.ProductExpires.Any(pe => pe.ExpireDate.Date >= from.Value.Date)) &&
+            (!to.HasValue || p.ProductExpires.Any(pe => pe.ExpireDate.Date <= to.Value.Date)) &&
             (
                 fromPrice == null ||
                 (p.ProductPlans.Where(p => p.Plan.Users.Where(u => u.UserId == currentUser.Id).Any()).Any() ?

@@ -18,6 +18,8 @@ public static class ErrorMessages
     public const string CategoryNotFound = "Category not found";
     public const string CategoryCountAssociated = "Category not found or associated with a company";
     public const string ProductNotFound = "Product not found";
+    public const string ProductHasItems = "The product still has unsold items";
+    public const string ItemCodeRepeated = "An item code is repeated";
     public const string PlanNotFound = "Plan not found";
     public const string PlanUserWarning = "Some users already belong to a plan";
     public const string EmployeeNotFound = "Employee not found";
