@@ -82,7 +82,24 @@ public class PermissionRepo : IPermissionRepo
         await context.SaveChangesAsync();
     }
 
-    public Task UpdateAsync(RoleFormDto roleFormDto, Guid id) => throw new NotImplementedException();
+    public async Task UpdateAsync(RoleFormDto roleFormDto, Guid id)
+    {
+        RoleModel roleModel = await context.Role.Where(r => r.IsValid && r.Id == id).FirstOrDefaultAsync()
+            ?? throw new NotFoundException(employeeLocalizer[ErrorMessages.RoleNotFound]);
+
+        roleModel.Name = roleFormDto.Name;
+        roleModel.HasLog = roleFormDto.HasLog;
+        roleModel.HasUser = roleFormDto.HasUser;
+        roleModel.HasPlan = roleFormDto.HasPlan;
+        roleModel.HasOrder = roleFormDto.HasOrder;
+        roleModel.HasProduct = roleFormDto.HasProduct;
+        roleModel.HasEmployee = roleFormDto.HasEmployee;
+        roleModel.HasCategory = roleFormDto.HasCategory;
+        roleModel.HasWaitingBoard = roleFormDto.HasWaitingBoard;
+        roleModel.HasBankTransaction = roleFormDto.HasBankTransaction;
+
+        await context.SaveChangesAsync();
+    }
 
     public async Task RemoveAsync(Guid id)
     {

@@ -294,16 +294,16 @@ namespace PelmeLio.Plan
         }
         public async Task<CommonResponseDto<List<ProductDto>>> GetPlanProductAsync(int pageSize, int pageNum, Guid planId, string? search, ProductSort? productSort, bool? isAsc, double? fromOriginalPrice, double? toOriginalPrice, double? fromPlanPrice, double? toPlanPrice, DateTime? from, DateTime? to, List<Guid> categoryIds)
         {
-            // The "Original" price bounds filter on the plan price (pp.Price), while the "Plan"
-            // price bounds filter on the product's catalogue price, just as the code names them.
+            // The "Original" price bounds filter on the product's catalogue price and the "Plan"
+            // price bounds on the plan price (pp.Price), as the sorts below name them.
             // An empty categoryIds list means no category filter; a null list throws.
             Expression<Func<PlanProductModel, bool>> predicate = pp => pp.IsValid && pp.PlanId == planId
                     && (string.IsNullOrEmpty(search) || pp.Product.Name.Contains(search) || pp.Product.Code.Contains(search))
                     && (!categoryIds.Any() || categoryIds.Contains(pp.Product.CategoryId))
-                    && (!fromOriginalPrice.HasValue || pp.Price >= fromOriginalPrice)
-                    && (!toOriginalPrice.HasValue || pp.Price <= toOriginalPrice)
-                    && (!fromPlanPrice.HasValue || pp.Product.Price >= fromPlanPrice)
-                    && (!toPlanPrice.HasValue || pp.Product.Price <= toPlanPrice)
+                    && (!fromOriginalPrice.HasValue || pp.Product.Price >= fromOriginalPrice)
+                    && (!toOriginalPrice.HasValue || pp.Product.Price <= toOriginalPrice)
+                    && (!fromPlanPrice.HasValue || pp.Price >= fromPlanPrice)
+                    && (!toPlanPrice.HasValue || pp.Price <= toPlanPrice)
                     && (!from.HasValue || pp.Product.ProductExpires.Any(pe => pe.ExpireDate.Date >= from.Value.Date))
                     && (!to.HasValue || pp.Product.ProductExpires.Any(pe => pe.ExpireDate.Date <= to.Value.Date));
             var planProducts = context.PlanProduct.Where(predicate).AsQueryable();

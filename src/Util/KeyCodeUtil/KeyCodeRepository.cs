@@ -33,6 +33,7 @@ namespace PelmeLio.Util.KeyCodeUtil
                     Key = keyCode,
                     Value = 1
                 });
+                await context.SaveChangesAsync();
                 result = 1;
 
                 return result;
