@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using ObroVo_DTO.Product;
+using ObroVo_DTO.Users;
 using ObroVo_SharedKernal.Enum;
 
 namespace ObroVo_DTO.Order;
@@ -12,9 +13,40 @@ public class AddOrderFormDto
     public int OrderType { get; set; }
 }
 
-public class OrderDto;
+public class OrderDto
+{
+    public Guid Id { get; set; }
+    public string Code { get; set; }
+    public OrderStatus Status { get; set; }
+    public double TotalPrice { get; set; }
+    public DateTime CreateDate { get; set; }
+    public UserDto User { get; set; }
+}
 
-public class OrderDetailsDto;
+public class OrderDetailsDto : OrderDto
+{
+    public string? Note { get; set; }
+    public List<OrderLineDto> Products { get; set; } = [];
+    // The item codes handed to a confirmed order (staff details only).
+    public List<OrderItemDto> Items { get; set; } = [];
+}
+
+public class OrderLineDto
+{
+    public Guid ProductId { get; set; }
+    public string Code { get; set; }
+    public string Name { get; set; }
+    public double Price { get; set; }
+    public int Quantity { get; set; }
+}
+
+public class OrderItemDto
+{
+    public string ProductName { get; set; }
+    public string Code { get; set; }
+    public string? SerialNumber { get; set; }
+    public DateTime ExpireDate { get; set; }
+}
 
 public class OrderLogDto
 {

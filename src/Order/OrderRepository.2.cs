@@ -27,6 +27,7 @@ namespace PelmeLio.Order
             {
                 var orderModel = new OrderModel()
                 {
+                    Id = Guid.NewGuid(), // the lines and the transaction below take it before the order is added
                     Status = OrderStatus.WaitingPay,
                     TotalPrice = 0,
                     Qty = 0,
@@ -157,6 +158,7 @@ namespace PelmeLio.Order
             {
                 var orderModel = new OrderModel()
                 {
+                    Id = Guid.NewGuid(), // the lines and the transaction below take it before the order is added
                     Status = OrderStatus.WaitingPay,
                     TotalPrice = 0,
                     Qty = 0,
@@ -484,7 +486,7 @@ namespace PelmeLio.Order
                     OrderStatus = m.Status,
                     OrderStatusStr = m.Status.ToString(),
                     PostedDate = m.PostedDate,
-                    Products = m.OrderProducts.Select(m => m.Product).ToList().Select(
+                    Products = m.OrderProducts.Where(op => op.IsValid).Select(m => m.Product).Select(
                         p=>new PublicProductListDto()
                         {
                             Code = p.Code,

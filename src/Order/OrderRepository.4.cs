@@ -58,7 +58,7 @@ namespace PelmeLio.Order
                         .Select(pe => new
                         {
                             pe.ExpireDate,
-                            ItemsCount = pe.Items!.Count(i => i.OrderId == null)
+                            ItemsCount = pe.Items!.Count(i => i.IsValid && i.OrderId == null)
                         }).ToList()
                 })
                 .ToListAsync();

@@ -11,4 +11,5 @@ public class TransactionModel : BaseModel
     public double DestinationAmount { get; set; }
     public Guid? ReceiverAdminId { get; set; }
     public string? ReceiverAdminName { get; set; }
+    public string? Reason { get; set; }
 }

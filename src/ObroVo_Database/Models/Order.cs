@@ -9,11 +9,14 @@ public class OrderModel : BaseModel
 {
     public Guid UserId { get; set; }
     public UserModel User { get; set; }
-    public string Code { get; set; }
+    // Orders placed through OrderRepository.2.cs (AddOrder, BuyProduct) get no code or password.
+    public string? Code { get; set; }
     public int IncrementNumber { get; set; }
     public double TotalPrice { get; set; }
     public OrderStatus Status { get; set; }
-    public string Password { get; set; }
+    public string? Password { get; set; }
+    // The staff's note when an order is refused.
+    public string? Note { get; set; }
     public List<OrderProductModel> OrderProducts { get; set; } = [];
 
     // Card sale fields of OrderRepository.2.cs.

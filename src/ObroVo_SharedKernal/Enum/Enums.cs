@@ -28,10 +28,10 @@ public enum KeyCode { }
 
 public enum FileKind { Image }
 
-public enum NotificationType { MakeAnOrder, RechargeBalance, ApproveBankTransaction, RejectBankTransaction }
+public enum NotificationType { MakeAnOrder, RechargeBalance, ApproveBankTransaction, RejectBankTransaction, ConfirmOrder, RejectOrder }
 
 public enum OrderType { Sold }
 
 public enum AdminProductType { YourFailed }
 
-public enum TransactionType { Payment, Purchase }
+public enum TransactionType { Payment, Purchase, Refund }

@@ -8,6 +8,9 @@ public static class Constants
     public static readonly List<string> ExcelStaticColumnNames = ["id", "code", "name", "price"];
 
     public const string MakeOrderTemplatePath = "/Templates/MakeOrder.html";
+    public const string ConfirmOrderTemplatePath = "/Templates/ConfirmOrder.html";
+    public const string RejectOrderTemplatePath = "/Templates/RejectOrder.html";
+    public const string OrderPasswordTemplatePath = "/Templates/OrderPassword.html";
     public const string ActiveAccountTemplatePath = "/Templates/ActiveAccount.html";
     public const string RejectAccountTemplatePath = "/Templates/RejectAccount.html";
     public const string AddBalanceDirectlyTemplatePath = "/Templates/AddBalanceDirectly.html";

@@ -28,4 +28,8 @@ public static class ErrorMessages
     public const string WrongEmailOrPassword = "Wrong email or password";
     public const string ThisPlanIsNoLongerExsist = "This plan no longer exists";
     public const string NoEnoughMoney = "Not enough balance";
+    public const string OrderNotFound = "Order not found";
+    public const string OrderAlreadyAnswered = "This order was already answered";
+    public const string NoEnoughStock = "Not enough stock";
+    public const string WrongOrderPassword = "Wrong order password";
 }
