@@ -83,6 +83,8 @@ public class NotificationRepo : INotificationRepo
                 NotificationType.RechargeBalance => (sharedLocalizer["New bank transfer"], sharedLocalizer["Bank transfer {0} waits for an answer.", code]),
                 NotificationType.ApproveBankTransaction => (sharedLocalizer["Bank transfer accepted"], sharedLocalizer["Your bank transfer {0} was accepted.", code]),
                 NotificationType.RejectBankTransaction => (sharedLocalizer["Bank transfer rejected"], sharedLocalizer["Your bank transfer {0} was rejected.", code]),
+                NotificationType.ConfirmOrder => (sharedLocalizer["Order confirmed"], sharedLocalizer["Your order {0} was confirmed.", code]),
+                NotificationType.RejectOrder => (sharedLocalizer["Order rejected"], sharedLocalizer["Your order {0} was rejected.", code]),
                 _ => (notificationType.ToString(), code ?? string.Empty),
             };
         }
