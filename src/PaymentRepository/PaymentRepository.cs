@@ -442,7 +442,32 @@ namespace PelmeLio.PaymentRepository
         }
 
 
-        public Task RemoveAsync(Guid id, string message) => throw new NotImplementedException();
+        public async Task RemoveAsync(Guid id, string message)
+        {
+            try
+            {
+                BankTransactionModel bankTransaction = await context.BankTransaction.Where(e => e.IsValid && e.Id == id).Include(b => b.User).FirstOrDefaultAsync()
+                    ?? throw new NotFoundException("Bank Transaction Not Found");
+
+                // A credited transfer (Accepted or Directed) takes its value back off the balance.
+                if (bankTransaction.BankTransactionStatus == BankTransactionStatus.Accepted || bankTransaction.BankTransactionStatus == BankTransactionStatus.Directed)
+                {
+                    bankTransaction.User.Balance -= bankTransaction.Value;
+                }
+
+                bankTransaction.IsValid = false;
+                bankTransaction.DeleteDate = DateTime.UtcNow;
+                bankTransaction.Message = message;
+                bankTransaction.ResponseDate = DateTime.UtcNow;
+                await context.SaveChangesAsync();
+
+                SorryToRemoveBankTransactionEmail(bankTransaction.User.Email, bankTransaction.Value);
+            }
+            catch (Exception ex)
+            {
+                throw;
+            }
+        }
 
         //to export wallet
         public async Task<(IFormFile, MemoryStream)> ExportWalletToExcelAsync(Guid? userId, List<BankTransactionStatus> bankTransactionStatus, string? search, double? value, DateTime? from, DateTime? to)

@@ -666,14 +666,15 @@ namespace PelmeLio.Users
         }
 
         /// <summary>
-        /// Active users other than SuperAdmin, paged with zero-based pageNum. The name is built
-        /// from three parts joined by single spaces.
+        /// Active users other than SuperAdmin whose first, middle or last name contains the search
+        /// (an empty search matches all), paged with zero-based pageNum. The name is built from
+        /// three parts joined by single spaces.
         /// </summary>
         public async Task<CommonResponseDto<IEnumerable<UserDto>>> GetAllUsers(string serach, int pageSize, int pageNum)
         {
             try
             {
-                var users = await context.Users.Where(e => e.IsValid && e.AccountStatus == AccountStatus.Active && e.UserType != UserType.SuperAdmin && (e.FirstName == serach || true) && (e.MiddleName == serach || true) && (e.LastName == serach || true)).Skip(pageSize * pageNum).Take(pageSize).Select(e => new UserDto
+                var users = await context.Users.Where(e => e.IsValid && e.AccountStatus == AccountStatus.Active && e.UserType != UserType.SuperAdmin && (string.IsNullOrEmpty(serach) || e.FirstName.Contains(serach) || e.MiddleName.Contains(serach) || e.LastName.Contains(serach))).Skip(pageSize * pageNum).Take(pageSize).Select(e => new UserDto
                 {
                     Id = e.Id,
                     Code = e.Code,
@@ -681,7 +682,7 @@ namespace PelmeLio.Users
                 }).ToListAsync();
 
                 // Counts with the same conditions as the page query.
-                var count = await context.Users.Where(e => e.IsValid && e.AccountStatus == AccountStatus.Active && e.UserType != UserType.SuperAdmin && (e.FirstName == serach || true) && (e.MiddleName == serach || true) && (e.LastName == serach || true)).CountAsync();
+                var count = await context.Users.Where(e => e.IsValid && e.AccountStatus == AccountStatus.Active && e.UserType != UserType.SuperAdmin && (string.IsNullOrEmpty(serach) || e.FirstName.Contains(serach) || e.MiddleName.Contains(serach) || e.LastName.Contains(serach))).CountAsync();
 
                 return new CommonResponseDto<IEnumerable<UserDto>>(users, pageSize, pageNum, count);
             }
