@@ -57,7 +57,7 @@ public partial class OrderRepository(
 
             var productsWithPlanAndExpiry = await context.Product.AsNoTracking()
                 .Where(p => productIds.Contains(p.Id))
-                .Include(p => p.ProductPlans)
+                .Include(p => p.ProductPlans.Where(pp => pp.IsValid))
                 .ThenInclude(p => p.Plan)
                 .ThenInclude(p => p.Users)
                 .Include(p => p.ProductExpires.Where(pe => pe.ExpireDate.Date <= currentDate && pe.IsValid))

@@ -371,7 +371,7 @@ namespace PelmeLio.Plan
                 await context.Database.BeginTransactionAsync();
                 // AsNoTracking means these Users are detached; RemoveRange attaches them as
                 // Deleted so SaveChangesAsync deletes them.
-                var planModel = await context.Plan.Where(p => p.Id == planId).AsNoTracking().Include(p => p.Users).FirstOrDefaultAsync();
+                var planModel = await context.Plan.Where(p => p.Id == planId && p.IsValid).AsNoTracking().Include(p => p.Users).FirstOrDefaultAsync();
                 if (planModel is null) throw new NotFoundException(planLocalizer[ErrorMessages.PlanNotFound]);
                 // Without force, the request is refused if any listed user is linked to any plan,
                 // including this one, valid or not.

@@ -45,14 +45,14 @@ namespace PelmeLio.Product
             (!to.HasValue || p.ProductExpires.Any(pe => pe.ExpireDate.Date <= to.Value.Date)) &&
             (
                 fromPrice == null ||
-                (p.ProductPlans.Where(p => p.Plan.Users.Where(u => u.UserId == currentUser.Id).Any()).Any() ?
-                    p.ProductPlans.Where(pp => pp.Plan.Users.Any(u => u.UserId == currentUser.Id) && pp.Price >= fromPrice).Any() :
+                (p.ProductPlans.Where(p => p.IsValid && p.Plan.Users.Where(u => u.UserId == currentUser.Id).Any()).Any() ?
+                    p.ProductPlans.Where(pp => pp.IsValid && pp.Plan.Users.Any(u => u.UserId == currentUser.Id) && pp.Price >= fromPrice).Any() :
                     p.Price >= fromPrice)
             ) &&
             (
                 toPrice == null ||
-                (p.ProductPlans.Where(p => p.Plan.Users.Where(u => u.UserId == currentUser.Id).Any()).Any() ?
-                    p.ProductPlans.Where(pp => pp.Plan.Users.Any(u => u.UserId == currentUser.Id) && pp.Price <= toPrice).Any() :
+                (p.ProductPlans.Where(p => p.IsValid && p.Plan.Users.Where(u => u.UserId == currentUser.Id).Any()).Any() ?
+                    p.ProductPlans.Where(pp => pp.IsValid && pp.Plan.Users.Any(u => u.UserId == currentUser.Id) && pp.Price <= toPrice).Any() :
                     p.Price <= toPrice)
             );
 
@@ -119,12 +119,12 @@ namespace PelmeLio.Product
                 Code = p.Code,
                 Order = p.Order,
                 PhotoUrl = p.PhotoUrl,
-                Price = p.ProductPlans.Where(p =>
+                Price = p.ProductPlans.Where(p => p.IsValid &&
                     p.Plan.Users.Where(u =>
                         u.UserId == currentUser.Id
                     ).Any()
                 ).Any() ? 
-                p.ProductPlans.Where(p =>
+                p.ProductPlans.Where(p => p.IsValid &&
                     p.Plan.Users.Where(u =>
                         u.UserId == currentUser.Id
                     ).Any()

@@ -41,9 +41,10 @@ public class CustomerTests : IDisposable
         await host.AddCustomerAsync("bobby@x.t", accountStatus: AccountStatus.Inactive);
         var day = DateTime.UtcNow;
         var companies = await Users.GetCompanyWaitingBoard(10, 0, "Bol", CompanySort.OwnerName, true, day, day);
-        Assert.Equal((1, "Bolt"), (companies.TotalCount, companies.Data.Single().CompanyName));
+        Assert.Equal((1, "Bolt", AccountStatus.Inactive), (companies.TotalCount, companies.Data.Single().CompanyName, companies.Data.Single().AccountStatus));
         Assert.Empty((await Users.GetNormalUserWaitingBoard(10, 0, null, null, null, null, day.AddDays(-1))).Data);
-        Assert.Equal("bobby", (await Users.GetNormalUserWaitingBoard(10, 0, null, null, null, day, null)).Data.Single().FirstName);
+        var bobby = (await Users.GetNormalUserWaitingBoard(10, 0, null, null, null, day, null)).Data.Single();
+        Assert.Equal(("bobby", AccountStatus.Inactive), (bobby.FirstName, bobby.AccountStatus));
     }
 
     [Fact]

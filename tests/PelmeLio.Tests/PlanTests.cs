@@ -7,6 +7,7 @@ using ObroVo_DTO.Plan;
 using ObroVo_DTO.Product;
 using ObroVo_SharedKernal.Enum;
 using ObroVo_SharedKernal.Exceptions;
+using PelmeLio.Order;
 using PelmeLio.Plan;
 
 namespace PelmeLio.Tests;
@@ -87,6 +88,20 @@ public class PlanTests : IDisposable
         await Plans.RemoveAsync(id);
         Assert.Null((await Plans.GetAsync(id)).Data);
         Assert.Equal(0, (await Plans.GetAllAsync(null, null, null, 10, 0)).TotalCount);
+    }
+
+    [Fact]
+    public async Task RemovedPlanNoLongerPricesOrTakesUsers()
+    {
+        var a = await ProductAsync("A", 10);
+        var id = await PlanAsync("Bronze", Sheet((a, 15)));
+        var ann = await host.AddCustomerAsync("ann@example.test", 100);
+        await Plans.AddPlanUsersAsync(id, [ann.Id], false);
+        await Plans.RemoveAsync(id);
+        host.SignIn(ann.Id, "User");
+        var refused = await Assert.ThrowsAsync<ValidException>(() => host.Get<IOrderRepository>().AddAsync([new() { ProductId = a, Quantity = 1 }]));
+        var missing = await Assert.ThrowsAsync<NotFoundException>(() => Plans.AddPlanUsersAsync(id, [ann.Id], true));
+        Assert.Equal(("This plan no longer exists", "Plan not found"), (refused.Message, missing.Message));
     }
 
     [Fact]

@@ -80,7 +80,7 @@ public class StaffTests : IDisposable
         await Assert.ThrowsAsync<ValidException>(() => EmployeeAsync("ann", sales));
         await Staff.UpdateEmployeeAsync(new EmployeeFormDto { Id = ann, Email = "ANN@x.test", FirstName = "Anna", LastName = "Lee", IsActive = false });
         var employee = (await Staff.GetEmployeeAsync(ann)).Data;
-        Assert.Equal(("E001", "ann@x.test", "Anna", false, 0), (employee.Code, employee.Email, employee.FirstName, employee.IsActive, employee.Roles.Count));
+        Assert.Equal(("E001", "ann@x.test", "Anna", false, 0, UserType.Employee), (employee.Code, employee.Email, employee.FirstName, employee.IsActive, employee.Roles.Count, employee.UserType));
         await Staff.RemoveEmployeeAsync(ann);
         Assert.Null((await Staff.GetEmployeeAsync(ann)).Data);
     }
@@ -93,7 +93,7 @@ public class StaffTests : IDisposable
         await EmployeeAsync("bob", await RoleAsync("Support"));
         await EmployeeAsync("cid", sales);
         var page = await Staff.GetAllEmployeeAsync(1, 1, EmployeeSort.Name, false, null, true, [sales]);
-        Assert.Equal((2, "ann", "Sales"), (page.TotalCount, page.Data.Single().FirstName, page.Data.Single().Roles.Single().Name));
+        Assert.Equal((2, "ann", "Sales", UserType.Employee), (page.TotalCount, page.Data.Single().FirstName, page.Data.Single().Roles.Single().Name, page.Data.Single().UserType));
         var (file, _) = await Staff.ExportEmployeeToExcelAsync("bob", null, []);
         var sheet = new XSSFWorkbook(file.OpenReadStream()).GetSheetAt(0);
         Assert.Equal(["E002", "bob Staff", "bob@example.test", "", "Support"], sheet.GetRow(1).Cells.Select(c => c.StringCellValue));

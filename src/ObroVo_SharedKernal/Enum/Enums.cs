@@ -1,8 +1,8 @@
 namespace ObroVo_SharedKernal.Enum;
 
-public enum AccountStatus { Active, Inactive, Rejected, DeActivated }
+public enum AccountStatus { Inactive, Active, Rejected, DeActivated }
 
-public enum UserType { SuperAdmin, Admin, Employee, NormalUser, Company }
+public enum UserType { Employee, SuperAdmin, Admin, NormalUser, Company }
 
 public enum BankTransactionStatus { Pending, Accepted, Rejected, Directed }
 
