@@ -101,7 +101,7 @@ namespace PelmeLio.Order
                     totalQuantitySold += p.Quantity;
                     totalRevenue += p.Price * p.Quantity;
                     // Only a product's first row adds its remaining stock and its entry in the
-                    // list. Later rows still count toward the sold totals above.
+                    // list. Later rows add their quantity to that entry.
                     if (uniqueProductIds.Add(p.ProductId))
                     {
                         // ItemsCount holds the valid items with no order, which are the unsold
@@ -125,6 +125,8 @@ namespace PelmeLio.Order
                             }
                         });
                     }
+                    else
+                        categoryDto.Products.First(x => x.Product.Id == p.ProductId).Quantity += p.Quantity;
                 }
 
                 // Uses only the listed products, so each product's remaining stock is counted once
@@ -132,7 +134,7 @@ namespace PelmeLio.Order
                 categoryDto.TotalQuantity =
                     categoryDto.Products.Sum(p => p.Product.RemainingCount);
                 categoryDto.TotalPrice =
-                    categoryDto.Products.Sum(p => p.Quantity * p.Product.Price);
+                    categoryDto.Products.Sum(p => p.Product.RemainingCount * p.Product.Price);
 
                 result.Add(categoryDto);
             }

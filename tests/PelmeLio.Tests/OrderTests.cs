@@ -258,16 +258,18 @@ public class OrderTests : IDisposable
         host.SignIn(ann.Id, "User");
         await ConfirmedOrderAsync();
         var p = await Db.Product.FirstAsync();
-        await BatchAsync(p.Id, 9, "A", "B");
+        await BatchAsync(p.Id, 9, "A", "B", "C", "D", "E");
         await Db.ProductItem.Where(i => i.Code == "B").ExecuteUpdateAsync(s => s.SetProperty(i => i.IsValid, false));
+        await Orders.ResponseOnOrderAsync(await PlaceAsync(p.Id, 1), OrderStatus.CONFIRM, "");
         await PlaceAsync(p.Id, 1);
 
         var year = DateTime.UtcNow.Year;
         var log = (await Orders.GetLogByYearAsync(year, null, 10, 0, null, default, true)).Data;
         var log2 = (await Orders.GetLogByYearAsync2(year, "P0", 10, 0, category.Id, default, true)).Data;
-        Assert.Equal((1, 10.0, 2), (log.TotalQuantitySold, log.TotalRevenue, log.TotalQuantity));
-        Assert.Equal((1, 10.0, 1), (log2.TotalQuantitySold, log2.TotalRevenue, log2.TotalQuantity));
-        Assert.Equal("Games", log2.Categories.Single().Name);
+        Assert.Equal((2, 20.0, 5), (log.TotalQuantitySold, log.TotalRevenue, log.TotalQuantity));
+        Assert.Equal((2, 20.0, 3, 30.0), (log2.TotalQuantitySold, log2.TotalRevenue, log2.TotalQuantity, log2.TotalPrice));
+        var games = log2.Categories.Single();
+        Assert.Equal(("Games", 30.0, 2), (games.Name, games.TotalPrice, games.Products.Single().Quantity));
     }
 
     [Fact]
