@@ -55,6 +55,9 @@ namespace PelmeLio.PaymentRepository
             {
                 BankTransactionModel bankTransaction = await context.BankTransaction.Where(e => e.IsValid && e.Id == Id).Include(b => b.User).FirstOrDefaultAsync()
                     ?? throw new NotFoundException("Bank Transaction Not Found");
+                // Only a pending transfer is answered here; an answer is changed through UpdateAsync.
+                if (bankTransaction.BankTransactionStatus != BankTransactionStatus.Pending)
+                    throw new ValidException("Bank Transaction is already answered");
 
                 // The balance is credited before the status change is saved.
                 await this.walletRepository.AddBalance(bankTransaction.UserId, bankTransaction.Value);
@@ -256,6 +259,8 @@ namespace PelmeLio.PaymentRepository
             {
                 BankTransactionModel bankTransaction = await context.BankTransaction.Where(e => e.IsValid && e.Id == Id).Include(b => b.User).FirstOrDefaultAsync()
                     ?? throw new NotFoundException("Bank Transaction Not Found");
+                if (bankTransaction.BankTransactionStatus != BankTransactionStatus.Pending)
+                    throw new ValidException("Bank Transaction is already answered");
 
                 bankTransaction.BankTransactionStatus = BankTransactionStatus.Rejected;
                 bankTransaction.Message = Message;
@@ -576,13 +581,13 @@ namespace PelmeLio.PaymentRepository
                 workbook.Write(memoryStream, false);
 
                 MemoryStream ms = new MemoryStream(memoryStream.ToArray());
-                string fileName = $"List of bank transactions";
+                string fileName = $"List of bank transactions.xlsx";
                 // The file wraps ms from position 0. The caller receives ms as well, because it
                 // must stay open until the file is read and then be disposed.
                 IFormFile file = new FormFile(ms, 0, ms.Length, null, fileName)
                 {
                     Headers = new HeaderDictionary(),
-                    ContentType = "application/vnd.ms-excel",
+                    ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
                 };
 
                 return (file, ms);

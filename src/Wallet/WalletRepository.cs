@@ -96,9 +96,14 @@ namespace PelmeLio.Wallet
 
                 await context.Database.CommitTransactionAsync();
 
+                // The mail goes out after the commit, so its failure is swallowed and the credit stands.
                 if (!string.IsNullOrEmpty(transactionNumber) && paymentDate.HasValue)
                 {
-                    SendAddBalanceDirectlyEmail(user.Email, bankTransactionCode, Value, user.Balance);
+                    try
+                    {
+                        SendAddBalanceDirectlyEmail(user.Email, bankTransactionCode, Value, user.Balance);
+                    }
+                    catch (Exception) { }
                 }
 
             }
@@ -117,6 +122,7 @@ namespace PelmeLio.Wallet
             try
             {
                 var wallet = await context.WalletHistory.Where(e => e.IsValid)
+               .OrderByDescending(e => e.CreateDate)
                .Skip(pageSize * pageNum).Take(pageSize)
                .Select(e => new WalletDto
                {
@@ -150,6 +156,7 @@ namespace PelmeLio.Wallet
                 var user = await authenticationRepository.GetCurrentUser();
 
                 var wallet = await context.WalletHistory.Where(e => e.IsValid && e.UserId == user.Id)
+               .OrderByDescending(e => e.CreateDate)
                .Skip(pageSize * pageNum).Take(pageSize)
                .Select(e => new WalletDto
                {
@@ -179,6 +186,7 @@ namespace PelmeLio.Wallet
             {
 
                 var wallet = await context.WalletHistory.Where(e => e.IsValid && e.UserId == UserId)
+               .OrderByDescending(e => e.CreateDate)
                .Skip(pageSize * pageNum).Take(pageSize)
                .Select(e => new WalletDto
                {

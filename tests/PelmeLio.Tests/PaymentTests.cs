@@ -95,6 +95,9 @@ public class PaymentTests : IDisposable
         Assert.Equal(60, await Balance(user.Id));
         Assert.Contains("T001 of 50 was accepted. Your balance is now 60.", Assert.Single(await Mails()));
         Assert.Equal(id, (await Context.Notification.SingleAsync(n => n.RecipientId == user.Id)).ObjectId);
+        await Assert.ThrowsAsync<ValidException>(() => Payments.AcceptBankTransaction(id));
+        await Assert.ThrowsAsync<ValidException>(() => Payments.RejectBankTransaction(id, "Late"));
+        Assert.Equal((60, BankTransactionStatus.Accepted), (await Balance(user.Id), (await Context.BankTransaction.AsNoTracking().SingleAsync()).BankTransactionStatus));
     }
 
     [Fact]
@@ -165,6 +168,10 @@ public class PaymentTests : IDisposable
         Assert.Contains("top-up T001 of 40 was added to your balance. Your balance is now 45.", Assert.Single(await Mails()));
         var inactive = await host.AddCustomerAsync("bob@x", accountStatus: AccountStatus.Inactive);
         await Assert.ThrowsAsync<ValidException>(() => Wallet.AddBalance(inactive.Id, 1));
+        // With no mail template the credit still stands and the call succeeds.
+        host.Get<Microsoft.AspNetCore.Hosting.IWebHostEnvironment>().WebRootPath = host.Root;
+        await Wallet.AddBalance(user.Id, 5, "D2", DateTime.Now);
+        Assert.Equal(50, await Balance(user.Id));
     }
 
     [Fact]
