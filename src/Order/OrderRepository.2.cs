@@ -22,7 +22,7 @@ namespace PelmeLio.Order
     {
         public async Task<Guid> AddOrder(List<AddOrderFormDto> dto)
         {
-            var transaction = await context.Database.BeginTransactionAsync();
+            await using var transaction = await context.Database.BeginTransactionAsync();
             try
             {
                 var orderModel = new OrderModel()
@@ -153,7 +153,7 @@ namespace PelmeLio.Order
                 buyProducts = dto.BuyProducts;
             }
 
-            var transaction = await context.Database.BeginTransactionAsync();
+            await using var transaction = await context.Database.BeginTransactionAsync();
             try
             {
                 var orderModel = new OrderModel()
@@ -269,7 +269,7 @@ namespace PelmeLio.Order
 
         public async Task<string> ConfirmOrder(Guid id)
         {
-            var orderModel = await context.Order.FirstOrDefaultAsync(o => o.Id == id);
+            var orderModel = await context.Order.FirstOrDefaultAsync(o => o.Id == id) ?? throw new NotFoundException("Order not found");
             var userModel = await context.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
             if (orderModel.Status != OrderStatus.WaitingPay)
                 return "Already updated";
@@ -318,7 +318,7 @@ namespace PelmeLio.Order
         
         public async Task CancelOrder(Guid id)
         {
-            var orderModel = await context.Order.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id);
+            var orderModel = await context.Order.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id) ?? throw new NotFoundException("Order not found");
             var userModel = await context.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
             if (orderModel.Status != OrderStatus.WaitingPay)
                 throw new Exception("Order already updated.");
@@ -329,6 +329,7 @@ namespace PelmeLio.Order
                 orderModel.Status = OrderStatus.Cancel;
                 await UpdateQtyAndPriceAfterEdit(orderModel, 0, [], "Refund Balance");
                 var entity = context.Order.Update(orderModel);
+                await context.SaveChangesAsync();
 
                 if (userModel.FCMToken != null)
                 {
@@ -336,7 +337,6 @@ namespace PelmeLio.Order
                         $"{(userModel.Language == "en" ? "Sorry, that your order has been cancelled. This refunded amount will counted back to your card value soon except Bank fees upon order conversion process" : "ဆုမဲမရခဲ့တဲ့ အတွက်စာရင်းခ်ဳပ်သွားပြီးပြီဖြစ်ကြောင်းသိရှိသလောက်တောင်းပန်ပါတယ် ။ ဒီစာရင်းပြန်ထုတ်ငွေ ကို ဘဏ် ကုန်ကျစရိတ် ကုန်မှပဲ ရရှိပါမယ်")}");
                 }
 
-                await context.SaveChangesAsync();
                 await transaction.CommitAsync();
             }
             catch (Exception ex)
@@ -349,7 +349,7 @@ namespace PelmeLio.Order
         
         public async Task DeleteOrder(Guid id)
         {
-            var orderModel = await context.Order.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id);
+            var orderModel = await context.Order.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id) ?? throw new NotFoundException("Order not found");
             var userModel = await context.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
 
             var transaction = await context.Database.BeginTransactionAsync();
@@ -358,6 +358,7 @@ namespace PelmeLio.Order
                 orderModel.Status = OrderStatus.Delete;
                 await UpdateQtyAndPriceAfterEdit(orderModel, 0, [], "Refund Balance");
                 var entity = context.Order.Update(orderModel);
+                await context.SaveChangesAsync();
 
                 if (userModel.FCMToken != null)
                 {
@@ -365,7 +366,6 @@ namespace PelmeLio.Order
                         $"{(userModel.Language == "en" ? "Sorry, that your order has been cancelled. This refunded amount will counted back to your card value soon except Bank fees upon order conversion process" : "ဆုမဲမရခဲ့တဲ့ အတွက်စာရင်းခ်ဳပ်သွားပြီးပြီဖြစ်ကြောင်းသိရှိသလောက်တောင်းပန်ပါတယ် ။ ဒီစာရင်းပြန်ထုတ်ငွေ ကို ဘဏ် ကုန်ကျစရိတ် ကုန်မှပဲ ရရှိပါမယ်")}");
                 }
 
-                await context.SaveChangesAsync();
                 await transaction.CommitAsync();
             }
             catch (Exception ex)
@@ -378,7 +378,7 @@ namespace PelmeLio.Order
         
         public async Task<string> CancelUserOrder(Guid id)
         {
-            var orderModel = await context.Order.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id);
+            var orderModel = await context.Order.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id) ?? throw new NotFoundException("Order not found");
             var userModel = await context.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
             if (orderModel.Status != OrderStatus.WaitingPay)
                 throw new Exception("Order already updated.");
@@ -472,7 +472,6 @@ namespace PelmeLio.Order
                         CreateDate = m.CreateDate,
                         FirstName = m.User.FirstName,
                         LastName = m.User.LastName,
-                        Password = m.User.PasswordHash,
                         PhotoUrl = m.User.PhotoUrl,
                         RegionCode = m.User.RegionCode,
                         Role = (int)m.User.UserType,

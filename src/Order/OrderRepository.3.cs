@@ -75,10 +75,10 @@ public partial class OrderRepository(
                 {
                     throw new ValidException(orderLocalizer[ErrorMessages.ThisPlanIsNoLongerExsist]);
                 }
-				// With duplicate ProductIds only the first matching line's quantity is used, e.g.
-				// two lines of 2 and 3 for one product price as 2. A productId with no row in the
-				// database adds nothing and gets no order line.
-				price += userPlanProduct.Price * dto.Where(d => d.ProductId == productModel.Value.Id).Select(x => x.Quantity).FirstOrDefault();
+				// Lines sharing a ProductId add up, e.g. two lines of 2 and 3 for one product price
+				// as 5 on one order line. A productId with no row in the database adds nothing and
+				// gets no order line.
+				price += userPlanProduct.Price * dto.Where(d => d.ProductId == productModel.Value.Id).Sum(x => x.Quantity);
 
 				orderProducts.Add(
                     new OrderProductModel()
@@ -87,8 +87,7 @@ public partial class OrderRepository(
                         Price = userPlanProduct.Price,
                         Discount = userPlanProduct.Discount,
                         Quantity = dto.Where(d => d.ProductId == productModel.Key)
-                            .Select(d => d.Quantity)
-                            .FirstOrDefault()
+                            .Sum(d => d.Quantity)
                     });
             }
 
@@ -142,7 +141,7 @@ public partial class OrderRepository(
                     .ToList()
                     .ForEach(productModel =>
                     {
-                        int productQuantity = dto.Where(d => d.ProductId == productModel.value.Key).Select(e => e.Quantity).FirstOrDefault();
+                        int productQuantity = dto.Where(d => d.ProductId == productModel.value.Key).Sum(e => e.Quantity);
                         double productPrice = orderProducts.Where(x => x.ProductId == productModel.value.Key).Select(x => x.Price).FirstOrDefault();
                         rows += @$"<tr>
   <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{productModel.index + 1}</td>
@@ -178,15 +177,21 @@ public partial class OrderRepository(
             }
             #endregion
 
-            // A failure here is caught by the outer handler, which tries a rollback even though
-            // the order is already committed, and the error is then rethrown.
-            await notificationRepo.SendAsync(new SendNotificationDto()
+            // The notification also runs after the commit, so its failure is swallowed as well.
+            try
             {
-                SenderId = user.Id,
-                ObjectId = result.Entity.Id,
-                ObjectCode = result.Entity.Code,
-                NotificationType = NotificationType.MakeAnOrder,
-            });
+                await notificationRepo.SendAsync(new SendNotificationDto()
+                {
+                    SenderId = user.Id,
+                    ObjectId = result.Entity.Id,
+                    ObjectCode = result.Entity.Code,
+                    NotificationType = NotificationType.MakeAnOrder,
+                });
+            }
+            catch (Exception ex)
+            {
+
+            }
 
             return result.Entity.Id;
         }

@@ -87,6 +87,11 @@ public class OrderTests : IDisposable
         Assert.Equal(("O001", 31.0, OrderStatus.WaitingPay), (order.Code, order.TotalPrice, order.Status));
         Assert.Equal(69, (await UserAsync(ann.Id)).Balance);
         Assert.Contains("O001", (await host.MailsAsync()).Single());
+        // A push that fails after the commit leaves the order placed and reported as placed.
+        await host.AddEmployeeAsync("staff@x.test", "staff");
+        Directory.CreateDirectory(Path.Combine(host.Root, "outbox.txt"));
+        Assert.Equal(OrderStatus.WaitingPay, (await OrderAsync(await PlaceAsync(p.Id, 1))).Status);
+        Assert.Equal(53.5, (await UserAsync(ann.Id)).Balance);
     }
 
     [Fact]
@@ -381,7 +386,7 @@ public class OrderTests : IDisposable
         await PlaceAsync(p.Id, 2);
         var (meta, orders) = await Repo.GetOrderList(ann.Id, OrderStatus.WaitingPay, "ann", 5, null, null, null, 2, 1);
         Assert.Equal((2, 2, 2), (meta.TotalItem, meta.TotalPage, meta.CurrentPage));
-        Assert.Equal(("ann", "P001"), (orders.Single().User.FirstName, orders.Single().Products.Single().Code));
+        Assert.Equal(("ann", "P001", null), (orders.Single().User.FirstName, orders.Single().Products.Single().Code, orders.Single().User.Password));
     }
 
     [Fact]
