@@ -450,17 +450,16 @@ public class PermissionRepo : IPermissionRepo
 
             IQueryable<EmployeeModel> employeesQuery = context.Employee.Where(filter);
 
-            // When a sort is given, isAsc must have a value, or .Value throws
-            // InvalidOperationException. With no sort, or an unknown one, the newest employees
-            // come first.
+            // When a sort is given without isAsc, it runs descending. With no sort, or an unknown
+            // one, the newest employees come first.
             if (employeeSort.HasValue)
             {
                 employeesQuery = employeeSort switch
                 {
-                    EmployeeSort.Name => isAsc.Value ? employeesQuery.OrderBy(e => e.FirstName) : employeesQuery.OrderByDescending(e => e.FirstName),
-                    EmployeeSort.Code => isAsc.Value ? employeesQuery.OrderBy(e => e.Code) : employeesQuery.OrderByDescending(e => e.Code),
-                    EmployeeSort.PhoneNumber => isAsc.Value ? employeesQuery.OrderBy(e => e.PhoneNumber) : employeesQuery.OrderByDescending(e => e.PhoneNumber),
-                    EmployeeSort.IsActive => isAsc.Value ? employeesQuery.OrderBy(e => e.IsActive) : employeesQuery.OrderByDescending(e => e.IsActive),
+                    EmployeeSort.Name => isAsc == true ? employeesQuery.OrderBy(e => e.FirstName) : employeesQuery.OrderByDescending(e => e.FirstName),
+                    EmployeeSort.Code => isAsc == true ? employeesQuery.OrderBy(e => e.Code) : employeesQuery.OrderByDescending(e => e.Code),
+                    EmployeeSort.PhoneNumber => isAsc == true ? employeesQuery.OrderBy(e => e.PhoneNumber) : employeesQuery.OrderByDescending(e => e.PhoneNumber),
+                    EmployeeSort.IsActive => isAsc == true ? employeesQuery.OrderBy(e => e.IsActive) : employeesQuery.OrderByDescending(e => e.IsActive),
                     _ => employeesQuery.OrderByDescending(e => e.CreateDate)
                 };
             }

@@ -207,8 +207,7 @@ namespace PelmeLio.Plan
         }
         /// <summary>
         /// pageNum is zero-based: page 0 skips nothing, and page 2 with size 10 skips 20 rows. When
-        /// a name or code sort is chosen, isAsc must be supplied or the null-forgiving access
-        /// throws.
+        /// a name or code sort is chosen without isAsc, it sorts descending.
         /// </summary>
         public async Task<CommonResponseDto<List<PlanDto>>> GetAllAsync(string? search, PlanSort? planSort, bool? isAsc, int pageSize, int pageNum)
         {
@@ -219,10 +218,10 @@ namespace PelmeLio.Plan
                 switch (planSort.Value)
                 {
                     case PlanSort.Name:
-                        data = (isAsc!.Value) ? data.OrderBy(p => p.Name) : data.OrderByDescending(p => p.Name);
+                        data = (isAsc == true) ? data.OrderBy(p => p.Name) : data.OrderByDescending(p => p.Name);
                         break;
                     case PlanSort.Code:
-                        data = (isAsc!.Value) ? data.OrderBy(p => p.Code) : data.OrderByDescending(p => p.Code);
+                        data = (isAsc == true) ? data.OrderBy(p => p.Code) : data.OrderByDescending(p => p.Code);
                         break;
                     default:
                         data = data.OrderByDescending(p => p.CreateDate);
@@ -276,8 +275,8 @@ namespace PelmeLio.Plan
             {
                 users = normalUserSort switch
                 {
-                    NormalUserSort.UserCode => isAsc!.Value ? users.OrderBy(e => e.User.Code) : users.OrderByDescending(e => e.User.Code),
-                    NormalUserSort.UserName => isAsc!.Value ? users.OrderBy(e => e.User.FirstName) : users.OrderByDescending(e => e.User.FirstName),
+                    NormalUserSort.UserCode => isAsc == true ? users.OrderBy(e => e.User.Code) : users.OrderByDescending(e => e.User.Code),
+                    NormalUserSort.UserName => isAsc == true ? users.OrderBy(e => e.User.FirstName) : users.OrderByDescending(e => e.User.FirstName),
                     _ => users.OrderByDescending(e => e.CreateDate),
                 };
             }
@@ -312,25 +311,25 @@ namespace PelmeLio.Plan
                 switch (productSort.Value)
                 {
                     case ProductSort.Name:
-                        planProducts = isAsc!.Value ? planProducts.OrderBy(p => p.Product.Name) : planProducts.OrderByDescending(p => p.Product.Name);
+                        planProducts = isAsc == true ? planProducts.OrderBy(p => p.Product.Name) : planProducts.OrderByDescending(p => p.Product.Name);
                         break;
                     case ProductSort.Code:
-                        planProducts = isAsc!.Value ? planProducts.OrderBy(p => p.Product.Code) : planProducts.OrderByDescending(p => p.Product.Code);
+                        planProducts = isAsc == true ? planProducts.OrderBy(p => p.Product.Code) : planProducts.OrderByDescending(p => p.Product.Code);
                         break;
                     case ProductSort.Category:
-                        planProducts = isAsc!.Value ? planProducts.OrderBy(p => p.Product.Category.Name) : planProducts.OrderByDescending(p => p.Product.Category.Name);
+                        planProducts = isAsc == true ? planProducts.OrderBy(p => p.Product.Category.Name) : planProducts.OrderByDescending(p => p.Product.Category.Name);
                         break;
                     case ProductSort.OriginalPrice:
-                        planProducts = isAsc!.Value ? planProducts.OrderBy(p => p.Product.Price) : planProducts.OrderByDescending(p => p.Product.Price);
+                        planProducts = isAsc == true ? planProducts.OrderBy(p => p.Product.Price) : planProducts.OrderByDescending(p => p.Product.Price);
                         break;
                     case ProductSort.PlanPrice:
-                        planProducts = isAsc!.Value ? planProducts.OrderBy(p => p.Price) : planProducts.OrderByDescending(p => p.Price);
+                        planProducts = isAsc == true ? planProducts.OrderBy(p => p.Price) : planProducts.OrderByDescending(p => p.Price);
                         break;
                     case ProductSort.Stock:
                         // The stock sort counts unsold items regardless of IsValid, while the
                         // Stock value below counts only valid unsold items, so the ordering can
                         // differ from the shown numbers.
-                        planProducts = isAsc!.Value ? planProducts.OrderBy(p => p.Product.ProductExpires.SelectMany(pe => pe.Items.Where(pi => !pi.OrderId.HasValue)).Count()) : planProducts.OrderByDescending(p => p.Product.ProductExpires.SelectMany(pe => pe.Items.Where(pi => !pi.OrderId.HasValue)).Count());
+                        planProducts = isAsc == true ? planProducts.OrderBy(p => p.Product.ProductExpires.SelectMany(pe => pe.Items.Where(pi => !pi.OrderId.HasValue)).Count()) : planProducts.OrderByDescending(p => p.Product.ProductExpires.SelectMany(pe => pe.Items.Where(pi => !pi.OrderId.HasValue)).Count());
                         break;
                     default:
                         planProducts = planProducts.OrderByDescending(p => p.CreateDate);

@@ -69,31 +69,31 @@ namespace PelmeLio.Product
                 switch (productSort.Value)
                 {
                     case ProductSort.Name:
-                        if (isAsc.Value)
+                        if (isAsc == true)
                             query = query.OrderBy(p => p.Name);
                         else
                             query = query.OrderByDescending(p => p.Name);
                         break;
                     case ProductSort.Code:
-                        if (isAsc.Value)
+                        if (isAsc == true)
                             query = query.OrderBy(p => p.Code);
                         else
                             query = query.OrderByDescending(p => p.Code);
                         break;
                     case ProductSort.CategoryName:
-                        if (isAsc.Value)
+                        if (isAsc == true)
                             query = query.OrderBy(p => p.Category.Name);
                         else
                             query = query.OrderByDescending(p => p.Category.Name);
                         break;
                     case ProductSort.Order:
-                        if (isAsc.Value)
+                        if (isAsc == true)
                             query = query.OrderBy(p => p.Order);
                         else
                             query = query.OrderByDescending(p => p.Order);
                         break; 
                     case ProductSort.Price:
-                        if (isAsc.Value)
+                        if (isAsc == true)
                             query = query.OrderBy(p => p.Price);
                         else
                             query = query.OrderByDescending(p => p.Price);

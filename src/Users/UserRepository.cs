@@ -172,24 +172,24 @@ namespace PelmeLio.Users
                     switch (companySort)
                     {
                         case CompanySort.Code:
-                            // isAsc is read only when a sort is given. Callers pass a sort and a
-                            // direction together.
-                            queryable = isAsc.Value
+                            // isAsc is read only when a sort is given. A sort without a
+                            // direction runs descending.
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(c => c.Code)
                                 : queryable.OrderByDescending(c => c.Code);
                             break;
                         case CompanySort.CompanyName:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(c => c.CompanyName)
                                 : queryable.OrderByDescending(c => c.CompanyName);
                             break;
                         case CompanySort.OwnerName:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(c => c.FullName)
                                 : queryable.OrderByDescending(c => c.FullName);
                             break;
                         case CompanySort.CreationDate:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(c => c.CreationDate)
                                 : queryable.OrderByDescending(c => c.CreationDate);
                             break;
@@ -249,22 +249,22 @@ namespace PelmeLio.Users
                     switch (companySort)
                     {
                         case CompanySort.CompanyName:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(e => e.CompanyName)
                                 : queryable.OrderByDescending(e => e.CompanyName);
                             break;
                         case CompanySort.Code:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(e => e.Code)
                                 : queryable.OrderByDescending(e => e.Code);
                             break;
                         case CompanySort.OwnerName:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(e => e.FullName)
                                 : queryable.OrderByDescending(e => e.FullName);
                             break;
                         case CompanySort.CreationDate:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(e => e.CreationDate)
                                 : queryable.OrderByDescending(e => e.CreationDate);
                             break;
@@ -414,22 +414,22 @@ namespace PelmeLio.Users
                     switch (normalUserSort)
                     {
                         case NormalUserSort.Code:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(e => e.Code)
                                 : queryable.OrderByDescending(e => e.Code);
                             break;
                         case NormalUserSort.FirstName:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(e => e.FirstName)
                                 : queryable.OrderByDescending(e => e.FirstName);
                             break;
                         case NormalUserSort.LastName:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(e => e.LastName)
                                 : queryable.OrderByDescending(e => e.LastName);
                             break;
                         case NormalUserSort.CreationDate:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(e => e.CreationDate)
                                 : queryable.OrderByDescending(e => e.CreationDate);
                             break;
@@ -485,22 +485,22 @@ namespace PelmeLio.Users
                     switch (normalUserSort)
                     {
                         case NormalUserSort.Code:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(e => e.Code)
                                 : queryable.OrderByDescending(e => e.Code);
                             break;
                         case NormalUserSort.FirstName:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(e => e.FirstName)
                                 : queryable.OrderByDescending(e => e.FirstName);
                             break;
                         case NormalUserSort.LastName:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(e => e.LastName)
                                 : queryable.OrderByDescending(e => e.LastName);
                             break;
                         case NormalUserSort.CreationDate:
-                            queryable = isAsc.Value
+                            queryable = isAsc == true
                                 ? queryable.OrderBy(e => e.CreationDate)
                                 : queryable.OrderByDescending(e => e.CreationDate);
                             break;

@@ -63,7 +63,7 @@ public class CustomerTests : IDisposable
         var users = await Users.GetAllUsers("ann", 10, 0);
         Assert.Equal((1, "ann  Customer"), (users.TotalCount, users.Data.Single().Name));
         Assert.Equal(3, (await Users.GetAllUsers(null, 10, 0)).TotalCount);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => Users.GetAllNormalUsers(10, 0, null, NormalUserSort.Code, null, [], null, null));
+        Assert.Equal(["bobby", "ann"], (await Users.GetAllNormalUsers(10, 0, null, NormalUserSort.Code, null, [], null, null)).Data.Select(u => u.FirstName));
     }
 
     [Fact]

@@ -116,8 +116,12 @@ public class PlanTests : IDisposable
     }
 
     [Fact]
-    public async Task SortWithoutDirectionThrows() =>
-        await Assert.ThrowsAsync<InvalidOperationException>(() => Plans.GetAllAsync(null, PlanSort.Code, null, 10, 0));
+    public async Task SortWithoutDirectionRunsDescending()
+    {
+        await PlanAsync("Gold");
+        await PlanAsync("Bronze");
+        Assert.Equal(["Gold", "Bronze"], (await Plans.GetAllAsync(null, PlanSort.Name, null, 10, 0)).Data.Select(p => p.Name));
+    }
 
     [Fact]
     public async Task PlanProductsFilterOnOriginalAndPlanPrice()

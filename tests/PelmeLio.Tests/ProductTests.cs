@@ -154,6 +154,7 @@ public class ProductTests : IDisposable
 
         var all = await Products.GetAllForWebsiteAsync(null, [], 10, 0, null, null, ProductSort.Name, true, null, null, null, null);
         Assert.Equal([("Steam", 7d), ("Xbox", 20d)], all.Data.Select(p => (p.Name, p.Price)));
+        Assert.Equal(["Xbox", "Steam"], (await Products.GetAllForWebsiteAsync(null, [], 10, 0, null, null, ProductSort.Name, null, null, null, null, null)).Data.Select(p => p.Name));
         var late = await Products.GetAllForWebsiteAsync(null, [], 10, 0, null, null, null, null, null, null, new DateTime(2031, 1, 1), null);
         Assert.Equal((1, xbox), (late.TotalCount, late.Data.Single().Id));
     }

@@ -98,7 +98,7 @@ public class StaffTests : IDisposable
         var sheet = new XSSFWorkbook(file.OpenReadStream()).GetSheetAt(0);
         Assert.Equal(["E002", "bob Staff", "bob@example.test", "", "Support"], sheet.GetRow(1).Cells.Select(c => c.StringCellValue));
         Assert.Equal(1, sheet.LastRowNum);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => Staff.GetAllEmployeeAsync(10, 0, EmployeeSort.Code, null, null, null, []));
+        Assert.Equal(["cid", "bob", "ann"], (await Staff.GetAllEmployeeAsync(10, 0, EmployeeSort.Code, null, null, null, [])).Data.Select(e => e.FirstName));
     }
 
     [Fact]
