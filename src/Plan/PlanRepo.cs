@@ -124,64 +124,72 @@ namespace PelmeLio.Plan
         /// </summary>
         public async Task UpdateAsync(PlanFormDto planFormDto)
         {
-            await context.Database.BeginTransactionAsync();
-            var planModel = await context.Plan.Where(p => p.IsValid && p.Id == planFormDto.Id).FirstOrDefaultAsync();
-            // The plan must exist and be valid, otherwise this dereference throws.
-            planModel!.Name = planFormDto.Name;
-            Dictionary<Guid, double> products = new Dictionary<Guid, double>();
-            List<PlanProductModel> planProductModel = new List<PlanProductModel>();
-            if (planFormDto.File != null)
+            try
             {
-                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-                Encoding encoding = Encoding.GetEncoding("UTF-8");
-                var config = new ExcelReaderConfiguration()
+                await context.Database.BeginTransactionAsync();
+                var planModel = await context.Plan.Where(p => p.IsValid && p.Id == planFormDto.Id).FirstOrDefaultAsync();
+                // The plan must exist and be valid, otherwise this dereference throws.
+                planModel!.Name = planFormDto.Name;
+                Dictionary<Guid, double> products = new Dictionary<Guid, double>();
+                List<PlanProductModel> planProductModel = new List<PlanProductModel>();
+                if (planFormDto.File != null)
                 {
-                    FallbackEncoding = encoding
-                };
-                using (var memoryStream = new MemoryStream())
-                {
-                    await planFormDto.File.CopyToAsync(memoryStream);
-                    using (var reader = ExcelReaderFactory.CreateReader(memoryStream, config))
+                    Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+                    Encoding encoding = Encoding.GetEncoding("UTF-8");
+                    var config = new ExcelReaderConfiguration()
                     {
-                        while (reader.Read())
+                        FallbackEncoding = encoding
+                    };
+                    using (var memoryStream = new MemoryStream())
+                    {
+                        await planFormDto.File.CopyToAsync(memoryStream);
+                        using (var reader = ExcelReaderFactory.CreateReader(memoryStream, config))
                         {
-                            var target = reader.GetValue(0).ToString().ToLower();
-                            if (!Constants.ExcelStaticColumnNames.Contains(target))
+                            while (reader.Read())
                             {
-                                products.Add(Guid.Parse(reader.GetValue(0).ToString()), double.Parse(reader.GetValue(3).ToString()));
+                                var target = reader.GetValue(0).ToString().ToLower();
+                                if (!Constants.ExcelStaticColumnNames.Contains(target))
+                                {
+                                    products.Add(Guid.Parse(reader.GetValue(0).ToString()), double.Parse(reader.GetValue(3).ToString()));
+                                }
                             }
                         }
                     }
                 }
-            }
-            if (products.Count > 0)
-            {
-                // Keyed by ProductId, so this throws if the plan has two valid rows for the same
-                // product.
-                var allProductsModel = await context.PlanProduct.Where(pp => pp.IsValid && pp.PlanId == planFormDto.Id).ToDictionaryAsync(pp => pp.ProductId);
-                foreach (var item in products)
+                if (products.Count > 0)
                 {
-                    if (allProductsModel.ContainsKey(item.Key))
+                    // Keyed by ProductId, so this throws if the plan has two valid rows for the same
+                    // product.
+                    var allProductsModel = await context.PlanProduct.Where(pp => pp.IsValid && pp.PlanId == planFormDto.Id).ToDictionaryAsync(pp => pp.ProductId);
+                    foreach (var item in products)
                     {
-                        // These entities are tracked, so the price change is written by
-                        // SaveChangesAsync below along with the new rows.
-                        allProductsModel[item.Key]!.Price = item.Value;
-                    }
-                    else
-                    {
-                        planProductModel.Add(new PlanProductModel
+                        if (allProductsModel.ContainsKey(item.Key))
                         {
-                            ProductId = item.Key,
-                            Price = item.Value,
-                            PlanId = planFormDto.Id
-                        });
+                            // These entities are tracked, so the price change is written by
+                            // SaveChangesAsync below along with the new rows.
+                            allProductsModel[item.Key]!.Price = item.Value;
+                        }
+                        else
+                        {
+                            planProductModel.Add(new PlanProductModel
+                            {
+                                ProductId = item.Key,
+                                Price = item.Value,
+                                PlanId = planFormDto.Id
+                            });
+                        }
                     }
                 }
-            }
 
-            await context.PlanProduct.AddRangeAsync(planProductModel);
-            await context.SaveChangesAsync();
-            await context.Database.CommitTransactionAsync();
+                await context.PlanProduct.AddRangeAsync(planProductModel);
+                await context.SaveChangesAsync();
+                await context.Database.CommitTransactionAsync();
+            }
+            catch (Exception)
+            {
+                await context.Database.RollbackTransactionAsync();
+                throw;
+            }
         }
         /// <summary>
         /// Soft delete: the plan, its user links and its product links are all marked invalid in
@@ -326,10 +334,8 @@ namespace PelmeLio.Plan
                         planProducts = isAsc == true ? planProducts.OrderBy(p => p.Price) : planProducts.OrderByDescending(p => p.Price);
                         break;
                     case ProductSort.Stock:
-                        // The stock sort counts unsold items regardless of IsValid, while the
-                        // Stock value below counts only valid unsold items, so the ordering can
-                        // differ from the shown numbers.
-                        planProducts = isAsc == true ? planProducts.OrderBy(p => p.Product.ProductExpires.SelectMany(pe => pe.Items.Where(pi => !pi.OrderId.HasValue)).Count()) : planProducts.OrderByDescending(p => p.Product.ProductExpires.SelectMany(pe => pe.Items.Where(pi => !pi.OrderId.HasValue)).Count());
+                        // The stock sort counts valid unsold items, as the Stock value below does.
+                        planProducts = isAsc == true ? planProducts.OrderBy(p => p.Product.ProductExpires.SelectMany(pe => pe.Items.Where(pi => pi.IsValid && !pi.OrderId.HasValue)).Count()) : planProducts.OrderByDescending(p => p.Product.ProductExpires.SelectMany(pe => pe.Items.Where(pi => pi.IsValid && !pi.OrderId.HasValue)).Count());
                         break;
                     default:
                         planProducts = planProducts.OrderByDescending(p => p.CreateDate);
@@ -372,9 +378,9 @@ namespace PelmeLio.Plan
                 // Deleted so SaveChangesAsync deletes them.
                 var planModel = await context.Plan.Where(p => p.Id == planId && p.IsValid).AsNoTracking().Include(p => p.Users).FirstOrDefaultAsync();
                 if (planModel is null) throw new NotFoundException(planLocalizer[ErrorMessages.PlanNotFound]);
-                // Without force, the request is refused if any listed user is linked to any plan,
-                // including this one, valid or not.
-                if (!force && await context.PlanUser.Where(pu => userIds.Contains(pu.UserId)).AnyAsync())
+                // Without force, the request is refused if any listed user is linked to another
+                // plan, valid or not.
+                if (!force && await context.PlanUser.Where(pu => pu.PlanId != planId && userIds.Contains(pu.UserId)).AnyAsync())
                 {
                     throw new ValidException(planLocalizer[ErrorMessages.PlanUserWarning]);
                 }
@@ -436,11 +442,11 @@ namespace PelmeLio.Plan
                 // The stream is copied to a fresh one, so the FormFile reads from position 0 over
                 // exactly the written bytes.
                 var stream2 = new MemoryStream(stream.ToArray());
-                string fileName = "List of plans";
+                string fileName = "List of plans.xlsx";
                 var formFile = new FormFile(stream2, 0, stream2.Length, null!, fileName)
                 {
                     Headers = new HeaderDictionary(),
-                    ContentType = "application/vnd.ms-excel"
+                    ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
                 };
                 return (File: formFile, Stream: stream2);
             }
