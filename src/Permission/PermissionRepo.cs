@@ -730,13 +730,12 @@ public class PermissionRepo : IPermissionRepo
             // The copy is a fresh, open stream at position 0, which the returned file reads from.
             MemoryStream memoryStream2 = new(memoryStream.ToArray());
 
-            string filename = "List of employees";
-            // The form field name is null and the file name has no extension. The caller supplies
-            // any download name or extension.
+            string filename = "List of employees.xlsx";
+            // The form field name is null. The caller supplies any other download name.
             IFormFile file = new FormFile(memoryStream2, 0, memoryStream2.Length, null, filename)
             {
                 Headers = new HeaderDictionary(),
-                ContentType = "application/vnd.ms-excel"
+                ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
             };
 
             // The stream is returned alongside the file because the file reads from it, so it must

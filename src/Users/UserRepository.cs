@@ -767,13 +767,13 @@ namespace PelmeLio.Users
                 workbook.Write(ms, false);
                 var stream = new MemoryStream(ms.ToArray());
 
-                var fileName = "List of normal users";
+                var fileName = "List of normal users.xlsx";
                 // The FormFile reads from stream, so the caller owns the returned stream and must
                 // keep it open until the file has been sent, then dispose it.
                 IFormFile file = new FormFile(stream, 0, stream.Length, null, fileName)
                 {
                     Headers = new HeaderDictionary(),
-                    ContentType = "application/vnd.ms-excel"
+                    ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
                 };
 
                 return (file, stream);
@@ -867,12 +867,12 @@ namespace PelmeLio.Users
 
                 var stream = new MemoryStream(ms.ToArray());
 
-                var fileName = "List of companies";
+                var fileName = "List of companies.xlsx";
                 // The returned stream backs the FormFile; the caller disposes it after use.
                 IFormFile file = new FormFile(stream, 0, stream.Length, null, fileName)
                 {
                     Headers = new HeaderDictionary(),
-                    ContentType = "application/vnd.ms-excel"
+                    ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
                 };
 
                 return (file, stream);
