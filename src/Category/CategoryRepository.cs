@@ -40,14 +40,14 @@ public class CategoryRepository : ICategoryRepository
 
         var maxValue = 0;
 
-        // Checking for rows before MaxAsync avoids an aggregate over an empty set. With no valid
-        // rows the first category gets number 1.
-        if (await context.Category.Where(p => p.IsValid).AnyAsync())
+        // Checking for rows before MaxAsync avoids an aggregate over an empty set. With no rows
+        // the first category gets number 1.
+        if (await context.Category.AnyAsync())
         {
-            // Only valid rows count toward the maximum, so after soft deletes the next number can
-            // repeat one a deleted row already used. Example: valid numbers are 1 to 4 and row 5
-            // was deleted, so the next row gets 5 again.
-            maxValue = await context.Category.Where(p => p.IsValid).MaxAsync(p => p.IncrementNumber);
+            // Soft-deleted rows count toward the maximum too, so a deleted row's number and code
+            // are never given out again. Example: numbers 1 to 4 are valid and row 5 was deleted,
+            // so the next row gets 6.
+            maxValue = await context.Category.MaxAsync(p => p.IncrementNumber);
         }
 
         // The code is "C00" followed by the number, with no padding. Example: maxValue 9 gives
@@ -108,7 +108,7 @@ public class CategoryRepository : ICategoryRepository
             {
                 // This maximum is read over every row, deleted ones included, and nothing below
                 // uses it.
-                var maxValue = await context.Category.MaxAsync(p => p.IncrementNumber);
+                var maxValue = await context.Category.MaxAsync(p => (int?)p.IncrementNumber);
 
                 // A row linked to any company never matches here. So a linked id, an unknown id
                 // and an already deleted id all end in the same "associated" error.
@@ -257,7 +257,7 @@ public class CategoryRepository : ICategoryRepository
             }
 
             //برای تغیر نام فایل اکسل
-            var fileName = $"List of categories";
+            var fileName = $"List of categories.xlsx";
             MemoryStream fileStream;
             var memoryStream = new MemoryStream();
             workbook.Write(memoryStream, false);
@@ -269,7 +269,7 @@ public class CategoryRepository : ICategoryRepository
 
             {
                 Headers = new HeaderDictionary(),
-                ContentType = "application/vnd.ms-excel"
+                ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
             };
 
             return (formFile, fileStream);
