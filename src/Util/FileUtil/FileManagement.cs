@@ -46,7 +46,7 @@ public class FileManagement
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         }
 
-        var stream = new FileStream(path, FileMode.Create);
+        await using var stream = new FileStream(path, FileMode.Create);
         await file.CopyToAsync(stream);
 
         await stream.DisposeAsync();
@@ -72,16 +72,16 @@ public class FileManagement
 
     public static void DeleteFiles(List<string> urls)
     {
-        try
+        urls.ForEach((e) =>
         {
-            urls.ForEach((e) =>
+            try
             {
                 File.Delete("wwwroot/" + e);
-            });
-        }
-        catch (Exception ex)
-        {
+            }
+            catch (Exception ex)
+            {
 
-        }
+            }
+        });
     }
 }
