@@ -450,17 +450,16 @@ public class PermissionRepo : IPermissionRepo
 
             IQueryable<EmployeeModel> employeesQuery = context.Employee.Where(filter);
 
-            // When a sort is given, isAsc must have a value, or .Value throws
-            // InvalidOperationException. With no sort, or an unknown one, the newest employees
-            // come first.
+            // When a sort is given without isAsc, it runs descending. With no sort, or an unknown
+            // one, the newest employees come first.
             if (employeeSort.HasValue)
             {
                 employeesQuery = employeeSort switch
                 {
-                    EmployeeSort.Name => isAsc.Value ? employeesQuery.OrderBy(e => e.FirstName) : employeesQuery.OrderByDescending(e => e.FirstName),
-                    EmployeeSort.Code => isAsc.Value ? employeesQuery.OrderBy(e => e.Code) : employeesQuery.OrderByDescending(e => e.Code),
-                    EmployeeSort.PhoneNumber => isAsc.Value ? employeesQuery.OrderBy(e => e.PhoneNumber) : employeesQuery.OrderByDescending(e => e.PhoneNumber),
-                    EmployeeSort.IsActive => isAsc.Value ? employeesQuery.OrderBy(e => e.IsActive) : employeesQuery.OrderByDescending(e => e.IsActive),
+                    EmployeeSort.Name => isAsc == true ? employeesQuery.OrderBy(e => e.FirstName) : employeesQuery.OrderByDescending(e => e.FirstName),
+                    EmployeeSort.Code => isAsc == true ? employeesQuery.OrderBy(e => e.Code) : employeesQuery.OrderByDescending(e => e.Code),
+                    EmployeeSort.PhoneNumber => isAsc == true ? employeesQuery.OrderBy(e => e.PhoneNumber) : employeesQuery.OrderByDescending(e => e.PhoneNumber),
+                    EmployeeSort.IsActive => isAsc == true ? employeesQuery.OrderBy(e => e.IsActive) : employeesQuery.OrderByDescending(e => e.IsActive),
                     _ => employeesQuery.OrderByDescending(e => e.CreateDate)
                 };
             }
@@ -731,13 +730,12 @@ public class PermissionRepo : IPermissionRepo
             // The copy is a fresh, open stream at position 0, which the returned file reads from.
             MemoryStream memoryStream2 = new(memoryStream.ToArray());
 
-            string filename = "List of employees";
-            // The form field name is null and the file name has no extension. The caller supplies
-            // any download name or extension.
+            string filename = "List of employees.xlsx";
+            // The form field name is null. The caller supplies any other download name.
             IFormFile file = new FormFile(memoryStream2, 0, memoryStream2.Length, null, filename)
             {
                 Headers = new HeaderDictionary(),
-                ContentType = "application/vnd.ms-excel"
+                ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
             };
 
             // The stream is returned alongside the file because the file reads from it, so it must
