@@ -359,10 +359,10 @@ public partial class OrderRepository
         var memoryStream = new MemoryStream();
         workbook.Write(memoryStream, false);
         var fileStream = new MemoryStream(memoryStream.ToArray());
-        IFormFile formFile = new FormFile(fileStream, 0, fileStream.Length, null, name)
+        IFormFile formFile = new FormFile(fileStream, 0, fileStream.Length, null, name + ".xlsx")
         {
             Headers = new HeaderDictionary(),
-            ContentType = "application/vnd.ms-excel"
+            ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
         };
         return (formFile, fileStream);
     }

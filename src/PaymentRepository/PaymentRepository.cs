@@ -201,16 +201,15 @@ namespace PelmeLio.PaymentRepository
 
                 if (bankTransactionSort.HasValue)
                 {
-                    // When a sort is given, isAsc must also be set, because isAsc.Value throws
-                    // InvalidOperationException on null.
+                    // When a sort is given without isAsc, it runs descending.
                     query = bankTransactionSort switch
                     {
-                        BankTransactionSort.Code => isAsc.Value ? query.OrderBy(b => b.Code) : query.OrderByDescending(b => b.Code),
-                        BankTransactionSort.BankName => isAsc.Value ? query.OrderBy(b => b.BankName) : query.OrderByDescending(b => b.BankName),
-                        BankTransactionSort.Date => isAsc.Value ? query.OrderBy(b => b.PaymentDate) : query.OrderByDescending(b => b.PaymentDate),
-                        BankTransactionSort.Value => isAsc.Value ? query.OrderBy(b => b.Value) : query.OrderByDescending(b => b.Value),
-                        BankTransactionSort.TransactionNumber => isAsc.Value ? query.OrderBy(b => b.TransactionNumber) : query.OrderByDescending(b => b.TransactionNumber),
-                        BankTransactionSort.BankTransactionStatus => isAsc.Value ? query.OrderBy(b => b.BankTransactionStatus) : query.OrderByDescending(b => b.BankTransactionStatus),
+                        BankTransactionSort.Code => isAsc == true ? query.OrderBy(b => b.Code) : query.OrderByDescending(b => b.Code),
+                        BankTransactionSort.BankName => isAsc == true ? query.OrderBy(b => b.BankName) : query.OrderByDescending(b => b.BankName),
+                        BankTransactionSort.Date => isAsc == true ? query.OrderBy(b => b.PaymentDate) : query.OrderByDescending(b => b.PaymentDate),
+                        BankTransactionSort.Value => isAsc == true ? query.OrderBy(b => b.Value) : query.OrderByDescending(b => b.Value),
+                        BankTransactionSort.TransactionNumber => isAsc == true ? query.OrderBy(b => b.TransactionNumber) : query.OrderByDescending(b => b.TransactionNumber),
+                        BankTransactionSort.BankTransactionStatus => isAsc == true ? query.OrderBy(b => b.BankTransactionStatus) : query.OrderByDescending(b => b.BankTransactionStatus),
                         _ => query.OrderByDescending(b => b.PaymentDate),
                     };
                 }

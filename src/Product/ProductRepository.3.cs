@@ -153,7 +153,7 @@ public partial class ProductRepository(
             && (!to.HasValue || p.ProductExpires.Any(pe => pe.ExpireDate.Date <= to.Value.Date));
         var query = context.Product.Where(where);
         IQueryable<ProductModel> Sort<TKey>(Expression<Func<ProductModel, TKey>> key) =>
-            isAsc!.Value ? query.OrderBy(key) : query.OrderByDescending(key);
+            isAsc == true ? query.OrderBy(key) : query.OrderByDescending(key);
         query = productSort switch
         {
             ProductSort.Name => Sort(p => p.Name),
@@ -298,10 +298,10 @@ public partial class ProductRepository(
         var memoryStream = new MemoryStream();
         workbook.Write(memoryStream, false);
         var fileStream = new MemoryStream(memoryStream.ToArray());
-        IFormFile formFile = new FormFile(fileStream, 0, fileStream.Length, null!, name)
+        IFormFile formFile = new FormFile(fileStream, 0, fileStream.Length, null!, name + ".xlsx")
         {
             Headers = new HeaderDictionary(),
-            ContentType = "application/vnd.ms-excel"
+            ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
         };
         return (formFile, fileStream);
     }

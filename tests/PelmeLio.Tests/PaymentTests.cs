@@ -81,7 +81,7 @@ public class PaymentTests : IDisposable
         Assert.Equal(["T001"], (await List(search: "ann")).Data.Select(b => b.Code));
         Assert.Equal(2, (await List(from: new DateTime(2025, 3, 5))).TotalCount);
         Assert.Empty((await List(from: new DateTime(2025, 3, 6))).Data);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => List(sort: BankTransactionSort.Code));
+        Assert.Equal(["T002", "T001"], (await List(sort: BankTransactionSort.Code)).Data.Select(b => b.Code));
         host.SignIn(ann.Id, "User");
         var own = await List(userId: bob.Id);
         Assert.Equal((1, "T001"), (own.TotalCount, own.Data.Single().Code));
