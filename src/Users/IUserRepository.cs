@@ -21,7 +21,7 @@ public interface IUserRepository
         string? search, CompanySort? companySort, bool? isAsc, DateTime? from, DateTime? to);
     Task<CommonResponseDto<IEnumerable<CompanyDto>>> GetAllCompanies(int pageSize, int pageNum, 
         string? search, CompanySort? companySort, bool? isAsc, 
-        List<AccountStatus> accountStatues, DateTime? from, DateTime? to);
+        List<AccountStatus> accountStatuses, DateTime? from, DateTime? to);
     #endregion
 
 
@@ -35,11 +35,11 @@ public interface IUserRepository
     /// </summary>
     Task<CommonResponseDto<IEnumerable<NormalUserDto>>> GetAllNormalUsers(int pageSize, int pageNum,
         string? search,
-        NormalUserSort? normalUserSort, bool? isAsc, List<AccountStatus> accountStatues, DateTime? from, DateTime? to);
+        NormalUserSort? normalUserSort, bool? isAsc, List<AccountStatus> accountStatuses, DateTime? from, DateTime? to);
     /// <summary>
     /// Covers all users with only search and paging.
     /// </summary>
-    Task<CommonResponseDto<IEnumerable<UserDto>>> GetAllUsers(string? serach,
+    Task<CommonResponseDto<IEnumerable<UserDto>>> GetAllUsers(string? search,
         int pageSize, int pageNum);
 
     #endregion
@@ -65,18 +65,18 @@ public interface IUserRepository
     ///  ExportNormalUsersToExcelAsync lets you to export NormalUsers to Excel file
     /// </summary> 
     /// <param name="search"></param>
-    /// <param name="accountStatues"></param>
+    /// <param name="accountStatuses"></param>
     /// <param name="from">Optional</param>
     /// <param name="to">Optional</param>
     /// <returns>(IFormFile file, MemoryStream stream)</returns>
     Task<(IFormFile file, MemoryStream stream)> ExportNormalUsersToExcelAsync(string? search,
-        List<AccountStatus> accountStatues, DateTime? from, DateTime? to);
+        List<AccountStatus> accountStatuses, DateTime? from, DateTime? to);
 
     /// <summary>
     ///  ExportCompaniesToExcelAsync lets you to export Companies to Excel file
     /// </summary> 
     /// <returns>(IFormFile file, MemoryStream stream)</returns>
     Task<(IFormFile file, MemoryStream stream)> ExportCompaniesToExcelAsync(string? search,
-        List<AccountStatus> accountStatues, DateTime? from, DateTime? to);
+        List<AccountStatus> accountStatuses, DateTime? from, DateTime? to);
 
 }

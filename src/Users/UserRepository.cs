@@ -54,7 +54,7 @@ namespace PelmeLio.Users
             // Because the result is built with Select, the projection alone decides which related
             // rows are read. The Include calls do not change what comes back, so edit the nested
             // Where/Select to change the attachment lists.
-            CompanyInfoDto companyDto = await context.Company.Include(e => e.Partners).Include(e => e.Attachments).Include(e => e.CompanyAttachments).Include(e => e.DirectorAttachments).Where(e => e.Id == Id).Select(e => new CompanyInfoDto
+            return await context.Company.Include(e => e.Partners).Include(e => e.Attachments).Include(e => e.CompanyAttachments).Include(e => e.DirectorAttachments).Where(e => e.Id == Id).Select(e => new CompanyInfoDto
             {
                 Id = e.Id,
                 FirstName = e.FirstName,
@@ -85,8 +85,6 @@ namespace PelmeLio.Users
                 CompanyAttachments = e.CompanyAttachments.Where(e => e.IsValid).Select(e => e.FileUrl).ToList(),
                 DirectorAttachments = e.DirectorAttachments.Where(e => e.IsValid).Select(e => e.FileUrl).ToList(),
             }).FirstOrDefaultAsync() ?? throw new NotFoundException("Company Not Found");
-
-            return companyDto;
         }
 
         /// <summary>
@@ -107,7 +105,7 @@ namespace PelmeLio.Users
 
                     // Same projection as GetCompany. Keep the two in step when adding fields,
                     // since callers see one DTO shape from both.
-                    CompanyInfoDto? companyDto = await context.Company.Include(e => e.Partners).ThenInclude(e => e.PartnersAttachments).Include(e => e.Attachments).Include(e => e.CompanyAttachments).Include(e => e.DirectorAttachments).Where(e => e.Id == userModel.Id).Select(e => new CompanyInfoDto
+                    return await context.Company.Include(e => e.Partners).ThenInclude(e => e.PartnersAttachments).Include(e => e.Attachments).Include(e => e.CompanyAttachments).Include(e => e.DirectorAttachments).Where(e => e.Id == userModel.Id).Select(e => new CompanyInfoDto
                     {
                         Id = e.Id,
                         FirstName = e.FirstName,
@@ -138,8 +136,6 @@ namespace PelmeLio.Users
                         CompanyAttachments = e.CompanyAttachments.Where(e => e.IsValid).Select(e => e.FileUrl).ToList(),
                         DirectorAttachments = e.DirectorAttachments.Where(e => e.IsValid).Select(e => e.FileUrl).ToList(),
                     }).FirstOrDefaultAsync() ?? throw new NotFoundException("Company Not Found");
-
-                    return companyDto;
                 }
                 else
                 {
@@ -232,16 +228,16 @@ namespace PelmeLio.Users
         }
 
         /// <summary>
-        /// Lists companies of any status. An empty accountStatues list means no status filter; a
+        /// Lists companies of any status. An empty accountStatuses list means no status filter; a
         /// non-empty one keeps only those statuses.
         /// </summary>
-        public async Task<CommonResponseDto<IEnumerable<CompanyDto>>> GetAllCompanies(int pageSize, int pageNum, string search, CompanySort? companySort, bool? isAsc, List<AccountStatus> accountStatues, DateTime? from, DateTime? to)
+        public async Task<CommonResponseDto<IEnumerable<CompanyDto>>> GetAllCompanies(int pageSize, int pageNum, string search, CompanySort? companySort, bool? isAsc, List<AccountStatus> accountStatuses, DateTime? from, DateTime? to)
         {
             try
             {
-                // accountStatues must not be null, because Any() is called on it. Search looks in
+                // accountStatuses must not be null, because Any() is called on it. Search looks in
                 // code, names, company name and email.
-                System.Linq.Expressions.Expression<Func<CompanyModel, bool>>? where = e => e.IsValid && (!accountStatues.Any() || accountStatues.Contains(e.AccountStatus)) && (string.IsNullOrEmpty(search) || e.Code.Contains(search) || e.FirstName.Contains(search) || e.LastName.Contains(search) || e.MiddleName.Contains(search) || e.CompanyName.Contains(search) || e.Email.Contains(search)) && (!from.HasValue || e.CreationDate.Date >= from.Value.Date) && (!to.HasValue || e.CreationDate.Date <= to.Value.Date);
+                System.Linq.Expressions.Expression<Func<CompanyModel, bool>>? where = e => e.IsValid && (!accountStatuses.Any() || accountStatuses.Contains(e.AccountStatus)) && (string.IsNullOrEmpty(search) || e.Code.Contains(search) || e.FirstName.Contains(search) || e.LastName.Contains(search) || e.MiddleName.Contains(search) || e.CompanyName.Contains(search) || e.Email.Contains(search)) && (!from.HasValue || e.CreationDate.Date >= from.Value.Date) && (!to.HasValue || e.CreationDate.Date <= to.Value.Date);
                 var queryable = context.Company.Where(where);
 
                 if (companySort != null)
@@ -315,7 +311,7 @@ namespace PelmeLio.Users
         {
             try
             {
-                var user = await context.NormalUser.Include(e => e.Attachments).Where(e => e.Id == Id && e.IsValid).Select(e => new NormalUserInfoDto
+                return await context.NormalUser.Include(e => e.Attachments).Where(e => e.Id == Id && e.IsValid).Select(e => new NormalUserInfoDto
                 {
                     Id = e.Id,
                     FirstName = e.FirstName,
@@ -336,8 +332,6 @@ namespace PelmeLio.Users
                     PhoneNumber = e.PhoneNumber,
                     AttachmentsUrls = e.Attachments.Where(e=>e.IsValid).Select(c => c.FileUrl).ToList()
                 }).FirstOrDefaultAsync() ?? throw new NotFoundException("User Not Found");
-
-                return user;
 
             }
             catch (Exception)
@@ -360,7 +354,7 @@ namespace PelmeLio.Users
 
                     // Both the identity row and the NormalUser row share the key taken from
                     // userModel.Id.
-                    var normalUserModel = await context.NormalUser.Include(e => e.Attachments).Where(e => e.Id == userModel.Id && e.IsValid).Select(e => new NormalUserInfoDto
+                    return await context.NormalUser.Include(e => e.Attachments).Where(e => e.Id == userModel.Id && e.IsValid).Select(e => new NormalUserInfoDto
                     {
                         Id = e.Id,
                         FirstName = e.FirstName,
@@ -381,8 +375,6 @@ namespace PelmeLio.Users
                         PhoneNumber = e.PhoneNumber,
                         AttachmentsUrls = e.Attachments.Where(e => e.IsValid).Select(c => c.FileUrl).ToList()
                     }).FirstOrDefaultAsync() ?? throw new NotFoundException("User Not Found");
-
-                    return normalUserModel;
                 }
                 else
                 {
@@ -472,12 +464,12 @@ namespace PelmeLio.Users
         /// Individual customers of any status. Status list semantics match GetAllCompanies: an
         /// empty list means all statuses.
         /// </summary>
-        public async Task<CommonResponseDto<IEnumerable<NormalUserDto>>> GetAllNormalUsers(int pageSize, int pageNum, string search, NormalUserSort? normalUserSort, bool? isAsc, List<AccountStatus> accountStatues, DateTime? from, DateTime? to)
+        public async Task<CommonResponseDto<IEnumerable<NormalUserDto>>> GetAllNormalUsers(int pageSize, int pageNum, string search, NormalUserSort? normalUserSort, bool? isAsc, List<AccountStatus> accountStatuses, DateTime? from, DateTime? to)
         {
             try
             {
-                // accountStatues must be non-null for Any() to run.
-                System.Linq.Expressions.Expression<Func<NormalUserModel, bool>>? where = e => e.IsValid && (!accountStatues.Any() || accountStatues.Contains(e.AccountStatus)) && (string.IsNullOrEmpty(search) || e.Code.Contains(search) || e.FirstName.Contains(search) || e.LastName.Contains(search) || e.MiddleName.Contains(search)) && (!from.HasValue || e.CreationDate.Date >= from.Value.Date) && (!to.HasValue || e.CreationDate.Date <= to.Value.Date);
+                // accountStatuses must be non-null for Any() to run.
+                System.Linq.Expressions.Expression<Func<NormalUserModel, bool>>? where = e => e.IsValid && (!accountStatuses.Any() || accountStatuses.Contains(e.AccountStatus)) && (string.IsNullOrEmpty(search) || e.Code.Contains(search) || e.FirstName.Contains(search) || e.LastName.Contains(search) || e.MiddleName.Contains(search)) && (!from.HasValue || e.CreationDate.Date >= from.Value.Date) && (!to.HasValue || e.CreationDate.Date <= to.Value.Date);
                 var queryable = context.NormalUser.Where(where);
 
                 if (normalUserSort != null)
@@ -562,9 +554,9 @@ namespace PelmeLio.Users
                 {
                     // The template path is appended to the web root as a plain string, so the
                     // constant must carry its own leading separator.
-                    var stream = new StreamReader(hostingEnvironment.WebRootPath + Constants.ActiveAccountTemplatePath);
-                    var userbody = await stream.ReadToEndAsync();
-                    stream.Close();
+                    var reader = new StreamReader(hostingEnvironment.WebRootPath + Constants.ActiveAccountTemplatePath);
+                    var userbody = await reader.ReadToEndAsync();
+                    reader.Close();
 
                     // The template takes {0} as the code and {1} as the full name. Literal braces
                     // in the template must be doubled, or string.Format throws and the empty catch
@@ -606,7 +598,7 @@ namespace PelmeLio.Users
                 if (user.AccountStatus == AccountStatus.Active)
                 {
                     user.AccountStatus = AccountStatus.DeActivated;
-                    _ = await context.SaveChangesAsync();
+                    await context.SaveChangesAsync();
                 }
             }
             catch (Exception)
@@ -630,13 +622,13 @@ namespace PelmeLio.Users
                 user.AccountStatus = AccountStatus.Rejected;
 
                 // Saved before mailing, as in ActiveUser.
-                _ = await context.SaveChangesAsync();
+                await context.SaveChangesAsync();
 
                 try
                 {
-                    var stream = new StreamReader(hostingEnvironment.WebRootPath + Constants.RejectAccountTemplatePath);
-                    var userbody = await stream.ReadToEndAsync();
-                    stream.Close();
+                    var reader = new StreamReader(hostingEnvironment.WebRootPath + Constants.RejectAccountTemplatePath);
+                    var userbody = await reader.ReadToEndAsync();
+                    reader.Close();
 
 
                     // The reject template takes {0} as the code, {1} as the full name and {2} as
@@ -670,11 +662,11 @@ namespace PelmeLio.Users
         /// (an empty search matches all), paged with zero-based pageNum. The name is built from
         /// three parts joined by single spaces.
         /// </summary>
-        public async Task<CommonResponseDto<IEnumerable<UserDto>>> GetAllUsers(string serach, int pageSize, int pageNum)
+        public async Task<CommonResponseDto<IEnumerable<UserDto>>> GetAllUsers(string search, int pageSize, int pageNum)
         {
             try
             {
-                var users = await context.Users.Where(e => e.IsValid && e.AccountStatus == AccountStatus.Active && e.UserType != UserType.SuperAdmin && (string.IsNullOrEmpty(serach) || e.FirstName.Contains(serach) || e.MiddleName.Contains(serach) || e.LastName.Contains(serach))).Skip(pageSize * pageNum).Take(pageSize).Select(e => new UserDto
+                var users = await context.Users.Where(e => e.IsValid && e.AccountStatus == AccountStatus.Active && e.UserType != UserType.SuperAdmin && (string.IsNullOrEmpty(search) || e.FirstName.Contains(search) || e.MiddleName.Contains(search) || e.LastName.Contains(search))).Skip(pageSize * pageNum).Take(pageSize).Select(e => new UserDto
                 {
                     Id = e.Id,
                     Code = e.Code,
@@ -682,7 +674,7 @@ namespace PelmeLio.Users
                 }).ToListAsync();
 
                 // Counts with the same conditions as the page query.
-                var count = await context.Users.Where(e => e.IsValid && e.AccountStatus == AccountStatus.Active && e.UserType != UserType.SuperAdmin && (string.IsNullOrEmpty(serach) || e.FirstName.Contains(serach) || e.MiddleName.Contains(serach) || e.LastName.Contains(serach))).CountAsync();
+                var count = await context.Users.Where(e => e.IsValid && e.AccountStatus == AccountStatus.Active && e.UserType != UserType.SuperAdmin && (string.IsNullOrEmpty(search) || e.FirstName.Contains(search) || e.MiddleName.Contains(search) || e.LastName.Contains(search))).CountAsync();
 
                 return new CommonResponseDto<IEnumerable<UserDto>>(users, pageSize, pageNum, count);
             }
@@ -697,15 +689,15 @@ namespace PelmeLio.Users
         /// The filter rules match GetAllNormalUsers. AsNoTracking keeps the rows out of the change
         /// tracker because nothing here is saved.
         /// </summary>
-        public async Task<(IFormFile, MemoryStream)> ExportNormalUsersToExcelAsync(string search, List<AccountStatus> accountStatues, DateTime? from, DateTime? to)
+        public async Task<(IFormFile, MemoryStream)> ExportNormalUsersToExcelAsync(string search, List<AccountStatus> accountStatuses, DateTime? from, DateTime? to)
         {
             try
             {
-                System.Linq.Expressions.Expression<Func<NormalUserModel, bool>>? where = e => e.IsValid && (!accountStatues.Any() || accountStatues.Contains(e.AccountStatus)) && (string.IsNullOrEmpty(search) || e.Code.Contains(search) || e.FirstName.Contains(search) || e.LastName.Contains(search) || e.MiddleName.Contains(search)) && (!from.HasValue || e.CreationDate.Date >= from.Value.Date) && (!to.HasValue || e.CreationDate.Date <= to.Value.Date);
+                System.Linq.Expressions.Expression<Func<NormalUserModel, bool>>? where = e => e.IsValid && (!accountStatuses.Any() || accountStatuses.Contains(e.AccountStatus)) && (string.IsNullOrEmpty(search) || e.Code.Contains(search) || e.FirstName.Contains(search) || e.LastName.Contains(search) || e.MiddleName.Contains(search)) && (!from.HasValue || e.CreationDate.Date >= from.Value.Date) && (!to.HasValue || e.CreationDate.Date <= to.Value.Date);
                 var users = await context.NormalUser.AsNoTracking().Where(where).OrderByDescending(c => c.CreationDate).ToListAsync();
 
                 var workbook = new XSSFWorkbook();
-                var sheet = workbook.CreateSheet($"Normal users");
+                var sheet = workbook.CreateSheet("Normal users");
 
                 var cellStyle = workbook.CreateCellStyle();
                 var font = workbook.CreateFont();
@@ -714,39 +706,39 @@ namespace PelmeLio.Users
 
                 // Row 0 is the bold header, so data starts at row 1. The column order here must
                 // match the cell order in the loop below.
-                var row = sheet.CreateRow(0);
-                row.CreateCell(0).SetCellValue("Document number");
-                row.Cells[0].CellStyle = cellStyle;
+                var headerRow = sheet.CreateRow(0);
+                headerRow.CreateCell(0).SetCellValue("Document number");
+                headerRow.Cells[0].CellStyle = cellStyle;
 
-                row.CreateCell(1).SetCellValue("User name");
-                row.Cells[1].CellStyle = cellStyle;
+                headerRow.CreateCell(1).SetCellValue("User name");
+                headerRow.Cells[1].CellStyle = cellStyle;
 
-                row.CreateCell(2).SetCellValue("Create date");
-                row.Cells[2].CellStyle = cellStyle;
+                headerRow.CreateCell(2).SetCellValue("Create date");
+                headerRow.Cells[2].CellStyle = cellStyle;
 
-                row.CreateCell(3).SetCellValue("Account status");
-                row.Cells[3].CellStyle = cellStyle;
+                headerRow.CreateCell(3).SetCellValue("Account status");
+                headerRow.Cells[3].CellStyle = cellStyle;
 
-                var rowCount = 1;
+                var rowIndex = 1;
 
                 foreach (var user in users)
                 {
-                    var columnCount = 0;
-                    var userRow = sheet.CreateRow(rowCount);
+                    var columnIndex = 0;
+                    var userRow = sheet.CreateRow(rowIndex);
 
-                    userRow.CreateCell(columnCount).SetCellValue(user.Code);
-                    columnCount++;
+                    userRow.CreateCell(columnIndex).SetCellValue(user.Code);
+                    columnIndex++;
 
-                    userRow.CreateCell(columnCount).SetCellValue(user.FullName);
-                    columnCount++;
+                    userRow.CreateCell(columnIndex).SetCellValue(user.FullName);
+                    columnIndex++;
 
-                    var dateCell = userRow.CreateCell(columnCount);
+                    var dateCell = userRow.CreateCell(columnIndex);
                     // The date is written as text in the current culture's long date form, so the
                     // sheet does not sort it as a date.
                     dateCell.SetCellValue(user.CreationDate.ToString("D"));
-                    columnCount++;
+                    columnIndex++;
 
-                    var reqCell = userRow.CreateCell(columnCount);
+                    var statusCell = userRow.CreateCell(columnIndex);
                     // This switch has no default arm. A status outside these four throws
                     // SwitchExpressionException and stops the export.
                     var accountStatus = user.AccountStatus switch
@@ -756,9 +748,9 @@ namespace PelmeLio.Users
                         AccountStatus.Rejected => AccountStatus.Rejected.ToString(),
                         AccountStatus.DeActivated => AccountStatus.DeActivated.ToString()
                     };
-                    reqCell.SetCellValue(accountStatus);
+                    statusCell.SetCellValue(accountStatus);
 
-                    rowCount++;
+                    rowIndex++;
                 }
 
                 var ms = new MemoryStream();
@@ -788,15 +780,15 @@ namespace PelmeLio.Users
         /// Company version of the export, with the same filters as GetAllCompanies but without
         /// paging. Search also covers company name and email.
         /// </summary>
-        public async Task<(IFormFile, MemoryStream)> ExportCompaniesToExcelAsync(string search, List<AccountStatus> accountStatues, DateTime? from, DateTime? to)
+        public async Task<(IFormFile, MemoryStream)> ExportCompaniesToExcelAsync(string search, List<AccountStatus> accountStatuses, DateTime? from, DateTime? to)
         {
             try
             {
-                System.Linq.Expressions.Expression<Func<CompanyModel, bool>>? where = e => e.IsValid && (!accountStatues.Any() || accountStatues.Contains(e.AccountStatus)) && (string.IsNullOrEmpty(search) || e.Code.Contains(search) || e.FirstName.Contains(search) || e.LastName.Contains(search) || e.MiddleName.Contains(search) || e.CompanyName.Contains(search) || e.Email.Contains(search)) && (!from.HasValue || e.CreationDate.Date >= from.Value.Date) && (!to.HasValue || e.CreationDate.Date <= to.Value.Date);
-                var users = await context.Company.AsNoTracking().Where(where).OrderByDescending(c => c.CreationDate).ToListAsync();
+                System.Linq.Expressions.Expression<Func<CompanyModel, bool>>? where = e => e.IsValid && (!accountStatuses.Any() || accountStatuses.Contains(e.AccountStatus)) && (string.IsNullOrEmpty(search) || e.Code.Contains(search) || e.FirstName.Contains(search) || e.LastName.Contains(search) || e.MiddleName.Contains(search) || e.CompanyName.Contains(search) || e.Email.Contains(search)) && (!from.HasValue || e.CreationDate.Date >= from.Value.Date) && (!to.HasValue || e.CreationDate.Date <= to.Value.Date);
+                var companies = await context.Company.AsNoTracking().Where(where).OrderByDescending(c => c.CreationDate).ToListAsync();
 
                 var workbook = new XSSFWorkbook();
-                var sheet = workbook.CreateSheet($"Companies");
+                var sheet = workbook.CreateSheet("Companies");
 
                 var cellStyle = workbook.CreateCellStyle();
                 var font = workbook.CreateFont();
@@ -804,61 +796,61 @@ namespace PelmeLio.Users
                 cellStyle.SetFont(font);
 
                 // Six header columns. Keep them in step with the six cells written per row.
-                var row = sheet.CreateRow(0);
-                row.CreateCell(0).SetCellValue("Document number");
-                row.Cells[0].CellStyle = cellStyle;
+                var headerRow = sheet.CreateRow(0);
+                headerRow.CreateCell(0).SetCellValue("Document number");
+                headerRow.Cells[0].CellStyle = cellStyle;
 
-                row.CreateCell(1).SetCellValue("Company");
-                row.Cells[1].CellStyle = cellStyle;
+                headerRow.CreateCell(1).SetCellValue("Company");
+                headerRow.Cells[1].CellStyle = cellStyle;
 
-                row.CreateCell(2).SetCellValue("Email");
-                row.Cells[2].CellStyle = cellStyle;
+                headerRow.CreateCell(2).SetCellValue("Email");
+                headerRow.Cells[2].CellStyle = cellStyle;
 
-                row.CreateCell(3).SetCellValue("Owner name");
-                row.Cells[3].CellStyle = cellStyle;
+                headerRow.CreateCell(3).SetCellValue("Owner name");
+                headerRow.Cells[3].CellStyle = cellStyle;
 
-                row.CreateCell(4).SetCellValue("Create date");
-                row.Cells[4].CellStyle = cellStyle;
+                headerRow.CreateCell(4).SetCellValue("Create date");
+                headerRow.Cells[4].CellStyle = cellStyle;
 
-                row.CreateCell(5).SetCellValue("Account status");
-                row.Cells[5].CellStyle = cellStyle;
+                headerRow.CreateCell(5).SetCellValue("Account status");
+                headerRow.Cells[5].CellStyle = cellStyle;
 
-                var rowCount = 1;
+                var rowIndex = 1;
 
-                foreach (var user in users)
+                foreach (var company in companies)
                 {
-                    var columnCount = 0;
-                    var userRow = sheet.CreateRow(rowCount);
+                    var columnIndex = 0;
+                    var companyRow = sheet.CreateRow(rowIndex);
 
-                    userRow.CreateCell(columnCount).SetCellValue(user.Code);
-                    columnCount++;
+                    companyRow.CreateCell(columnIndex).SetCellValue(company.Code);
+                    columnIndex++;
 
-                    userRow.CreateCell(columnCount).SetCellValue(user.CompanyName);
-                    columnCount++;
+                    companyRow.CreateCell(columnIndex).SetCellValue(company.CompanyName);
+                    columnIndex++;
 
-                    userRow.CreateCell(columnCount).SetCellValue(user.Email);
-                    columnCount++;
+                    companyRow.CreateCell(columnIndex).SetCellValue(company.Email);
+                    columnIndex++;
 
-                    userRow.CreateCell(columnCount).SetCellValue(user.FullName);
-                    columnCount++;
+                    companyRow.CreateCell(columnIndex).SetCellValue(company.FullName);
+                    columnIndex++;
 
-                    var dateCell = userRow.CreateCell(columnCount);
+                    var dateCell = companyRow.CreateCell(columnIndex);
                     // Long date text in the current culture, as in the individual export.
-                    dateCell.SetCellValue(user.CreationDate.ToString("D"));
-                    columnCount++;
+                    dateCell.SetCellValue(company.CreationDate.ToString("D"));
+                    columnIndex++;
 
-                    var reqCell = userRow.CreateCell(columnCount);
+                    var statusCell = companyRow.CreateCell(columnIndex);
                     // With no default arm, an unlisted status throws here.
-                    var accountStatus = user.AccountStatus switch
+                    var accountStatus = company.AccountStatus switch
                     {
                         AccountStatus.Active => AccountStatus.Active.ToString(),
                         AccountStatus.Inactive => AccountStatus.Inactive.ToString(),
                         AccountStatus.Rejected => AccountStatus.Rejected.ToString(),
                         AccountStatus.DeActivated => AccountStatus.DeActivated.ToString()
                     };
-                    reqCell.SetCellValue(accountStatus);
+                    statusCell.SetCellValue(accountStatus);
 
-                    rowCount++;
+                    rowIndex++;
                 }
 
                 var ms = new MemoryStream();

@@ -66,11 +66,11 @@ namespace PelmeLio.Wallet
 
                     }
 
-                    var resultAdding = await context.BankTransaction.AddAsync(new BankTransactionModel()
+                    var bankTransactionEntry = await context.BankTransaction.AddAsync(new BankTransactionModel()
                     {
                         Value = Value,
                         UserId = UserId,
-                        Code = "T00" + $"{maxValue + 1}",
+                        Code = "T00" + (maxValue + 1),
                         IncrementNumber = maxValue + 1,
                         ResponseDate = DateTime.UtcNow,
                         PaymentDate = paymentDate.Value,
@@ -80,7 +80,7 @@ namespace PelmeLio.Wallet
 
                     await context.SaveChangesAsync();
 
-                    bankTransactionCode = resultAdding.Entity.Code;
+                    bankTransactionCode = bankTransactionEntry.Entity.Code;
                 }
 
 
@@ -121,7 +121,7 @@ namespace PelmeLio.Wallet
         {
             try
             {
-                var wallet = await context.WalletHistory.Where(e => e.IsValid)
+                var histories = await context.WalletHistory.Where(e => e.IsValid)
                .OrderByDescending(e => e.CreateDate)
                .Skip(pageSize * pageNum).Take(pageSize)
                .Select(e => new WalletDto
@@ -140,7 +140,7 @@ namespace PelmeLio.Wallet
 
 
                 var count = await context.WalletHistory.Where(e => e.IsValid).CountAsync();
-                return new CommonResponseDto<IEnumerable<WalletDto>>(wallet, pageSize, pageNum, count);
+                return new CommonResponseDto<IEnumerable<WalletDto>>(histories, pageSize, pageNum, count);
             }
             catch (Exception)
             {
@@ -155,7 +155,7 @@ namespace PelmeLio.Wallet
             {
                 var user = await authenticationRepository.GetCurrentUser();
 
-                var wallet = await context.WalletHistory.Where(e => e.IsValid && e.UserId == user.Id)
+                var histories = await context.WalletHistory.Where(e => e.IsValid && e.UserId == user.Id)
                .OrderByDescending(e => e.CreateDate)
                .Skip(pageSize * pageNum).Take(pageSize)
                .Select(e => new WalletDto
@@ -171,7 +171,7 @@ namespace PelmeLio.Wallet
                }).ToListAsync();
 
                 var count = await context.WalletHistory.Where(e => e.IsValid && e.UserId == user.Id).CountAsync();
-                return new CommonResponseDto<IEnumerable<WalletDto>>(wallet, pageSize, pageNum, count);
+                return new CommonResponseDto<IEnumerable<WalletDto>>(histories, pageSize, pageNum, count);
             }
             catch (Exception)
             {
@@ -185,7 +185,7 @@ namespace PelmeLio.Wallet
             try
             {
 
-                var wallet = await context.WalletHistory.Where(e => e.IsValid && e.UserId == UserId)
+                var histories = await context.WalletHistory.Where(e => e.IsValid && e.UserId == UserId)
                .OrderByDescending(e => e.CreateDate)
                .Skip(pageSize * pageNum).Take(pageSize)
                .Select(e => new WalletDto
@@ -201,7 +201,7 @@ namespace PelmeLio.Wallet
                }).ToListAsync();
 
                 var count = await context.WalletHistory.Where(e => e.IsValid && e.UserId == UserId).CountAsync();
-                return new CommonResponseDto<IEnumerable<WalletDto>>(wallet, pageSize, pageNum, count);
+                return new CommonResponseDto<IEnumerable<WalletDto>>(histories, pageSize, pageNum, count);
             }
             catch (Exception)
             {
@@ -212,13 +212,13 @@ namespace PelmeLio.Wallet
 
 
         public void SendAddBalanceDirectlyEmail(string email,
-       string transactionNumber, double value, double balance)
+       string bankTransactionCode, double value, double balance)
         {
             var streamReader = new StreamReader(this.hostingEnvironment.WebRootPath + Constants.AddBalanceDirectlyTemplatePath);
             var body = streamReader.ReadToEnd();
             streamReader.Close();
 
-            body = string.Format(body, transactionNumber
+            body = string.Format(body, bankTransactionCode
                 , value, balance);
 
             var mailRequest = new MailRequest()

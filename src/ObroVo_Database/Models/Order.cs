@@ -9,7 +9,7 @@ public class OrderModel : BaseModel
 {
     public Guid UserId { get; set; }
     public UserModel User { get; set; }
-    // Orders placed through OrderRepository.2.cs (AddOrder, BuyProduct) get no code or password.
+    // Orders placed through OrderRepository.ProductCodeOrders.cs (AddOrder, BuyProduct) get no code or password.
     public string? Code { get; set; }
     public int IncrementNumber { get; set; }
     public double TotalPrice { get; set; }
@@ -19,7 +19,7 @@ public class OrderModel : BaseModel
     public string? Note { get; set; }
     public List<OrderProductModel> OrderProducts { get; set; } = [];
 
-    // Card sale fields of OrderRepository.2.cs.
+    // Card sale fields of OrderRepository.ProductCodeOrders.cs.
     public int Qty { get; set; }
     public DateTime? PostedDate { get; set; }
     public string? VoucherURLFront { get; set; }

@@ -20,7 +20,7 @@ public class ProductModel : BaseModel
     public List<ProductFavoriteModel> ProductFavorites { get; set; } = [];
     public List<OrderProductModel> ProductOrders { get; set; } = [];
 
-    // Card sale fields read by OrderRepository.2.cs.
+    // Card sale fields read by OrderRepository.ProductCodeOrders.cs.
     public double PriceMMK { get; set; }
     public double OriginalPrice { get; set; }
     public int Cents { get; set; }
