@@ -366,10 +366,10 @@ public class AuthenticationRepository : IAuthenticationRepository
 
     private JwtSecurityToken GetToken(IEnumerable<Claim> authClaims)
     {
-        SigningCredentials authSigningKey = new(new SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(configuration["JwtConfig:secret"])), "HS256");
+        SigningCredentials signingCredentials = new(new SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(configuration["JwtConfig:secret"])), SecurityAlgorithms.HmacSha256);
 
         return new JwtSecurityToken(issuer: configuration["JwtConfig:validIssuer"], audience: configuration["JwtConfig:validAudience"],
-            claims: authClaims, expires: DateTime.UtcNow.AddDays(1), signingCredentials: authSigningKey);
+            claims: authClaims, expires: DateTime.UtcNow.AddDays(1), signingCredentials: signingCredentials);
     }
 
     private static void CheckResult(IdentityResult result)
@@ -390,9 +390,9 @@ public class AuthenticationRepository : IAuthenticationRepository
 
     private async Task SendMailAsync(string email, string subject, string templatePath, params object[] values)
     {
-        var stream = new StreamReader(hostingEnvironment.WebRootPath + templatePath);
-        var body = await stream.ReadToEndAsync();
-        stream.Close();
+        var reader = new StreamReader(hostingEnvironment.WebRootPath + templatePath);
+        var body = await reader.ReadToEndAsync();
+        reader.Close();
 
         // Not awaited, as the other repositories send theirs.
         _ = mailService.SendEmailAsync(new MailRequest

@@ -119,8 +119,8 @@ public partial class OrderRepository
         {
             userId = _jwtVerification.UserId;
         }
-        var exp = Filter(orderStatus, search, from, to, fromTotalPrice, toTotalPrice, userId);
-        var query = context.Order.Where(exp);
+        var filter = Filter(orderStatus, search, from, to, fromTotalPrice, toTotalPrice, userId);
+        var query = context.Order.Where(filter);
         query = orderSort switch
         {
             OrderSort.Code => isAsc == true ? query.OrderBy(o => o.IncrementNumber) : query.OrderByDescending(o => o.IncrementNumber),
@@ -141,7 +141,7 @@ public partial class OrderRepository
             User = new UserDto { Id = o.UserId, Code = o.User.Code, Name = o.User.FullName }
         }).ToListAsync();
 
-        var count = await context.Order.Where(exp).CountAsync();
+        var count = await context.Order.Where(filter).CountAsync();
 
         return new CommonResponseDto<List<OrderDto>>(data, pageSize, pageNum, count);
     }

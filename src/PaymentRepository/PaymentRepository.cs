@@ -175,21 +175,21 @@ namespace PelmeLio.PaymentRepository
         {
             try
             {
-                var role = httpContextAccessor.HttpContext!.User.Claims.Where(c => c.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/role").Select(c => c.Value).FirstOrDefault();
+                var role = httpContextAccessor.HttpContext!.User.Claims.Where(c => c.Type == ClaimTypes.Role).Select(c => c.Value).FirstOrDefault();
                 if (role != "Employee" && role != "SuperAdmin")
                 {
                     // Staff roles ("Employee", "SuperAdmin") may list any user's transfers or all
                     // of them. Every other caller is pinned to the id in their own name-identifier
                     // claim, whatever userId was passed in.
                     userId = Guid.Parse(httpContextAccessor.HttpContext.User.Claims
-                        .Where(c => c.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")
+                        .Where(c => c.Type == ClaimTypes.NameIdentifier)
                         .Select(c => c.Value).FirstOrDefault()!);
                 }
 
                 // The from/to bounds compare calendar dates only, so both ends are inclusive whole
                 // days. With from = to = 5 March, every transfer paid on 5 March at any time
                 // matches.
-                Expression<Func<BankTransactionModel, bool>> exp = b => b.IsValid &&
+                Expression<Func<BankTransactionModel, bool>> filter = b => b.IsValid &&
                 (!userId.HasValue || b.UserId == userId) &&
                 (bankTransactionStatus.Count == 0 || bankTransactionStatus.Contains(b.BankTransactionStatus)) &&
                 (string.IsNullOrEmpty(search) || b.Code.Contains(search) || b.User.FirstName.Contains(search) || b.User.MiddleName.Contains(search) || b.User.LastName.Contains(search) || b.BankName.Contains(search) || b.TransactionNumber.Contains(search)) &&
@@ -197,7 +197,7 @@ namespace PelmeLio.PaymentRepository
                 (!from.HasValue || b.PaymentDate.Date >= from.Value.Date) &&
                 (!to.HasValue || b.PaymentDate.Date <= to.Value.Date);
 
-                var query = context.BankTransaction.Where(exp);
+                var query = context.BankTransaction.Where(filter);
 
                 if (bankTransactionSort.HasValue)
                 {
@@ -242,7 +242,7 @@ namespace PelmeLio.PaymentRepository
 
                 // The total is counted with the same filter but without paging, so it reflects
                 // every matching row for the pager.
-                var count = await context.BankTransaction.Where(exp).CountAsync();
+                var count = await context.BankTransaction.Where(filter).CountAsync();
 
                 return new CommonResponseDto<IEnumerable<BankTransactionDto>>(data, pageSize, pageNum, count);
             }
@@ -391,10 +391,10 @@ namespace PelmeLio.PaymentRepository
         }
 
         /// <summary>
-        /// Template placeholders: {0} is the value passed as transactionNumber, {1} the amount and
+        /// Template placeholders: {0} is the transaction code, {1} the amount and
         /// {2} the resulting balance.
         /// </summary>
-        public void SendSorryOfRejectBankTransactionEmail(string email, string transactionNumber , double value , double balance)
+        public void SendSorryOfRejectBankTransactionEmail(string email, string transactionCode , double value , double balance)
         {
             try
             {
@@ -402,7 +402,7 @@ namespace PelmeLio.PaymentRepository
                 string mailtext = streamReader.ReadToEnd();
                 streamReader.Close();
 
-                mailtext = string.Format(mailtext, transactionNumber , value , balance);
+                mailtext = string.Format(mailtext, transactionCode , value , balance);
 
                 this.mailService.SendEmailAsync(new MailRequest()
                 {
@@ -481,7 +481,7 @@ namespace PelmeLio.PaymentRepository
                 // This is the same filter as the list, written out for each combination of
                 // from/to. Unlike the list, it applies no role restriction and no paging, so the
                 // caller decides which userId is exported.
-                Expression<Func<BankTransactionModel, bool>> exp = b =>
+                Expression<Func<BankTransactionModel, bool>> filter = b =>
                 b.IsValid &&
                 (!userId.HasValue || b.UserId == userId) &&
                 (bankTransactionStatus.Count == 0 || bankTransactionStatus.Contains(b.BankTransactionStatus)) &&
@@ -492,7 +492,7 @@ namespace PelmeLio.PaymentRepository
                  (from.HasValue ? b.PaymentDate.Date >= from.Value.Date : b.PaymentDate.Date <= to.Value.Date)));
                 // Rows are only read for the sheet, so they are not tracked. They are ordered by
                 // creation time, not payment date as in the list.
-                var query = await context.BankTransaction.Where(exp).Include(b => b.User).OrderByDescending(b => b.CreateDate).AsNoTracking().ToListAsync();
+                var bankTransactions = await context.BankTransaction.Where(filter).Include(b => b.User).OrderByDescending(b => b.CreateDate).AsNoTracking().ToListAsync();
 
 
                 IWorkbook workbook = new XSSFWorkbook();
@@ -532,7 +532,7 @@ namespace PelmeLio.PaymentRepository
 
                 // Row 0 holds the headers, so data starts at row 1.
                 int rowIndex = 1;
-                foreach (var item in query)
+                foreach (var item in bankTransactions)
                 {
                     int cellIndex = 0;
                     var dataRow = sheet.CreateRow(rowIndex);
@@ -580,7 +580,7 @@ namespace PelmeLio.PaymentRepository
                 workbook.Write(memoryStream, false);
 
                 MemoryStream ms = new MemoryStream(memoryStream.ToArray());
-                string fileName = $"List of bank transactions.xlsx";
+                string fileName = "List of bank transactions.xlsx";
                 // The file wraps ms from position 0. The caller receives ms as well, because it
                 // must stay open until the file is read and then be disposed.
                 IFormFile file = new FormFile(ms, 0, ms.Length, null, fileName)

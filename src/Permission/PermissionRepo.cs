@@ -189,8 +189,8 @@ public class PermissionRepo : IPermissionRepo
 
             // Three claims go into the token: the employee id, a fresh Jti for each sign-in, and a
             // role of "SuperAdmin" for admins or "Employee" for everyone else.
-            List<Claim> ats = new(3) { new Claim(ClaimTypes.NameIdentifier, employeeModel.Id.ToString()), new Claim(JwtRegisteredClaimNames.Jti, Guid.NewGuid().ToString()), new Claim(ClaimTypes.Role, !employeeModel.IsAdmin ? "Employee" : "SuperAdmin") };
-            JwtSecurityToken authToken = GetToken(ats);
+            List<Claim> claims = new(3) { new Claim(ClaimTypes.NameIdentifier, employeeModel.Id.ToString()), new Claim(JwtRegisteredClaimNames.Jti, Guid.NewGuid().ToString()), new Claim(ClaimTypes.Role, !employeeModel.IsAdmin ? "Employee" : "SuperAdmin") };
+            JwtSecurityToken authToken = GetToken(claims);
 
             return new EmployeeDto
             {
@@ -270,19 +270,19 @@ public class PermissionRepo : IPermissionRepo
 
     public async Task<CommonResponseDto<List<RoleDto>>> GetEmployeeRoleAsync(Guid? empId = null)
     {
-        string userRole = string.Empty;
+        string callerId = string.Empty;
 
         // When no id is passed, the caller's NameIdentifier claim is used.
         if (!empId.HasValue)
-            userRole = httpContextAccessor.HttpContext.User.Claims.Where(c => c.Type == ClaimTypes.NameIdentifier).Select(c => c.Value).FirstOrDefault();
+            callerId = httpContextAccessor.HttpContext.User.Claims.Where(c => c.Type == ClaimTypes.NameIdentifier).Select(c => c.Value).FirstOrDefault();
 
-        if (string.IsNullOrEmpty(userRole) && !empId.HasValue)
+        if (string.IsNullOrEmpty(callerId) && !empId.HasValue)
         {
             throw new AccessViolationException(sharedLocalizer[ErrorMessages.NoAccess]);
         }
 
         // Guid.Parse throws a FormatException if the claim value is not a GUID.
-        empId ??= Guid.Parse(userRole);
+        empId ??= Guid.Parse(callerId);
 
         return new CommonResponseDto<List<RoleDto>>(await context.EmployeeRole.Where(er => er.EmployeeId == empId).Select(r => new RoleDto
         {
@@ -306,8 +306,8 @@ public class PermissionRepo : IPermissionRepo
 
         try
         {
-            IQueryable<EmployeeModel> uEmployee = context.Employee.Where(e => e.Email == employeeFormDto.Email.Trim().ToLower());
-            if (await uEmployee.FirstOrDefaultAsync() != null)
+            IQueryable<EmployeeModel> sameEmailEmployees = context.Employee.Where(e => e.Email == employeeFormDto.Email.Trim().ToLower());
+            if (await sameEmailEmployees.FirstOrDefaultAsync() != null)
             {
                 throw new ValidException(employeeLocalizer[ErrorMessages.EmployeeAlreadyExit]);
             }
@@ -559,7 +559,6 @@ public class PermissionRepo : IPermissionRepo
 
             // Guid.Parse throws if the NameIdentifier claim is missing or is not a GUID.
             Guid userId = Guid.Parse(httpContextAccessor.HttpContext.User.Claims.Where(c => c.Type == ClaimTypes.NameIdentifier).Select(c => c.Value).FirstOrDefault());
-            string role = httpContextAccessor.HttpContext.User.Claims.Where(c => c.Type == ClaimTypes.Role).Select(c => c.Value).FirstOrDefault();
 
             // Only valid link rows are included, so role rights come from those alone. If the
             // employee row no longer exists, employeeModel is null and the mapping below throws.
@@ -637,14 +636,12 @@ public class PermissionRepo : IPermissionRepo
     {
         // The key is the UTF-8 bytes of the configured secret. For HS256 the token library rejects
         // keys shorter than 256 bits, so the secret needs at least 32 bytes.
-        SigningCredentials authSigningKey = new(new SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(configuration["JwtConfig:secret"])), "HS256");
+        SigningCredentials signingCredentials = new(new SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(configuration["JwtConfig:secret"])), SecurityAlgorithms.HmacSha256);
 
         // The token expires one day after it is issued, in UTC. Its ValidTo is returned to the
         // client as ExpireDate.
-        JwtSecurityToken jwtToken = new(issuer: configuration["JwtConfig:validIssuer"], audience: configuration["JwtConfig:validAudience"],
-        claims: authClaims, expires: DateTime.UtcNow.AddDays(1), signingCredentials: authSigningKey);
-
-        return jwtToken;
+        return new JwtSecurityToken(issuer: configuration["JwtConfig:validIssuer"], audience: configuration["JwtConfig:validAudience"],
+        claims: authClaims, expires: DateTime.UtcNow.AddDays(1), signingCredentials: signingCredentials);
     }
 
     public async Task<bool> CheckIfEmployeeActiveAsync(Guid empId)
@@ -669,7 +666,7 @@ public class PermissionRepo : IPermissionRepo
 
             // Roles are loaded so that each row can list role names. No tracking is needed because
             // nothing is saved.
-            List<EmployeeModel> listEmployees = await context.Employee.Where(filter).Include(e => e.EmployeeRoles).ThenInclude(er => er.Role).OrderByDescending(c => c.CreateDate).AsNoTracking().ToListAsync();
+            List<EmployeeModel> employees = await context.Employee.Where(filter).Include(e => e.EmployeeRoles).ThenInclude(er => er.Role).OrderByDescending(c => c.CreateDate).AsNoTracking().ToListAsync();
 
             IWorkbook workbook = new XSSFWorkbook();
             ISheet excelSheet = workbook.CreateSheet("Employees");
@@ -700,27 +697,27 @@ public class PermissionRepo : IPermissionRepo
             headerRow.Cells[4].CellStyle = headerCellStyle;
 
             // Create Excel content
-            int j = 1;
+            int rowIndex = 1;
 
-            foreach (EmployeeModel order in listEmployees)
+            foreach (EmployeeModel employee in employees)
             {
                 int cellNumber = 0;
                 // Data rows start at 1 because row 0 holds the header.
-                IRow productRow = excelSheet.CreateRow(j);
+                IRow employeeRow = excelSheet.CreateRow(rowIndex);
 
-                productRow.CreateCell(cellNumber)?.SetCellValue(order.Code);
+                employeeRow.CreateCell(cellNumber)?.SetCellValue(employee.Code);
                 cellNumber++;
-                productRow.CreateCell(cellNumber)?.SetCellValue(order.FullName);
+                employeeRow.CreateCell(cellNumber)?.SetCellValue(employee.FullName);
                 cellNumber++;
-                productRow.CreateCell(cellNumber)?.SetCellValue(order.Email);
+                employeeRow.CreateCell(cellNumber)?.SetCellValue(employee.Email);
                 cellNumber++;
-                productRow.CreateCell(cellNumber)?.SetCellValue(order.PhoneNumber);
+                employeeRow.CreateCell(cellNumber)?.SetCellValue(employee.PhoneNumber);
                 cellNumber++;
                 // Roles are joined with ", " into one cell. An employee with no roles gets an
                 // empty cell.
-                List<string> roles = order.EmployeeRoles.Select(er => er.Role.Name).ToList();
-                productRow.CreateCell(cellNumber)?.SetCellValue(string.Join(", ", roles));
-                j++;
+                List<string> roles = employee.EmployeeRoles.Select(er => er.Role.Name).ToList();
+                employeeRow.CreateCell(cellNumber)?.SetCellValue(string.Join(", ", roles));
+                rowIndex++;
             }
             MemoryStream memoryStream = new();
             // Passing false closes the stream after writing. ToArray still works on a closed
@@ -728,11 +725,11 @@ public class PermissionRepo : IPermissionRepo
             workbook.Write(memoryStream, false);
 
             // The copy is a fresh, open stream at position 0, which the returned file reads from.
-            MemoryStream memoryStream2 = new(memoryStream.ToArray());
+            MemoryStream fileStream = new(memoryStream.ToArray());
 
             string filename = "List of employees.xlsx";
             // The form field name is null. The caller supplies any other download name.
-            IFormFile file = new FormFile(memoryStream2, 0, memoryStream2.Length, null, filename)
+            IFormFile file = new FormFile(fileStream, 0, fileStream.Length, null, filename)
             {
                 Headers = new HeaderDictionary(),
                 ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
@@ -740,7 +737,7 @@ public class PermissionRepo : IPermissionRepo
 
             // The stream is returned alongside the file because the file reads from it, so it must
             // stay open until the response is sent.
-            return (file, memoryStream2);
+            return (file, fileStream);
         }
         catch (Exception)
         {
