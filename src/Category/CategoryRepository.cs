@@ -52,7 +52,7 @@ public class CategoryRepository : ICategoryRepository
 
         // The code is "C00" followed by the number, with no padding. Example: maxValue 9 gives
         // "C0010" and IncrementNumber 10. An Order of zero falls back to that same number.
-        var Category = new CategoryModel
+        var category = new CategoryModel
         {
             Name = addCategoryDto.Name,
 
@@ -64,71 +64,62 @@ public class CategoryRepository : ICategoryRepository
 
         // The file is saved before the row is inserted. If SaveChangesAsync fails, the file stays
         // on disk with no row pointing to it.
-        var LogoUrl = await FileManagement.SaveFile(addCategoryDto.LogoFile, FileKind.Image);
-        Category.LogoUrl = LogoUrl;
-        await context.Category.AddAsync(Category);
+        category.LogoUrl = await FileManagement.SaveFile(addCategoryDto.LogoFile, FileKind.Image);
+        await context.Category.AddAsync(category);
         await context.SaveChangesAsync();
     }
 
     public async Task UpdateAsync(UpdateCategoryDto updateCategoryDto)
     {
+        var category =
+            await context.Category.FirstOrDefaultAsync(c => c.IsValid && c.Id == updateCategoryDto.Id);
+
+        if (category is null)
         {
-            {
-                var category =
-                    await context.Category.FirstOrDefaultAsync(c => c.IsValid && c.Id == updateCategoryDto.Id);
-
-                if (category is null)
-                {
-                    throw new NotFoundException(categoryLocalizer[ErrorMessages.CategoryNotFound]);
-                }
-
-                category.Name = updateCategoryDto.Name;
-                category.IsActive = updateCategoryDto.IsActive;
-                // Unlike AddAsync, an Order of zero is stored as given and is not replaced.
-                category.Order = updateCategoryDto.Order;
-
-                if (updateCategoryDto.LogoFile is not null)
-                {
-                    // The new file is saved before the old one is deleted. If saving throws, the
-                    // category keeps its current logo.
-                    var res = await FileManagement.SaveFile(updateCategoryDto.LogoFile, FileKind.Image);
-                    FileManagement.DeleteFile(category.LogoUrl);
-
-                    category.LogoUrl = res;
-                }
-
-                await context.SaveChangesAsync();
-            }
+            throw new NotFoundException(categoryLocalizer[ErrorMessages.CategoryNotFound]);
         }
+
+        category.Name = updateCategoryDto.Name;
+        category.IsActive = updateCategoryDto.IsActive;
+        // Unlike AddAsync, an Order of zero is stored as given and is not replaced.
+        category.Order = updateCategoryDto.Order;
+
+        if (updateCategoryDto.LogoFile is not null)
+        {
+            // The new file is saved before the old one is deleted. If saving throws, the
+            // category keeps its current logo.
+            var newLogoUrl = await FileManagement.SaveFile(updateCategoryDto.LogoFile, FileKind.Image);
+            FileManagement.DeleteFile(category.LogoUrl);
+
+            category.LogoUrl = newLogoUrl;
+        }
+
+        await context.SaveChangesAsync();
     }
 
     public async Task RemoveAsync(Guid id)
     {
+        // This maximum is read over every row, deleted ones included, and nothing below
+        // uses it.
+        var maxValue = await context.Category.MaxAsync(p => (int?)p.IncrementNumber);
+
+        // A row linked to any company never matches here. So a linked id, an unknown id
+        // and an already deleted id all end in the same "associated" error.
+        var category =
+            await context.Category.FirstOrDefaultAsync(p => p.IsValid &&
+                p.Id == id && !context.CompanyCategoryMapping.Where(cm => cm.CategoryId == p.Id).Any());
+
+        if (category is null)
         {
-            {
-                // This maximum is read over every row, deleted ones included, and nothing below
-                // uses it.
-                var maxValue = await context.Category.MaxAsync(p => (int?)p.IncrementNumber);
-
-                // A row linked to any company never matches here. So a linked id, an unknown id
-                // and an already deleted id all end in the same "associated" error.
-                var category =
-                    await context.Category.FirstOrDefaultAsync(p => p.IsValid &&
-                        p.Id == id && !context.CompanyCategoryMapping.Where(cm => cm.CategoryId == p.Id).Any());
-
-                if (category is null)
-                {
-                    throw new NotFoundException(categoryLocalizer[ErrorMessages.CategoryCountAssociated]);
-                }
-
-                // This is a soft delete: the row and its logo file stay, and every query in this
-                // class filters on IsValid.
-                category.IsValid = false;
-                category.DeleteDate = DateTime.Now;
-
-                await context.SaveChangesAsync();
-            }
+            throw new NotFoundException(categoryLocalizer[ErrorMessages.CategoryCountAssociated]);
         }
+
+        // This is a soft delete: the row and its logo file stay, and every query in this
+        // class filters on IsValid.
+        category.IsValid = false;
+        category.DeleteDate = DateTime.Now;
+
+        await context.SaveChangesAsync();
     }
 
     public async Task<CommonResponseDto<List<CategoryDto>>> GetAllAsync(int pageSize, int pageNum, string search)
@@ -214,7 +205,7 @@ public class CategoryRepository : ICategoryRepository
         {
             //Get all List With FilterColumns
 
-            var result = await context.Category
+            var categories = await context.Category
                 .Where(c => c.IsValid &&
                             (string.IsNullOrEmpty(search) ||
                              c.Name.Contains(search) || c.Code.Contains(search))).OrderByDescending(c => c.CreateDate)
@@ -241,7 +232,7 @@ public class CategoryRepository : ICategoryRepository
 
             //Cells row
             var rowNumber = 1;
-            foreach (var category in result)
+            foreach (var category in categories)
             {
                 var columnNumber = 0;
                 var row = sheet.CreateRow(rowNumber);
@@ -257,14 +248,13 @@ public class CategoryRepository : ICategoryRepository
             }
 
             //برای تغیر نام فایل اکسل
-            var fileName = $"List of categories.xlsx";
-            MemoryStream fileStream;
+            var fileName = "List of categories.xlsx";
             var memoryStream = new MemoryStream();
             workbook.Write(memoryStream, false);
             // The workbook is copied into a fresh stream, so the returned stream starts at
             // position zero and is ready to read. That stream is returned along with the form file
             // wrapping it, and the caller must keep it open while the file is read.
-            fileStream = new MemoryStream(memoryStream.ToArray());
+            var fileStream = new MemoryStream(memoryStream.ToArray());
             IFormFile formFile = new FormFile(fileStream, 0, fileStream.Length, null, fileName)
 
             {

@@ -70,7 +70,7 @@ public class NotificationRepo : INotificationRepo
     /// </summary>
     private (string title, string body) Message(NotificationType notificationType, string? code, string? language)
     {
-        var culture = CultureInfo.CurrentUICulture;
+        var previousCulture = CultureInfo.CurrentUICulture;
         if (!string.IsNullOrEmpty(language))
         {
             CultureInfo.CurrentUICulture = new CultureInfo(language);
@@ -90,7 +90,7 @@ public class NotificationRepo : INotificationRepo
         }
         finally
         {
-            CultureInfo.CurrentUICulture = culture;
+            CultureInfo.CurrentUICulture = previousCulture;
         }
     }
 

@@ -17,7 +17,6 @@ using ObroVo_SharedKernal.Exceptions;
 using ObroVo_DTO.Users;
 using ObroVo_DTO.Product;
 using ObroVo_SharedKernal.Helper;
-using ObroVo_DTO.ExportExcel;
 using Microsoft.AspNetCore.Http;
 using NPOI.SS.UserModel;
 using System.ComponentModel;
@@ -43,10 +42,10 @@ namespace PelmeLio.Plan
                 // covers the full catalogue even with no file; sheet rows only override prices.
                 // Example: catalogue {A:10, B:20} and a sheet row A=8 give plan prices {A:8,
                 // B:20}.
-                Dictionary<Guid, double> allProductsModel = await context.Product.AsNoTracking()
+                Dictionary<Guid, double> planPrices = await context.Product.AsNoTracking()
                    .Where(p => p.IsValid)
                    .ToDictionaryAsync(p => p.Id, p => p.Price);
-                Dictionary<Guid, double> products = new Dictionary<Guid, double>();
+                Dictionary<Guid, double> sheetPrices = new Dictionary<Guid, double>();
                 if (planFormDto.File != null)
                 {
                     // Registering the code-pages provider lets ExcelDataReader read legacy
@@ -70,14 +69,14 @@ namespace PelmeLio.Plan
                                 // a name listed in Constants.ExcelStaticColumnNames (compared
                                 // lowercased); any other text fails Guid.Parse and aborts the
                                 // whole add.
-                                var target = reader.GetValue(0).ToString().ToLower();
-                                if (!Constants.ExcelStaticColumnNames.Contains(target))
+                                var firstCell = reader.GetValue(0).ToString().ToLower();
+                                if (!Constants.ExcelStaticColumnNames.Contains(firstCell))
                                 {
                                     // Column 0 is the product Id and column 3 the plan price. A
                                     // product Id repeated in the sheet makes Dictionary.Add throw,
                                     // and a null cell throws on ToString, so every data row needs
                                     // both cells filled.
-                                    products.Add(Guid.Parse(reader.GetValue(0).ToString()), double.Parse(reader.GetValue(3).ToString()));
+                                    sheetPrices.Add(Guid.Parse(reader.GetValue(0).ToString()), double.Parse(reader.GetValue(3).ToString()));
                                 }
                             }
                         }
@@ -85,9 +84,9 @@ namespace PelmeLio.Plan
                 }
                 // The indexer both overrides known products and adds any Id from the sheet that is
                 // not a valid product, so such rows also become plan products.
-                foreach (var item in products)
+                foreach (var item in sheetPrices)
                 {
-                    allProductsModel[item.Key] = item.Value;
+                    planPrices[item.Key] = item.Value;
                 }
                 // Numbering continues from the highest IncrementNumber among valid plans only;
                 // with no valid plans it starts at 1. Example: a max of 7 gives IncrementNumber 8
@@ -103,7 +102,7 @@ namespace PelmeLio.Plan
                     Name = planFormDto.Name,
                     Code = "PL00" + (maxValue + 1),
                     IncrementNumber = maxValue + 1,
-                    PlanProducts = allProductsModel.Select(p => new PlanProductModel
+                    PlanProducts = planPrices.Select(p => new PlanProductModel
                     {
                         Price = p.Value,
                         ProductId = p.Key
@@ -130,8 +129,8 @@ namespace PelmeLio.Plan
                 var planModel = await context.Plan.Where(p => p.IsValid && p.Id == planFormDto.Id).FirstOrDefaultAsync();
                 // The plan must exist and be valid, otherwise this dereference throws.
                 planModel!.Name = planFormDto.Name;
-                Dictionary<Guid, double> products = new Dictionary<Guid, double>();
-                List<PlanProductModel> planProductModel = new List<PlanProductModel>();
+                Dictionary<Guid, double> sheetPrices = new Dictionary<Guid, double>();
+                List<PlanProductModel> newPlanProducts = new List<PlanProductModel>();
                 if (planFormDto.File != null)
                 {
                     Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -147,31 +146,31 @@ namespace PelmeLio.Plan
                         {
                             while (reader.Read())
                             {
-                                var target = reader.GetValue(0).ToString().ToLower();
-                                if (!Constants.ExcelStaticColumnNames.Contains(target))
+                                var firstCell = reader.GetValue(0).ToString().ToLower();
+                                if (!Constants.ExcelStaticColumnNames.Contains(firstCell))
                                 {
-                                    products.Add(Guid.Parse(reader.GetValue(0).ToString()), double.Parse(reader.GetValue(3).ToString()));
+                                    sheetPrices.Add(Guid.Parse(reader.GetValue(0).ToString()), double.Parse(reader.GetValue(3).ToString()));
                                 }
                             }
                         }
                     }
                 }
-                if (products.Count > 0)
+                if (sheetPrices.Count > 0)
                 {
                     // Keyed by ProductId, so this throws if the plan has two valid rows for the same
                     // product.
-                    var allProductsModel = await context.PlanProduct.Where(pp => pp.IsValid && pp.PlanId == planFormDto.Id).ToDictionaryAsync(pp => pp.ProductId);
-                    foreach (var item in products)
+                    var existingPlanProducts = await context.PlanProduct.Where(pp => pp.IsValid && pp.PlanId == planFormDto.Id).ToDictionaryAsync(pp => pp.ProductId);
+                    foreach (var item in sheetPrices)
                     {
-                        if (allProductsModel.ContainsKey(item.Key))
+                        if (existingPlanProducts.ContainsKey(item.Key))
                         {
                             // These entities are tracked, so the price change is written by
                             // SaveChangesAsync below along with the new rows.
-                            allProductsModel[item.Key]!.Price = item.Value;
+                            existingPlanProducts[item.Key].Price = item.Value;
                         }
                         else
                         {
-                            planProductModel.Add(new PlanProductModel
+                            newPlanProducts.Add(new PlanProductModel
                             {
                                 ProductId = item.Key,
                                 Price = item.Value,
@@ -181,7 +180,7 @@ namespace PelmeLio.Plan
                     }
                 }
 
-                await context.PlanProduct.AddRangeAsync(planProductModel);
+                await context.PlanProduct.AddRangeAsync(newPlanProducts);
                 await context.SaveChangesAsync();
                 await context.Database.CommitTransactionAsync();
             }
@@ -219,8 +218,8 @@ namespace PelmeLio.Plan
         /// </summary>
         public async Task<CommonResponseDto<List<PlanDto>>> GetAllAsync(string? search, PlanSort? planSort, bool? isAsc, int pageSize, int pageNum)
         {
-            Expression<Func<PlanModel, bool>> global = p => (p.IsValid && (string.IsNullOrEmpty(search) || p.Name.Contains(search) || p.Code.Contains(search)));
-            var data = context.Plan.Where(global);
+            Expression<Func<PlanModel, bool>> predicate = p => (p.IsValid && (string.IsNullOrEmpty(search) || p.Name.Contains(search) || p.Code.Contains(search)));
+            var data = context.Plan.Where(predicate);
             if (planSort is not null)
             {
                 switch (planSort.Value)
@@ -240,7 +239,7 @@ namespace PelmeLio.Plan
             {
                 data = data.OrderByDescending(p => p.CreateDate);
             }
-            var plansDto = await data.Where(global).Skip(pageNum * pageSize).Take(pageSize).Select(p => new PlanDto
+            var plansDto = await data.Skip(pageNum * pageSize).Take(pageSize).Select(p => new PlanDto
             {
                 Id = p.Id,
                 Name = p.Name,
@@ -248,7 +247,7 @@ namespace PelmeLio.Plan
             }).ToListAsync();
             // The total counts the same filter over the whole table, before paging, so callers can
             // compute the page count.
-            var totalCount = await context.Plan.Where(global).CountAsync();
+            var totalCount = await context.Plan.Where(predicate).CountAsync();
             return new CommonResponseDto<List<PlanDto>>(plansDto, pageSize, pageNum, totalCount);
         }
         public async Task<CommonResponseDto<PlanDto>> GetAsync(Guid id)
@@ -269,15 +268,15 @@ namespace PelmeLio.Plan
         /// </summary>
         public async Task<CommonResponseDto<List<UserDto>>> GetPlanUserAsync(int pageSize, int pageNum, Guid planId, string? search, NormalUserSort? normalUserSort, bool? isAsc)
         {
-            Expression<Func<PlanUserModel, bool>> predicate = pp => pp.IsValid && pp.PlanId == planId
+            Expression<Func<PlanUserModel, bool>> predicate = pu => pu.IsValid && pu.PlanId == planId
                     && (string.IsNullOrEmpty(search)
-                        || pp.User.FirstName.Contains(search)
-                        || pp.User.LastName.Contains(search)
-                        || pp.User.MiddleName.Contains(search)
-                        || pp.User.Code.Contains(search)
-                        || pp.User.Email.Contains(search)
+                        || pu.User.FirstName.Contains(search)
+                        || pu.User.LastName.Contains(search)
+                        || pu.User.MiddleName.Contains(search)
+                        || pu.User.Code.Contains(search)
+                        || pu.User.Email.Contains(search)
                     );
-            var users = context.PlanUser.Where(predicate).AsQueryable();
+            var users = context.PlanUser.Where(predicate);
 
             if (normalUserSort is not null)
             {
@@ -313,7 +312,7 @@ namespace PelmeLio.Plan
                     && (!toPlanPrice.HasValue || pp.Price <= toPlanPrice)
                     && (!from.HasValue || pp.Product.ProductExpires.Any(pe => pe.ExpireDate.Date >= from.Value.Date))
                     && (!to.HasValue || pp.Product.ProductExpires.Any(pe => pe.ExpireDate.Date <= to.Value.Date));
-            var planProducts = context.PlanProduct.Where(predicate).AsQueryable();
+            var planProducts = context.PlanProduct.Where(predicate);
             if (productSort is not null)
             {
                 switch (productSort.Value)
@@ -358,7 +357,7 @@ namespace PelmeLio.Plan
                         Id = pp.Product.Category.Id,
                         Code = pp.Product.Category.Code,
                         Name = pp.Product.Category.Name,
-                        LogoUrl = pp.Product.Category.LogoUrl!
+                        LogoUrl = pp.Product.Category.LogoUrl
                     }
                 }).ToListAsync();
             int totalCount = await context.PlanProduct.Where(predicate).CountAsync();
@@ -387,7 +386,7 @@ namespace PelmeLio.Plan
                 // This is lazy and is re-evaluated at each use; it reads only in-memory lists, so
                 // the result stays the same.
                 var addedUserIds = userIds.Where(uId => !planModel.Users.Select(u => u.UserId).Contains(uId));
-                var removedUsers = planModel!.Users.Where(u => !userIds.Contains(u.UserId));
+                var removedUsers = planModel.Users.Where(u => !userIds.Contains(u.UserId));
                 context.PlanUser.RemoveRange(removedUsers);
                 // This executes at once in the open transaction, so a rollback also undoes it.
                 await context.PlanUser.Where(pu => pu.IsValid && pu.PlanId != planId && addedUserIds.Contains(pu.UserId)).ExecuteDeleteAsync();
@@ -415,40 +414,39 @@ namespace PelmeLio.Plan
             try
             {
                 var plans = await context.Plan.Where(p => p.IsValid && (string.IsNullOrEmpty(search) || p.Name.Contains(search) || p.Code.Contains(search))).AsNoTracking().OrderByDescending(c => c.CreateDate).ToListAsync();
-                IWorkbook wb = new XSSFWorkbook();
-                var sheet = wb.CreateSheet("Plans");
-                var headerStyle = wb.CreateCellStyle();
-                var font = wb.CreateFont();
+                IWorkbook workbook = new XSSFWorkbook();
+                var sheet = workbook.CreateSheet("Plans");
+                var headerStyle = workbook.CreateCellStyle();
+                var font = workbook.CreateFont();
                 font.IsBold = true;
                 headerStyle.SetFont(font);
-                var title = typeof(ProductItemExcel).GetProperties();
                 var rowHeader = sheet.CreateRow(0);
                 rowHeader.CreateCell(0).SetCellValue("Name");
                 rowHeader.Cells[0].CellStyle = headerStyle;
                 rowHeader.CreateCell(1).SetCellValue("Document number");
                 rowHeader.Cells[1].CellStyle = headerStyle;
-                int num = 1;
+                int rowNumber = 1;
                 foreach (var item in plans)
                 {
-                    var c = 0;
-                    var row = sheet.CreateRow(num);
-                    row.CreateCell(c).SetCellValue(item.Name);
-                    c++;
-                    row.CreateCell(c).SetCellValue(item.Code);
-                    num++;
+                    var columnNumber = 0;
+                    var row = sheet.CreateRow(rowNumber);
+                    row.CreateCell(columnNumber).SetCellValue(item.Name);
+                    columnNumber++;
+                    row.CreateCell(columnNumber).SetCellValue(item.Code);
+                    rowNumber++;
                 }
-                var stream = new MemoryStream();
-                wb.Write(stream, false);
+                var workbookStream = new MemoryStream();
+                workbook.Write(workbookStream, false);
                 // The stream is copied to a fresh one, so the FormFile reads from position 0 over
                 // exactly the written bytes.
-                var stream2 = new MemoryStream(stream.ToArray());
+                var fileStream = new MemoryStream(workbookStream.ToArray());
                 string fileName = "List of plans.xlsx";
-                var formFile = new FormFile(stream2, 0, stream2.Length, null!, fileName)
+                var formFile = new FormFile(fileStream, 0, fileStream.Length, null!, fileName)
                 {
                     Headers = new HeaderDictionary(),
                     ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet"
                 };
-                return (File: formFile, Stream: stream2);
+                return (formFile, fileStream);
             }
             catch (Exception)
             {
@@ -459,7 +457,7 @@ namespace PelmeLio.Plan
         {
             // This hard-updates the row by Id, ignoring IsValid; an unknown Id changes nothing and
             // raises no error.
-            int act = await context.PlanProduct.Where(p => p.Id == id).ExecuteUpdateAsync(p => p.SetProperty(c => c.Price, _ => price));
+            await context.PlanProduct.Where(p => p.Id == id).ExecuteUpdateAsync(p => p.SetProperty(c => c.Price, _ => price));
         }
         public async Task RemoveUserPlanAsync(Guid id)
         {

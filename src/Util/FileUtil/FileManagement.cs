@@ -5,17 +5,17 @@ namespace PelmeLio.Util.FileUtil;
 
 public class FileManagement
 {
-    public static async Task<List<string>> SaveFiles(List<IFormFile> files, FileKind fileEntityName)
+    public static async Task<List<string>> SaveFiles(List<IFormFile> files, FileKind fileKind)
     {
         var fileUrls = new List<string>();
 
         foreach (var file in files)
         {
-            var folder = $"{fileEntityName}/" + Guid.NewGuid() +
+            var relativePath = $"{fileKind}/" + Guid.NewGuid() +
                                     "_" +
                                     Path.GetFileName(file.FileName);
 
-            var path = Path.Combine("wwwroot/", folder);
+            var path = Path.Combine("wwwroot/", relativePath);
 
             // Ensure directory exists
             if (!Directory.Exists(Path.GetDirectoryName(path)))
@@ -26,19 +26,19 @@ public class FileManagement
             using var stream = new FileStream(path, FileMode.Create);
             await file.CopyToAsync(stream);
 
-            fileUrls.Add(folder);
+            fileUrls.Add(relativePath);
         }
 
         return fileUrls;
     }
 
-    public static async Task<string> SaveFile(IFormFile file, FileKind FileName)
+    public static async Task<string> SaveFile(IFormFile file, FileKind fileKind)
     {
-        var folder = $"{FileName}/" + Guid.NewGuid() +
+        var relativePath = $"{fileKind}/" + Guid.NewGuid() +
                                     "_" +
                                     Path.GetFileName(file.FileName);
 
-        var path = Path.Combine("wwwroot/", folder);
+        var path = Path.Combine("wwwroot/", relativePath);
 
         // Ensure directory exists
         if (!Directory.Exists(Path.GetDirectoryName(path)))
@@ -49,8 +49,7 @@ public class FileManagement
         await using var stream = new FileStream(path, FileMode.Create);
         await file.CopyToAsync(stream);
 
-        await stream.DisposeAsync();
-        return folder;
+        return relativePath;
     }
 
     public static void DeleteFile(string url)

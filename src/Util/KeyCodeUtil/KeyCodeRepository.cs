@@ -34,9 +34,8 @@ namespace PelmeLio.Util.KeyCodeUtil
                     Value = 1
                 });
                 await context.SaveChangesAsync();
-                result = 1;
 
-                return result;
+                return 1;
             }
 
             return result + 1;
