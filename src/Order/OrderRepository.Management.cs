@@ -59,12 +59,12 @@ public partial class OrderRepository
             var today = DateTime.UtcNow.Date;
             List<ProductItemModel> items = [];
             // Items are only handed over once every line has enough, so a refusal changes nothing.
-            foreach (var line in order.OrderProducts.Where(op => op.IsValid).GroupBy(op => op.ProductId, op => op.Quantity))
+            foreach (var productQuantities in order.OrderProducts.Where(op => op.IsValid).GroupBy(op => op.ProductId, op => op.Quantity))
             {
-                var quantity = line.Sum();
+                var quantity = productQuantities.Sum();
                 var lineItems = await context.ProductItem
                     .Where(i => i.IsValid && !i.OrderId.HasValue && i.ProductExpire.IsValid &&
-                                i.ProductExpire.ProductId == line.Key && i.ProductExpire.ExpireDate.Date >= today)
+                                i.ProductExpire.ProductId == productQuantities.Key && i.ProductExpire.ExpireDate.Date >= today)
                     .OrderBy(i => i.ProductExpire.ExpireDate).Take(quantity).ToListAsync();
                 if (lineItems.Count < quantity)
                 {

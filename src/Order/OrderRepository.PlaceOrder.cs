@@ -63,7 +63,7 @@ public partial class OrderRepository(
                 .Include(p => p.ProductExpires.Where(pe => pe.ExpireDate.Date <= currentDate && pe.IsValid))
                 .AsSingleQuery()
                 .ToDictionaryAsync(p => p.Id);
-			double price = 0;
+			double totalPrice = 0;
 			List<OrderProductModel> orderProducts = [];
 			foreach (var productModel in productsWithPlanAndExpiry)
             {
@@ -78,7 +78,7 @@ public partial class OrderRepository(
 				// Lines sharing a ProductId add up, e.g. two lines of 2 and 3 for one product price
 				// as 5 on one order line. A productId with no row in the database adds nothing and
 				// gets no order line.
-				price += userPlanProduct.Price * dto.Where(d => d.ProductId == productModel.Value.Id).Sum(x => x.Quantity);
+				totalPrice += userPlanProduct.Price * dto.Where(d => d.ProductId == productModel.Value.Id).Sum(x => x.Quantity);
 
 				orderProducts.Add(
                     new OrderProductModel()
@@ -93,7 +93,7 @@ public partial class OrderRepository(
 
             // The check compares the summed line totals; for example, 2 × 15.5 plus 1 × 9 gives
             // 40, so a balance of 39.99 is refused.
-            if(user.Balance < price)
+            if(user.Balance < totalPrice)
             {
                 throw new ValidException(orderLocalizer[ErrorMessages.NoEnoughMoney]);
             }
@@ -106,10 +106,10 @@ public partial class OrderRepository(
                 maxIncrementNumber = await context.Order.Where(p => p.IsValid).MaxAsync(p => p.IncrementNumber);
             }
             string password = StringHelper.GenerateRandomString(10);
-            OrderModel? orderModel = new OrderModel()
+            OrderModel orderModel = new OrderModel()
             {
                 UserId = user.Id,
-                TotalPrice = price,
+                TotalPrice = totalPrice,
                 Code = "O00" + (maxIncrementNumber + 1),
                 IncrementNumber = maxIncrementNumber + 1,
                 Status = OrderStatus.WaitingPay,
@@ -117,11 +117,11 @@ public partial class OrderRepository(
                 Password = password
             };
 
-            var result = await context.Order.AddAsync(orderModel);
+            var orderEntry = await context.Order.AddAsync(orderModel);
 
             // The balance is reduced on the tracked user and saved in the same SaveChanges as the
             // order, so both land or neither does.
-            user.Balance -= price;
+            user.Balance -= totalPrice;
             await context.SaveChangesAsync();
             await context.Database.CommitTransactionAsync();
 
@@ -139,31 +139,30 @@ public partial class OrderRepository(
                 // The row index gives each table row a number starting at 1.
                 productsWithPlanAndExpiry.Select((value, index) => new { index, value })
                     .ToList()
-                    .ForEach(productModel =>
+                    .ForEach(numberedProduct =>
                     {
-                        int productQuantity = dto.Where(d => d.ProductId == productModel.value.Key).Sum(e => e.Quantity);
-                        double productPrice = orderProducts.Where(x => x.ProductId == productModel.value.Key).Select(x => x.Price).FirstOrDefault();
+                        int productQuantity = dto.Where(d => d.ProductId == numberedProduct.value.Key).Sum(e => e.Quantity);
+                        double productPrice = orderProducts.Where(x => x.ProductId == numberedProduct.value.Key).Select(x => x.Price).FirstOrDefault();
                         rows += @$"<tr>
-  <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{productModel.index + 1}</td>
-  <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{productModel.value.Value.Code}</td>
-  <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{productModel.value.Value.Name}</td>
+  <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{numberedProduct.index + 1}</td>
+  <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{numberedProduct.value.Value.Code}</td>
+  <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{numberedProduct.value.Value.Name}</td>
   <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{productQuantity}</td>
   <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{productPrice}</td>
   <td style=""padding: 8px; text-align: left; border-bottom: 1px solid #ddd;"">{productPrice * productQuantity} </td>
 </tr>";
                     });
-                DateTime timeNow = DateTime.UtcNow;
-                var localTime = timeNow.AddMinutes(TimeZone);
+                var localTime = DateTime.UtcNow.AddMinutes(TimeZone);
                 // The template must take six placeholders in this order: order code, name,
                 // customer code, local time, rows, total.
                 mail = string.Format(
                     mail,
-                    result.Entity.Code,
+                    orderEntry.Entity.Code,
                     user.FullName,
                     user.Code,
                     localTime.ToString("yyyy-MM-dd hh:mm tt").Replace("م", "PM").Replace("ص", "AM"),
                     rows,
-                    price);
+                    totalPrice);
                 mailService.SendEmailAsync(new MailRequest()
                 {
                     Body = mail,
@@ -183,8 +182,8 @@ public partial class OrderRepository(
                 await notificationRepo.SendAsync(new SendNotificationDto()
                 {
                     SenderId = user.Id,
-                    ObjectId = result.Entity.Id,
-                    ObjectCode = result.Entity.Code,
+                    ObjectId = orderEntry.Entity.Id,
+                    ObjectCode = orderEntry.Entity.Code,
                     NotificationType = NotificationType.MakeAnOrder,
                 });
             }
@@ -193,7 +192,7 @@ public partial class OrderRepository(
 
             }
 
-            return result.Entity.Id;
+            return orderEntry.Entity.Id;
         }
         catch (Exception e)
         {

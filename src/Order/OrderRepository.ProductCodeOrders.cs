@@ -35,7 +35,7 @@ namespace PelmeLio.Order
                 };
 
                 var productCodes = dto.Select(o => o.ProductCode).ToList();
-                var user = await context.Users.FirstOrDefaultAsync(_ => _.Id == _jwtVerification.UserId);
+                var user = await context.Users.FirstOrDefaultAsync(u => u.Id == _jwtVerification.UserId);
 
                 // Fetch all matching products in one query
                 var products = await context.Product
@@ -84,12 +84,12 @@ namespace PelmeLio.Order
                     }
                 }
 
-                foreach (var failedProductModel in products.Values)
+                foreach (var productModel in products.Values)
                 {
-                    if (failedProductModel.ProductStatusForPublic == (int)AdminProductType.YourFailed)
+                    if (productModel.ProductStatusForPublic == (int)AdminProductType.YourFailed)
                     {
-                        failedProductModel.Status = (int)OrderStatus.CONFIRM;
-                        context.Product.Update(failedProductModel);
+                        productModel.Status = (int)OrderStatus.CONFIRM;
+                        context.Product.Update(productModel);
                     }
                 }
                 
@@ -106,7 +106,7 @@ namespace PelmeLio.Order
                 // Create transaction record
                 var transactionModel = new TransactionModel
                 {
-                    SourceAmount = totalPrice,
+                    SourceAmount = 0,
                     DestinationAmount = totalMmk,
                     TransactionType = (int)TransactionType.Payment,
                     UserId = _jwtVerification.UserId,
@@ -166,7 +166,7 @@ namespace PelmeLio.Order
                 };
 
                 var productCodes = buyProducts.Select(o => o.ProductCode).ToList();
-                var user = await context.Users.FirstOrDefaultAsync(_ => _.Id == _jwtVerification.UserId);
+                var user = await context.Users.FirstOrDefaultAsync(u => u.Id == _jwtVerification.UserId);
 
                 var products = await context.Product
                     .Where(p => productCodes.Contains(p.Code) && p.ApprovedUserId == dto.UserId)
@@ -214,28 +214,26 @@ namespace PelmeLio.Order
                     }
                 }
 
-                foreach (var failedProductModel in products.Values)
+                foreach (var productModel in products.Values)
                 {
-                    if (failedProductModel.ProductStatusForPublic == (int)AdminProductType.YourFailed)
+                    if (productModel.ProductStatusForPublic == (int)AdminProductType.YourFailed)
                     {
-                        failedProductModel.Status = (int)OrderStatus.CONFIRM;
-                        context.Product.Update(failedProductModel);
+                        productModel.Status = (int)OrderStatus.CONFIRM;
+                        context.Product.Update(productModel);
                     }
                 }
 
                 orderModel.TotalPrice = totalMmk;
 
-                var totalPrice = 0;
-
                 var transactionModel = new TransactionModel
                 {
-                    SourceAmount = totalPrice,
+                    SourceAmount = 0,
                     DestinationAmount = totalMmk,
                     TransactionType = (int)TransactionType.Payment,
                     UserId = _jwtVerification.UserId,
                     OrderId = orderModel.Id
                 };
-                var entity = await context.Order.AddAsync(orderModel);
+                await context.Order.AddAsync(orderModel);
                 await context.TransactionModels.AddAsync(transactionModel);
                 context.OrderProduct.AddRange(orderProducts);
                 await context.SaveChangesAsync();
@@ -270,12 +268,12 @@ namespace PelmeLio.Order
         public async Task<string> ConfirmOrder(Guid id)
         {
             var orderModel = await context.Order.FirstOrDefaultAsync(o => o.Id == id) ?? throw new NotFoundException("Order not found");
-            var userModel = await context.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
+            var userModel = await context.Users.FirstOrDefaultAsync(u => u.Id == orderModel.UserId);
             if (orderModel.Status != OrderStatus.WaitingPay)
                 return "Already updated";
 
 
-            var reciverUserModel = await context.Users.FirstOrDefaultAsync(o => o.Id == _jwtVerification.UserId);
+            var receiverAdmin = await context.Users.FirstOrDefaultAsync(u => u.Id == _jwtVerification.UserId);
 
             var transaction = await context.Database.BeginTransactionAsync();
 
@@ -291,8 +289,8 @@ namespace PelmeLio.Order
                     TransactionType = (int)TransactionType.Purchase,
                     UserId = orderModel.UserId,
                     OrderId = orderModel.Id,
-                    ReceiverAdminId = reciverUserModel.Id,
-                    ReceiverAdminName = $"{reciverUserModel.FirstName} {reciverUserModel.LastName}"
+                    ReceiverAdminId = receiverAdmin.Id,
+                    ReceiverAdminName = $"{receiverAdmin.FirstName} {receiverAdmin.LastName}"
                 };
 
                 await context.TransactionModels.AddAsync(transactionModel);
@@ -319,7 +317,7 @@ namespace PelmeLio.Order
         public async Task CancelOrder(Guid id)
         {
             var orderModel = await context.Order.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id) ?? throw new NotFoundException("Order not found");
-            var userModel = await context.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
+            var userModel = await context.Users.FirstOrDefaultAsync(u => u.Id == orderModel.UserId);
             if (orderModel.Status != OrderStatus.WaitingPay)
                 throw new Exception("Order already updated.");
 
@@ -328,13 +326,13 @@ namespace PelmeLio.Order
             {
                 orderModel.Status = OrderStatus.Cancel;
                 await UpdateQtyAndPriceAfterEdit(orderModel, 0, [], "Refund Balance");
-                var entity = context.Order.Update(orderModel);
+                context.Order.Update(orderModel);
                 await context.SaveChangesAsync();
 
                 if (userModel.FCMToken != null)
                 {
                     await fCMservice.SendNotificationAsync(new List<string> { userModel.FCMToken }, "Order Cancelled",
-                        $"{(userModel.Language == "en" ? "Sorry, that your order has been cancelled. This refunded amount will counted back to your card value soon except Bank fees upon order conversion process" : "ဆုမဲမရခဲ့တဲ့ အတွက်စာရင်းခ်ဳပ်သွားပြီးပြီဖြစ်ကြောင်းသိရှိသလောက်တောင်းပန်ပါတယ် ။ ဒီစာရင်းပြန်ထုတ်ငွေ ကို ဘဏ် ကုန်ကျစရိတ် ကုန်မှပဲ ရရှိပါမယ်")}");
+                        userModel.Language == "en" ? "Sorry, that your order has been cancelled. This refunded amount will counted back to your card value soon except Bank fees upon order conversion process" : "ဆုမဲမရခဲ့တဲ့ အတွက်စာရင်းခ်ဳပ်သွားပြီးပြီဖြစ်ကြောင်းသိရှိသလောက်တောင်းပန်ပါတယ် ။ ဒီစာရင်းပြန်ထုတ်ငွေ ကို ဘဏ် ကုန်ကျစရိတ် ကုန်မှပဲ ရရှိပါမယ်");
                 }
 
                 await transaction.CommitAsync();
@@ -350,20 +348,20 @@ namespace PelmeLio.Order
         public async Task DeleteOrder(Guid id)
         {
             var orderModel = await context.Order.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id) ?? throw new NotFoundException("Order not found");
-            var userModel = await context.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
+            var userModel = await context.Users.FirstOrDefaultAsync(u => u.Id == orderModel.UserId);
 
             var transaction = await context.Database.BeginTransactionAsync();
             try
             {
                 orderModel.Status = OrderStatus.Delete;
                 await UpdateQtyAndPriceAfterEdit(orderModel, 0, [], "Refund Balance");
-                var entity = context.Order.Update(orderModel);
+                context.Order.Update(orderModel);
                 await context.SaveChangesAsync();
 
                 if (userModel.FCMToken != null)
                 {
                     await fCMservice.SendNotificationAsync(new List<string> { userModel.FCMToken }, "Order Cancelled",
-                        $"{(userModel.Language == "en" ? "Sorry, that your order has been cancelled. This refunded amount will counted back to your card value soon except Bank fees upon order conversion process" : "ဆုမဲမရခဲ့တဲ့ အတွက်စာရင်းခ်ဳပ်သွားပြီးပြီဖြစ်ကြောင်းသိရှိသလောက်တောင်းပန်ပါတယ် ။ ဒီစာရင်းပြန်ထုတ်ငွေ ကို ဘဏ် ကုန်ကျစရိတ် ကုန်မှပဲ ရရှိပါမယ်")}");
+                        userModel.Language == "en" ? "Sorry, that your order has been cancelled. This refunded amount will counted back to your card value soon except Bank fees upon order conversion process" : "ဆုမဲမရခဲ့တဲ့ အတွက်စာရင်းခ်ဳပ်သွားပြီးပြီဖြစ်ကြောင်းသိရှိသလောက်တောင်းပန်ပါတယ် ။ ဒီစာရင်းပြန်ထုတ်ငွေ ကို ဘဏ် ကုန်ကျစရိတ် ကုန်မှပဲ ရရှိပါမယ်");
                 }
 
                 await transaction.CommitAsync();
@@ -379,11 +377,11 @@ namespace PelmeLio.Order
         public async Task<string> CancelUserOrder(Guid id)
         {
             var orderModel = await context.Order.Include(order => order.OrderProducts).FirstOrDefaultAsync(o => o.Id == id) ?? throw new NotFoundException("Order not found");
-            var userModel = await context.Users.FirstOrDefaultAsync(o => o.Id == orderModel.UserId);
+            var userModel = await context.Users.FirstOrDefaultAsync(u => u.Id == orderModel.UserId);
             if (orderModel.Status != OrderStatus.WaitingPay)
                 throw new Exception("Order already updated.");
 
-            var reciverUserModel = await context.Users.FirstOrDefaultAsync(o => o.Id == _jwtVerification.UserId);
+            var receiverAdmin = await context.Users.FirstOrDefaultAsync(u => u.Id == _jwtVerification.UserId);
             var transaction = await context.Database.BeginTransactionAsync();
             try
             {
@@ -413,56 +411,56 @@ namespace PelmeLio.Order
             int page,
             int count)
         {
-            var orderModel = context.Order.Include(o => o.User)
+            var orders = context.Order.Include(o => o.User)
                 .Include(o => o.OrderProducts)
                 .ThenInclude(o => o.Product).AsQueryable();
 
             if (userId != null)
-                orderModel = orderModel.Where(model => model.UserId == userId);
+                orders = orders.Where(model => model.UserId == userId);
 
             if (orderStatus != null)
-                orderModel = orderModel.Where(model => model.Status == orderStatus);
+                orders = orders.Where(model => model.Status == orderStatus);
 
             if (!string.IsNullOrEmpty(search))
-                orderModel = orderModel.Where(model =>
+                orders = orders.Where(model =>
                     model.User.PhoneNumber.Contains(search) || model.User.FirstName.Contains(search) ||
                     model.User.LastName.Contains(search));
 
             if (fromTotalPrice.HasValue && toTotalPrice.HasValue && toTotalPrice != 0)
             {
-                orderModel = orderModel.Where(model =>
+                orders = orders.Where(model =>
                     model.TotalPrice >= fromTotalPrice.Value && model.TotalPrice <= toTotalPrice.Value);
             }
             else if (fromTotalPrice.HasValue)
             {
-                orderModel = orderModel.Where(model => model.TotalPrice >= fromTotalPrice.Value);
+                orders = orders.Where(model => model.TotalPrice >= fromTotalPrice.Value);
             }
             else if (toTotalPrice.HasValue)
             {
-                orderModel = orderModel.Where(model => model.TotalPrice <= toTotalPrice.Value);
+                orders = orders.Where(model => model.TotalPrice <= toTotalPrice.Value);
             }
 
             if (from != null && to != null)
             {
-                orderModel = orderModel.Where(model => model.CreateDate >= from && model.CreateDate <= to);
+                orders = orders.Where(model => model.CreateDate >= from && model.CreateDate <= to);
             }
             else if (from != null)
             {
-                orderModel = orderModel.Where(model => model.CreateDate >= from);
+                orders = orders.Where(model => model.CreateDate >= from);
             }
             else if (to != null)
             {
-                orderModel = orderModel.Where(model => model.CreateDate <= to);
+                orders = orders.Where(model => model.CreateDate <= to);
             }
 
-            orderModel = orderModel.OrderByDescending(o => o.CreateDate);
+            orders = orders.OrderByDescending(o => o.CreateDate);
 
-            var query = orderModel
+            var query = orders
                 .Skip((page - 1) * count)
                 .Take(count)
                 .AsNoTracking();
 
-            var products = await query
+            var orderList = await query
                 .Select(m => new OrderListDto
                 {
                     User = new UserWithoutTokenDto
@@ -485,7 +483,7 @@ namespace PelmeLio.Order
                     OrderStatus = m.Status,
                     OrderStatusStr = m.Status.ToString(),
                     PostedDate = m.PostedDate,
-                    Products = m.OrderProducts.Where(op => op.IsValid).Select(m => m.Product).Select(
+                    Products = m.OrderProducts.Where(op => op.IsValid).Select(op => op.Product).Select(
                         p=>new PublicProductListDto()
                         {
                             Code = p.Code,
@@ -506,7 +504,7 @@ namespace PelmeLio.Order
                     VoucherURLBack = m.VoucherURLBack,
                 }).ToListAsync();
 
-            var totalCount = await orderModel.CountAsync();
+            var totalCount = await orders.CountAsync();
 
             var meta = new MetaModel
             {
@@ -516,7 +514,7 @@ namespace PelmeLio.Order
                 TotalItem = totalCount,
             };
 
-            return (meta, products);
+            return (meta, orderList);
         }
 
         public async Task Update(Guid orderId, double TotalMmk, List<UpdateOrderProduct> products)

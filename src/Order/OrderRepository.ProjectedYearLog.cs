@@ -64,7 +64,7 @@ namespace PelmeLio.Order
                 .ToListAsync();
 
             // 🔹 Group categories
-            var result = new List<OrderCategoryLogDto>();
+            var categories = new List<OrderCategoryLogDto>();
             int totalQuantity = 0;
             double totalPrice = 0;
             int totalQuantitySold = 0;
@@ -80,14 +80,14 @@ namespace PelmeLio.Order
             {
                 // Counts every order line in the category, including repeated lines for the same
                 // product.
-                var categoryTotalQuantity = grp.Sum(x => x.Quantity);
+                var categoryQuantitySold = grp.Sum(x => x.Quantity);
                 var categoryDto = new OrderCategoryLogDto
                 {
                     Id = grp.Key.CategoryId,
                     Name = grp.Key.CategoryName,
                     DocCode = grp.Key.CategoryCode,
                     LogoUrl = grp.Key.CategoryLogoUrl,
-                    TotalQuantitySold = categoryTotalQuantity,
+                    TotalQuantitySold = categoryQuantitySold,
                     TotalRevenue = grp.Sum(x => x.Price * x.Quantity),
 
                     TotalQuantity = 0,
@@ -136,12 +136,12 @@ namespace PelmeLio.Order
                 categoryDto.TotalPrice =
                     categoryDto.Products.Sum(p => p.Product.RemainingCount * p.Product.Price);
 
-                result.Add(categoryDto);
+                categories.Add(categoryDto);
             }
             return new CommonResponseDto<OrderLogDto>(
                 data: new OrderLogDto
                 {
-                    Categories = result,
+                    Categories = categories,
                     TotalPrice = totalPrice,
                     TotalRevenue = totalRevenue,
                     TotalQuantity = totalQuantity,

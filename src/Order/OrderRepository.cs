@@ -23,13 +23,12 @@ namespace PelmeLio.Order
 			int pageSize, int pageNum, Guid? categoryId, OrderLogSort orderLogSort, bool isAsc)
 		{	
 			
-			DateTime currentDate = DateTime.UtcNow;
-			DateTime localCurrentDate = currentDate.Date;
+			DateTime today = DateTime.UtcNow.Date;
 
 			// Lines are grouped in memory after the query; the filter keeps valid lines of valid
 			// confirmed orders created in the given year, optionally narrowed by code substring
 			// and category.
-			List<IGrouping<CategoryModel, OrderProductModel>> products = await context.OrderProduct
+			List<IGrouping<CategoryModel, OrderProductModel>> linesByCategory = await context.OrderProduct
 				.AsNoTracking()
 				.Where(op => op.Order.CreateDate.Year == year && op.IsValid && op.Order.IsValid && op.Order.Status == OrderStatus.CONFIRM &&
 				(string.IsNullOrEmpty(search) || op.Product.Code.Contains(search)) && (!categoryId.HasValue || op.Product.CategoryId == categoryId))
@@ -48,7 +47,7 @@ namespace PelmeLio.Order
             double totalPrice = 0;
 			double totalRevenue = 0;
 
-			foreach (var group in products)
+			foreach (var group in linesByCategory)
 			{
 				totalSoldAmount += group.Sum(p => p.Quantity);
 				foreach(OrderProductModel orderProduct in group)
@@ -70,8 +69,8 @@ namespace PelmeLio.Order
 				}
             }
 
-			List<OrderCategoryLogDto> categoryModels = new List<OrderCategoryLogDto>();
-			foreach (var group in products)
+			List<OrderCategoryLogDto> categories = new List<OrderCategoryLogDto>();
+			foreach (var group in linesByCategory)
 			{
 				OrderCategoryLogDto orderCategoryLogDto = new OrderCategoryLogDto
 				{
@@ -93,7 +92,7 @@ namespace PelmeLio.Order
 							DocCode = c.Select(x => x.Product.Code).FirstOrDefault(),
 							PhotoUrl = c.Select(x => x.Product.PhotoUrl).FirstOrDefault(),
 							RemainingCount = c.Select(x => x.Product.ProductExpires
-							    .Where(pe => localCurrentDate <= pe.ExpireDate.Date)
+							    .Where(pe => today <= pe.ExpireDate.Date)
 							    .SelectMany(pe => 
 							        pe.Items.Where(i => !i.OrderId.HasValue)
 							    ).Count()).FirstOrDefault()
@@ -101,12 +100,12 @@ namespace PelmeLio.Order
 						Quantity = c.Sum(x => x.Quantity),
 					}).ToList()
 				};
-				categoryModels.Add(orderCategoryLogDto);
+				categories.Add(orderCategoryLogDto);
 			}
 
 			OrderLogDto orderLogDto = new OrderLogDto
 			{
-				Categories = categoryModels,
+				Categories = categories,
                 TotalPrice = totalPrice,
 				TotalRevenue = totalRevenue,
                 TotalQuantity = totalQuantity,

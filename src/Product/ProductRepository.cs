@@ -45,22 +45,21 @@ namespace PelmeLio.Product
             (!to.HasValue || p.ProductExpires.Any(pe => pe.ExpireDate.Date <= to.Value.Date)) &&
             (
                 fromPrice == null ||
-                (p.ProductPlans.Where(p => p.IsValid && p.Plan.Users.Where(u => u.UserId == currentUser.Id).Any()).Any() ?
+                (p.ProductPlans.Where(pp => pp.IsValid && pp.Plan.Users.Where(u => u.UserId == currentUser.Id).Any()).Any() ?
                     p.ProductPlans.Where(pp => pp.IsValid && pp.Plan.Users.Any(u => u.UserId == currentUser.Id) && pp.Price >= fromPrice).Any() :
                     p.Price >= fromPrice)
             ) &&
             (
                 toPrice == null ||
-                (p.ProductPlans.Where(p => p.IsValid && p.Plan.Users.Where(u => u.UserId == currentUser.Id).Any()).Any() ?
+                (p.ProductPlans.Where(pp => pp.IsValid && pp.Plan.Users.Where(u => u.UserId == currentUser.Id).Any()).Any() ?
                     p.ProductPlans.Where(pp => pp.IsValid && pp.Plan.Users.Any(u => u.UserId == currentUser.Id) && pp.Price <= toPrice).Any() :
                     p.Price <= toPrice)
             );
 
             IQueryable<ProductModel> query = context.Product
                 .Where(where)
-                .Include(p => p.ProductPlans.Where(p => p.IsValid)).ThenInclude(p => p.Plan)
-                .ThenInclude(p => p.Users.Where(p => p.IsValid))
-                .AsQueryable();
+                .Include(p => p.ProductPlans.Where(pp => pp.IsValid)).ThenInclude(pp => pp.Plan)
+                .ThenInclude(plan => plan.Users.Where(pu => pu.IsValid));
 
             // With no sort given, the newest products come first. A sort value not handled below
             // falls back to the same order.
@@ -119,16 +118,16 @@ namespace PelmeLio.Product
                 Code = p.Code,
                 Order = p.Order,
                 PhotoUrl = p.PhotoUrl,
-                Price = p.ProductPlans.Where(p => p.IsValid &&
-                    p.Plan.Users.Where(u =>
+                Price = p.ProductPlans.Where(pp => pp.IsValid &&
+                    pp.Plan.Users.Where(u =>
                         u.UserId == currentUser.Id
                     ).Any()
                 ).Any() ? 
-                p.ProductPlans.Where(p => p.IsValid &&
-                    p.Plan.Users.Where(u =>
+                p.ProductPlans.Where(pp => pp.IsValid &&
+                    pp.Plan.Users.Where(u =>
                         u.UserId == currentUser.Id
                     ).Any()
-                ).Select(p => p.Price).FirstOrDefault() : p.Price,
+                ).Select(pp => pp.Price).FirstOrDefault() : p.Price,
                 IsFavorite = p.ProductFavorites.Any(pf => pf.UserId == currentUser.Id),
                 IsAvailable = p.ProductExpires.Any(pe => pe.Items.Any(pi => !pi.OrderId.HasValue && pi.IsValid)),
                 Category = new()
