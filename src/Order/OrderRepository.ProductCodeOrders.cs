@@ -106,7 +106,7 @@ namespace PelmeLio.Order
                 // Create transaction record
                 var transactionModel = new TransactionModel
                 {
-                    SourceAmount = 0,
+                    SourceAmount = totalPrice,
                     DestinationAmount = totalMmk,
                     TransactionType = (int)TransactionType.Payment,
                     UserId = _jwtVerification.UserId,

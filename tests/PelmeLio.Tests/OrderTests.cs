@@ -311,10 +311,13 @@ public class OrderTests : IDisposable
     {
         var ann = await CustomerAsync("ann@x.test");
         await ProductAsync("P001", 10, 1);
+        await Db.Product.ExecuteUpdateAsync(s => s.SetProperty(p => p.ApprovedUserId, ann.Id));
         host.SignIn(ann.Id, "User");
         var id = await Repo.AddOrder([new() { ProductCode = "P001", Quantity = 2 }]);
         var order = await Db.Order.AsNoTracking().Include(o => o.OrderProducts).FirstAsync(o => o.Id == id);
         Assert.Equal((200.0, 2, 2), (order.TotalPrice, order.Qty, order.OrderProducts.Single().Quantity));
+        var payment = await Db.TransactionModels.AsNoTracking().SingleAsync();
+        Assert.Equal((100.0, 200.0), (payment.SourceAmount, payment.DestinationAmount));
         Assert.Contains("Order Successful", Outbox().Single());
     }
 
